@@ -1,0 +1,12 @@
+using System.Configuration.Install;
+using Microsoft.Win32;
+using Dalnovik.Diagnostics;
+
+namespace Dalnovik.Installer
+{
+	public enum MmcSnapInType
+	{
+		StandAlone,
+		NameSpace
+	}
+}

@@ -1,0 +1,9 @@
+namespace Dalnovik.Setup
+{
+    public class WindowsInstallerEngineNotSupportedException : SetupException
+    {
+        public WindowsInstallerEngineNotSupportedException(string message) : base(message)
+        {
+        }
+    }
+}

@@ -1,0 +1,12 @@
+using Dalnovik.Diagnostics;
+
+
+namespace Dalnovik.Threading
+{
+	public enum SemaphoreState
+	{
+		Invalid,
+		Unowned,
+		Owned,
+	}
+}

@@ -1,0 +1,7 @@
+namespace Dalnovik.GroupPolicy
+{
+    public interface IGroupPolicyCseParser
+    {
+        IGroupPolicyObject Load(GpoPart gpoPart, string gpoXml);
+    }
+}

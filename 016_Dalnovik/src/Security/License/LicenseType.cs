@@ -1,0 +1,11 @@
+namespace Dalnovik.Security.License
+{
+    public enum LicenseType
+    {
+        Full,
+
+        Trial,
+
+        Free,
+    }
+}

@@ -1,0 +1,7 @@
+namespace Dalnovik.SetupAssistant.Model.Steps
+{
+    public interface IMachineConfigPathProvider
+    {
+        string MachineConfigPath { get; }
+    }
+}

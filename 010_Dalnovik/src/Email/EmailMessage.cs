@@ -85,8 +85,8 @@ namespace Dalnovik.Email
         private static IEnumerable<String> GetRecipients(String recipientList)
         {
             if (!String.IsNullOrEmpty(recipientList))
-                foreach (var text in recipientList.Split(new[] {';', ','}, StringSplitOptions.RemoveEmptyEntries))
-                    yield return text.Trim();
+                foreach (var text in recipientList.Split(';', ',').Select(text => text.Trim()).Where(text => text.Length > 0))
+                    yield return text;
             yield break;
         }
 

@@ -7,6 +7,8 @@ using System.Reflection;
 using System.Security.Principal;
 using System.Threading;
 using System.Diagnostics;
+using Dalnovik.IO;
+using Microsoft.Win32;
 
 namespace Dalnovik.Diagnostics
 {
@@ -159,6 +161,8 @@ namespace Dalnovik.Diagnostics
 
             // Both values must be set before TracingEnabled is checked, because it needs Enabled
             // and a non-empty TraceFile.
+            config = null;
+            writer = null;
             Enabled = enabled;
             TraceFile = traceFile;
             if (TracingEnabled)
@@ -177,6 +181,36 @@ namespace Dalnovik.Diagnostics
         }
 
         
+        /// <summary>
+        /// Turns on tracing through a <see cref="FileTraceWriter"/>, at the log level read from the
+        /// value "Debug" under HKLM\<paramref name="registryRoot"/> and followed when it changes.
+        /// </summary>
+        /// <param name="registryRoot">Registry key of the product, below HKEY_LOCAL_MACHINE</param>
+        /// <param name="traceFile">Name and path to where the trace should be saved</param>
+        /// <param name="clearTraceFile">If True, a previous trace is moved to the backup file</param>
+        public static void InitializeFileTracing(string registryRoot, string traceFile, bool clearTraceFile)
+        {
+            var listener = new RegistryKeyChangeListener(RegistryHive.LocalMachine, registryRoot, RegistryRedirectionMode.Windows64To64);
+            InitializeFileTracing(new TracerConfig(registryRoot, listener), new FileWriterConfig(traceFile, clearTraceFile));
+            listener.Start();
+        }
+
+        /// <summary>
+        /// Turns on tracing through a <see cref="FileTraceWriter"/> at a fixed log level; the
+        /// writer follows later changes of <paramref name="writerConfig"/>'s path.
+        /// </summary>
+        public static void InitializeFileTracing(int logLevel, FileWriterConfig writerConfig)
+        {
+            InitializeFileTracing(new TracerConfig(logLevel), writerConfig);
+        }
+
+        private static void InitializeFileTracing(TracerConfig tracerConfig, FileWriterConfig writerConfig)
+        {
+            config = tracerConfig;
+            writer = new FileTraceWriter(writerConfig);
+            Enabled = true;
+        }
+
         #region assembly
 
         internal static string GetAssemblyName(Assembly a)
@@ -312,10 +346,29 @@ namespace Dalnovik.Diagnostics
                 return;
             }
 
-            string assemblyName = GetAssemblyName(Assembly.GetCallingAssembly());
             // Frame 1 is the direct caller, so this must be called from the method being traced
             // and not through a helper.
-            string methodName = GetCallersName(new StackFrame(1));
+            WriteEntrance(Assembly.GetCallingAssembly(), new StackFrame(1), parameters);
+        }
+
+        /// <summary>
+        /// Logs the entrance to a function, like <see cref="LogEntrance(object[])"/>, when the
+        /// configured log level includes <paramref name="level"/>.
+        /// </summary>
+        public static void LogEntrance(LogLevels level, params object[] parameters)
+        {
+            if (!ShouldLog(level))
+            {
+                return;
+            }
+
+            WriteEntrance(Assembly.GetCallingAssembly(), new StackFrame(1), parameters);
+        }
+
+        private static void WriteEntrance(Assembly caller, StackFrame frame, object[] parameters)
+        {
+            string assemblyName = GetAssemblyName(caller);
+            string methodName = GetCallersName(frame);
 
             var builder = new StringBuilder();
             builder.AppendFormat("-> {0}: {1}", assemblyName, methodName);
@@ -359,15 +412,68 @@ namespace Dalnovik.Diagnostics
             message.Append(")");
         }
 
-        public static void LogExit(Exception exception)
+        /// <summary>
+        /// Logs the exit of a function by an exception and returns the exception, so that callers
+        /// can write <c>throw Tracer.LogExit(ex);</c>.
+        /// </summary>
+        public static Exception LogExit(Exception exception)
         {
-            if (!TracingEnabled)
+            if (TracingEnabled)
             {
+                WriteExit(Assembly.GetCallingAssembly(), new StackFrame(1), exception);
+            }
+            return exception;
+        }
+
+        /// <summary>
+        /// Logs the exit of a function with its return value (or the exception it throws) and
+        /// returns that value, so that callers can write <c>return Tracer.LogExit(result);</c>.
+        /// </summary>
+        public static T LogExit<T>(T returnValue)
+        {
+            if (TracingEnabled)
+            {
+                WriteExit(Assembly.GetCallingAssembly(), new StackFrame(1), returnValue);
+            }
+            return returnValue;
+        }
+
+        /// <summary>
+        /// As <see cref="LogExit{T}(T)"/>, when the configured log level includes
+        /// <paramref name="level"/>.
+        /// </summary>
+        public static T LogExit<T>(LogLevels level, T returnValue)
+        {
+            if (ShouldLog(level))
+            {
+                WriteExit(Assembly.GetCallingAssembly(), new StackFrame(1), returnValue);
+            }
+            return returnValue;
+        }
+
+        /// <summary>
+        /// As <see cref="LogExit(object[])"/>, when the configured log level includes
+        /// <paramref name="level"/>.
+        /// </summary>
+        public static void LogExit(LogLevels level, params object[] returnValues)
+        {
+            if (ShouldLog(level))
+            {
+                WriteExit(Assembly.GetCallingAssembly(), new StackFrame(1), returnValues);
+            }
+        }
+
+        private static void WriteExit(Assembly caller, StackFrame frame, object returnValue)
+        {
+            var exception = returnValue as Exception;
+            if (exception == null)
+            {
+                WriteExit(caller, frame, new[] { returnValue });
                 return;
             }
 
-            string assemblyName = GetAssemblyName(Assembly.GetCallingAssembly());
-            string methodName = GetCallersName(new StackFrame(1));
+            string assemblyName = GetAssemblyName(caller);
+            string methodName = GetCallersName(frame);
 
             var builder = new StringBuilder();
 
@@ -404,8 +510,13 @@ namespace Dalnovik.Diagnostics
                 return;
             }
 
-            string assemblyName = GetAssemblyName(Assembly.GetCallingAssembly());
-            string methodName = GetCallersName(new StackFrame(1));
+            WriteExit(Assembly.GetCallingAssembly(), new StackFrame(1), returnValues);
+        }
+
+        private static void WriteExit(Assembly caller, StackFrame frame, object[] returnValues)
+        {
+            string assemblyName = GetAssemblyName(caller);
+            string methodName = GetCallersName(frame);
 
             var builder = new StringBuilder();
 
@@ -518,14 +629,52 @@ namespace Dalnovik.Diagnostics
                 return;
             }
 
+            WriteFormatted(Assembly.GetCallingAssembly(), null, message, args);
+        }
+
+        /// <summary>
+        /// As <see cref="Log(string, object[])"/>, formatting with <paramref name="provider"/>.
+        /// </summary>
+        public static void Log(IFormatProvider provider, string message, params object[] args)
+        {
+            if (!TracingEnabled)
+            {
+                return;
+            }
+
+            WriteFormatted(Assembly.GetCallingAssembly(), provider, message, args);
+        }
+
+        /// <summary>
+        /// Writes a message, formatted with <paramref name="args"/> when there are any, when the
+        /// configured log level includes <paramref name="level"/>.
+        /// </summary>
+        public static void Log(LogLevels level, string message, params object[] args)
+        {
+            if (!ShouldLog(level))
+            {
+                return;
+            }
+
+            if (args == null || args.Length == 0)
+            {
+                InnerLog(GetAssemblyName(Assembly.GetCallingAssembly()) + ": " + message);
+                return;
+            }
+
+            WriteFormatted(Assembly.GetCallingAssembly(), null, message, args);
+        }
+
+        private static void WriteFormatted(Assembly caller, IFormatProvider provider, string message, object[] args)
+        {
             var sb = new StringBuilder();
-            sb.Append(GetAssemblyName(Assembly.GetCallingAssembly()));
+            sb.Append(GetAssemblyName(caller));
             try
             {
                 sb.Append(": ");
                 // An invalid format string or too few arguments is caught and replaced with a
                 // marker instead of throwing.
-                sb.AppendFormat(message,args);
+                sb.AppendFormat(provider, message, args);
             }
             catch
             {
@@ -572,8 +721,17 @@ namespace Dalnovik.Diagnostics
         {
             get
             {
-                return (Enabled) && (!string.IsNullOrEmpty(TraceFile));
+                return (Enabled) && (writer != null || !string.IsNullOrEmpty(TraceFile));
             }
+        }
+
+        /// <summary>
+        /// Tracing is on and the configured log level (everything, when no level is configured)
+        /// includes <paramref name="level"/>.
+        /// </summary>
+        private static bool ShouldLog(LogLevels level)
+        {
+            return TracingEnabled && (config == null || config.ShouldLog(level));
         }
         /// <summary>
         /// Writes the message to the trace file, prefixed with the date, time, thread and
@@ -606,6 +764,11 @@ namespace Dalnovik.Diagnostics
                 sb.Append(indentStr + message);
             }
             
+            if (writer != null)
+            {
+                writer.Write(sb.ToString());
+                return;
+            }
             WriteLineToTraceFile(sb.ToString());
         }
 
@@ -698,6 +861,8 @@ namespace Dalnovik.Diagnostics
         private const string PropertyNameTraceFile = "DalnoVikTraceFile";
 
         private static bool? enabled;
+        private static TracerConfig config;
+        private static TraceWriterBase writer;
         private static Dictionary<string, int> indentationLevels;
 
         private static string traceFile;

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Text;
-using Dalnovik.Win32;
 
 namespace Dalnovik.Diagnostics
 {

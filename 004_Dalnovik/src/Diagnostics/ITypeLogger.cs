@@ -13,6 +13,7 @@ namespace Dalnovik.Diagnostics
         /// </summary>
         Off = 0,
         Normal = 1,
+        Info = Normal,
         Verbose = 2,
         ExtraVerbose = 3,
     }

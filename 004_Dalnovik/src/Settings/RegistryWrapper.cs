@@ -9,11 +9,11 @@ namespace Dalnovik.Settings
     {
         /// <summary>
         /// Opens <paramref name="subKey"/> below <paramref name="parent"/> for writing, creating it
-        /// and the keys above it when missing. '/' (from Path.Combine off Windows) counts as '\'.
+        /// and the keys above it when missing.
         /// </summary>
         public static RegistryKey CreateOrOpenSubKey(RegistryKey parent, string subKey)
         {
-            return parent.CreateSubKey(subKey.Replace('/', '\\'));
+            return parent.CreateSubKey(subKey);
         }
 
         /// <summary>
@@ -22,7 +22,7 @@ namespace Dalnovik.Settings
         /// </summary>
         public static void DeleteSubKeyTree(RegistryKey parent, string subKey)
         {
-            parent.DeleteSubKeyTree(subKey.Replace('/', '\\'), false);
+            parent.DeleteSubKeyTree(subKey, false);
         }
 
         /// <summary>
@@ -52,7 +52,7 @@ namespace Dalnovik.Settings
         {
             foreach (var root in new[] { Registry.CurrentUser, Registry.LocalMachine })
             {
-                using (var key = root.OpenSubKey(keyPath.Replace('/', '\\')))
+                using (var key = root.OpenSubKey(keyPath))
                 {
                     var value = key == null ? null : key.GetValue(valueName);
                     if (value != null)

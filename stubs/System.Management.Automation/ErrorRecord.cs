@@ -38,14 +38,14 @@ namespace System.Management.Automation
             TargetObject = targetObject;
         }
 
-        public Exception Exception { get; private set; }
+        internal Exception Exception { get; private set; }
 
         /// <summary>
         /// The error id; once a cmdlet writes the record, followed by "," and the cmdlet's type name.
         /// </summary>
-        public string FullyQualifiedErrorId { get; private set; }
+        internal string FullyQualifiedErrorId { get; private set; }
 
-        public object TargetObject { get; private set; }
+        internal object TargetObject { get; private set; }
 
         internal ErrorCategory Category { get; private set; }
 
@@ -84,11 +84,11 @@ namespace System.Management.Automation
             StatusDescription = statusDescription;
         }
 
-        public int ActivityId { get; private set; }
+        internal int ActivityId { get; private set; }
 
-        public string Activity { get; private set; }
+        internal string Activity { get; private set; }
 
-        public string StatusDescription { get; private set; }
+        internal string StatusDescription { get; private set; }
     }
 
     /// <summary>

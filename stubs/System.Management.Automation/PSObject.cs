@@ -77,11 +77,14 @@ namespace System.Management.Automation
                 obj = psObject.BaseObject;
             }
 
-            PropertyInfo info = obj.GetType().GetProperty(name, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
-            if (info != null && info.GetIndexParameters().Length == 0)
+            // A property hidden with "new" is listed once for each declaring class; the first is taken.
+            foreach (PropertyInfo info in obj.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance))
             {
-                value = info.GetValue(obj, null);
-                return true;
+                if (string.Equals(info.Name, name, StringComparison.OrdinalIgnoreCase) && info.GetIndexParameters().Length == 0)
+                {
+                    value = info.GetValue(obj, null);
+                    return true;
+                }
             }
 
             value = null;

@@ -310,7 +310,7 @@ namespace System.Management.Automation.Runspaces
             Exception reason = null;
             try
             {
-                var streams = new Streams(o => output(PSObject.AsPSObject(o)), r => Error.Write(r), Runspace.HostOutput.WriteLine);
+                var streams = new Streams(o => output(o == null ? null : PSObject.AsPSObject(o)), r => Error.Write(r), Runspace.HostOutput.WriteLine);
                 ScriptExecutor.Run(_context, Parser.Parse(_command), streams);
             }
             catch (RuntimeException e)

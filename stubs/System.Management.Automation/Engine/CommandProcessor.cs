@@ -92,77 +92,6 @@ namespace System.Management.Automation
             Call(_cmdlet.DoBeginProcessing);
         }
 
-        private void BindArgumentList(IList<CommandArgument> arguments, bool expectsInput)
-        {
-            var sets = new List<string>(_metadata.SetNames);
-            var positional = new List<object>();
-            for (int i = 0; i < arguments.Count; i++)
-            {
-                CommandArgument argument = arguments[i];
-                if (argument.ParameterName == null)
-                {
-                    positional.Add(argument.Value);
-                    continue;
-                }
-
-                ParameterMetadata parameter = FindParameter(argument.ParameterName);
-                object value = argument.Value;
-                if (!argument.HasValue)
-                {
-                    if (parameter.IsSwitch)
-                    {
-                        value = true;
-                    }
-                    else if (i + 1 < arguments.Count && arguments[i + 1].ParameterName == null)
-                    {
-                        value = arguments[++i].Value;
-                    }
-                    else
-                    {
-                        throw BindingError("Missing an argument for parameter '" + parameter.Name + "'. Specify a parameter of type '" + parameter.Type.FullName + "' and try again.", "MissingArgument");
-                    }
-                }
-
-                if (_boundByArguments.Contains(parameter))
-                {
-                    throw BindingError("Cannot bind parameter because parameter '" + parameter.Name + "' is specified more than once.", "ParameterAlreadyBound");
-                }
-
-                BindArgument(parameter, value, sets);
-            }
-
-            foreach (object value in positional)
-            {
-                ParameterMetadata parameter = _metadata.Parameters
-                    .Where(p => !_boundByArguments.Contains(p) && Position(p, sets) != int.MinValue)
-                    .OrderBy(p => Position(p, sets))
-                    .FirstOrDefault();
-                if (parameter == null)
-                {
-                    throw BindingError("A positional parameter cannot be found that accepts argument '" + Converter.ToText(value) + "'.", "PositionalParameterNotFound");
-                }
-
-                BindArgument(parameter, value, sets);
-            }
-
-            // A set stays possible if its mandatory parameters are bound, or may still come as input.
-            List<string> possible = sets.Where(s => MissingMandatory(s, expectsInput).Count == 0).ToList();
-            if (possible.Count == 0)
-            {
-                string set = sets.Contains(_metadata.DefaultSet) ? _metadata.DefaultSet : sets[0];
-                throw BindingError("Cannot process command because of one or more missing mandatory parameters: " + string.Join(" ", MissingMandatory(set, expectsInput).ToArray()) + ".", "MissingMandatoryParameter");
-            }
-
-            _argumentSets = possible;
-            string chosen = ChooseSet(possible);
-            if (chosen == null && !expectsInput)
-            {
-                throw BindingError("Parameter set cannot be resolved using the specified named parameters.", "AmbiguousParameterSet");
-            }
-
-            SetParameterSetName(chosen ?? possible[0]);
-        }
-
         /// <summary>
         /// ProcessRecord for a command that gets no pipeline input.
         /// </summary>
@@ -296,7 +225,9 @@ namespace System.Management.Automation
             errorRecord.SetCommand(Name, _metadata.Type);
             if (_errorAction == ActionPreference.Stop)
             {
-                throw new RuntimeException(new ErrorRecord(new InvalidOperationException("The running command stopped because the common parameter ErrorAction is set to Stop: " + errorRecord.Exception.Message, errorRecord.Exception), errorRecord.FullyQualifiedErrorId, errorRecord.Category, errorRecord.TargetObject));
+                var stop = new ErrorRecord(new InvalidOperationException("The running command stopped because the common parameter ErrorAction is set to Stop: " + errorRecord.Exception.Message, errorRecord.Exception), "ActionPreferenceStop", errorRecord.Category, errorRecord.TargetObject);
+                stop.SetCommand(Name, _metadata.Type);
+                throw new RuntimeException(stop);
             }
 
             if (_errorAction == ActionPreference.Continue)
@@ -340,6 +271,81 @@ namespace System.Management.Automation
             }
 
             Context.ThrowIfStopping();
+        }
+
+        /// <summary>
+        /// Named arguments first (a -Name without ':' takes the next value unless it is a switch),
+        /// then positional ones in Position order, narrowing the possible parameter sets.
+        /// </summary>
+        private void BindArgumentList(IList<CommandArgument> arguments, bool expectsInput)
+        {
+            var sets = new List<string>(_metadata.SetNames);
+            var positional = new List<object>();
+            for (int i = 0; i < arguments.Count; i++)
+            {
+                CommandArgument argument = arguments[i];
+                if (argument.ParameterName == null)
+                {
+                    positional.Add(argument.Value);
+                    continue;
+                }
+
+                ParameterMetadata parameter = FindParameter(argument.ParameterName);
+                object value = argument.Value;
+                if (!argument.HasValue)
+                {
+                    if (parameter.IsSwitch)
+                    {
+                        value = true;
+                    }
+                    else if (i + 1 < arguments.Count && arguments[i + 1].ParameterName == null)
+                    {
+                        value = arguments[++i].Value;
+                    }
+                    else
+                    {
+                        throw BindingError("Missing an argument for parameter '" + parameter.Name + "'. Specify a parameter of type '" + parameter.Type.FullName + "' and try again.", "MissingArgument");
+                    }
+                }
+
+                if (_boundByArguments.Contains(parameter))
+                {
+                    throw BindingError("Cannot bind parameter because parameter '" + parameter.Name + "' is specified more than once.", "ParameterAlreadyBound");
+                }
+
+                BindArgument(parameter, value, sets);
+            }
+
+            foreach (object value in positional)
+            {
+                ParameterMetadata parameter = _metadata.Parameters
+                    .Where(p => !_boundByArguments.Contains(p) && Position(p, sets) != int.MinValue)
+                    .OrderBy(p => Position(p, sets))
+                    .FirstOrDefault();
+                if (parameter == null)
+                {
+                    throw BindingError("A positional parameter cannot be found that accepts argument '" + Converter.ToText(value) + "'.", "PositionalParameterNotFound");
+                }
+
+                BindArgument(parameter, value, sets);
+            }
+
+            // A set stays possible if its mandatory parameters are bound, or may still come as input.
+            List<string> possible = sets.Where(s => MissingMandatory(s, expectsInput).Count == 0).ToList();
+            if (possible.Count == 0)
+            {
+                string set = sets.Contains(_metadata.DefaultSet) ? _metadata.DefaultSet : sets[0];
+                throw BindingError("Cannot process command because of one or more missing mandatory parameters: " + string.Join(" ", MissingMandatory(set, expectsInput).ToArray()) + ".", "MissingMandatoryParameter");
+            }
+
+            _argumentSets = possible;
+            string chosen = ChooseSet(possible);
+            if (chosen == null && !expectsInput)
+            {
+                throw BindingError("Parameter set cannot be resolved using the specified named parameters.", "AmbiguousParameterSet");
+            }
+
+            SetParameterSetName(chosen ?? possible[0]);
         }
 
         private static bool TakesInput(ParameterMetadata parameter)

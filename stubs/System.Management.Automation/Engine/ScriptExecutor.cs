@@ -46,7 +46,7 @@ namespace System.Management.Automation
         {
             using (var writer = new StreamWriter(statement.RedirectPath, statement.RedirectAppend, new UTF8Encoding(false)))
             {
-                var toFile = new Streams(o => writer.WriteLine(Converter.ToText(o)), r => writer.WriteLine(Describe(r)), writer.WriteLine);
+                var toFile = new Streams(o => WriteText(writer, o), r => writer.WriteLine(Describe(r)), writer.WriteLine);
                 RunStatement(context, statement, toFile);
             }
         }
@@ -174,6 +174,17 @@ namespace System.Management.Automation
         {
             var collection = value as IEnumerable;
             return collection != null && !(value is string) ? collection : new[] { value };
+        }
+
+        /// <summary>
+        /// Writes an output object's string form on a line of its own; null writes nothing.
+        /// </summary>
+        internal static void WriteText(TextWriter writer, object value)
+        {
+            if (value != null)
+            {
+                writer.WriteLine(Converter.ToText(value));
+            }
         }
 
         /// <summary>

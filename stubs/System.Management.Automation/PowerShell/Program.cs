@@ -78,7 +78,7 @@ namespace PowerShell
                     {
                         foreach (PSObject o in pipeline.Output.NonBlockingRead())
                         {
-                            Console.Out.WriteLine(o);
+                            ScriptExecutor.WriteText(Console.Out, o);
                         }
                     };
                     pipeline.Error.DataReady += (s, e) =>

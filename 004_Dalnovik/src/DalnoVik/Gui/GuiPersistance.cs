@@ -1,9 +1,9 @@
 using System;
 using System.Text;
 using System.Windows.Forms;
-using DalnoVik.Settings;
+using Dalnovik.Settings;
 
-namespace DalnoVik.Gui
+namespace Dalnovik.Gui
 {
 	/// <summary>
 	/// Reads and writes per-user registry settings under a root key held in the AppDomain, so every

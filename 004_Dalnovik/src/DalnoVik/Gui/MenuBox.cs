@@ -2,9 +2,9 @@ using System;
 using System.Collections;
 using System.Drawing;
 using System.Windows.Forms;
-using DalnoVik.Diagnostics;
+using Dalnovik.Diagnostics;
 
-namespace DalnoVik.Gui
+namespace Dalnovik.Gui
 {
 	/// <summary>
 	/// A collapsible group of menu items whose expanded state is saved per menu name and caption.

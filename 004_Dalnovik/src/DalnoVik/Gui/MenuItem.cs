@@ -1,7 +1,7 @@
 using System;
 using System.Windows.Forms;
 
-namespace DalnoVik.Gui
+namespace Dalnovik.Gui
 {
     public class MenuItem : MenuItemBase
    

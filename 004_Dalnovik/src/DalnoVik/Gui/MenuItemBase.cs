@@ -1,6 +1,6 @@
 using System.Windows.Forms;
 
-namespace DalnoVik.Gui
+namespace Dalnovik.Gui
 {
     public abstract class MenuItemBase
     {

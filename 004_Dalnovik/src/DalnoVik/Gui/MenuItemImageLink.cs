@@ -1,4 +1,4 @@
-namespace DalnoVik.Gui
+namespace Dalnovik.Gui
 {
     public class MenuItemImageLink : ImageLink
     {

@@ -4,7 +4,7 @@ using System.Drawing;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
-namespace DalnoVik.Gui
+namespace Dalnovik.Gui
 {
 	/// <summary>
 	/// Owns a set of MenuBoxes and lays them out top to bottom in a single panel filling the parent

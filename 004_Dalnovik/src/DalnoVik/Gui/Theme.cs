@@ -2,7 +2,7 @@ using System;
 using System.Drawing;
 using System.Windows.Forms;
 
-namespace DalnoVik.Gui
+namespace Dalnovik.Gui
 {
     [Serializable()]
     public class Theme

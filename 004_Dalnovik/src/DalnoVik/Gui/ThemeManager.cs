@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Drawing;
 
-namespace DalnoVik.Gui
+namespace Dalnovik.Gui
 {
     public class ThemeManager
     {

@@ -212,7 +212,8 @@ namespace Dalnovik.ActiveDirectory
 				domain.DistinguishedName.Value,
 				GetAllAttributeNames(),
 				filter,
-				dcName: dcName);
+				true,
+				dcName);
 
 			// An entry that cannot be parsed is logged and skipped, so one bad SCP does not fail
 			// the whole search.

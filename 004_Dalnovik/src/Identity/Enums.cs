@@ -23,6 +23,10 @@ namespace Dalnovik.Identity
     {
         Any = 0,
         x86 = 1,
-        x64 = 2
+        x64 = 2,
+        /// <summary>
+        /// The name the setup steps use for x64.
+        /// </summary>
+        Amd64 = x64
     }
 }

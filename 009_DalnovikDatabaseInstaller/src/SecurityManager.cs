@@ -6,6 +6,7 @@ using System.Text;
 using Dalnovik.Diagnostics;
 using Dalnovik.Identity;
 using Microsoft.SqlServer.Management.Smo;
+using User = Microsoft.SqlServer.Management.Smo.User;
 
 namespace Dalnovik.DatabaseInstaller
 {

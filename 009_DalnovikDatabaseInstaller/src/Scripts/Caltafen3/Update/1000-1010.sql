@@ -1,0 +1,3 @@
+ALTER TABLE dbo.soPrincipal ADD Sid nvarchar(184) NULL
+
+UPDATE dbo.soDatabaseInformation SET DatabaseVersion = 1010

@@ -133,7 +133,7 @@ namespace Dalnovik.DatabaseInstaller
         /// GetRequiredBaseScripts in the upgrader then selects every update script whose
         /// from-version is 0 or higher.
         /// </summary>
-        public int DatabaseVersion
+        public virtual int DatabaseVersion
         {
             get
             {
@@ -312,7 +312,7 @@ namespace Dalnovik.DatabaseInstaller
             return result;
         }
 
-        public bool TableExists(string tableName)
+        public virtual bool TableExists(string tableName)
         {
             Tracer.LogEntrance(tableName);
 
@@ -370,7 +370,7 @@ namespace Dalnovik.DatabaseInstaller
             return dataTable;
         }
 
-        public void RunSqlScript(string scriptContent)
+        public virtual void RunSqlScript(string scriptContent)
         {
             Tracer.LogEntrance("(sql)");
 

@@ -10,6 +10,10 @@ namespace Dalnovik.Diagnostics
         /// <summary>
         /// Any means the processor query failed.
         /// </summary>
-        Any
+        Any,
+        /// <summary>
+        /// The name the installers use for x64.
+        /// </summary>
+        X64 = x64
     }
 }

@@ -37,7 +37,7 @@ namespace Dalnovik
                     }
                     else if (property.PropertyType == typeof(DateTime?))
                     {
-                        DateTime value = DateTime.Parse(keyValuePair.Value);
+                        DateTime value = DateTime.TryParseExact(keyValuePair.Value, DateFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime saved) ? saved : DateTime.Parse(keyValuePair.Value);
                         property.SetValue(target, value, BindingFlags.SetProperty, null, null, CultureInfo.InvariantCulture);
                     }
                     else if (typeof(Enum).IsAssignableFrom(property.PropertyType))

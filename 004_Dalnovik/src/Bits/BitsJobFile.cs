@@ -1,4 +1,3 @@
-using Elnodex.Net.NamedPipes;
 using Dalnovik.Diagnostics;
 
 namespace Dalnovik.Bits

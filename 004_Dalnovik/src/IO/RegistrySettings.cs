@@ -387,6 +387,70 @@ namespace Dalnovik.IO
         }
 
         /// <summary>
+        /// Reads an integer; <paramref name="bypass64BitRedirection"/> true reads the 64-bit view
+        /// (<see cref="RegistryRedirectionMode.Windows64To64"/>), false the default one.
+        /// </summary>
+        /// <exception cref="RegistryValueMissingException">Thrown if the value doesn’t exist.</exception>
+        public static int ReadInt(Hive hive, string registryRoot, string valueName, bool bypass64BitRedirection)
+        {
+            return ReadInt(hive, registryRoot, valueName, ToRedirectionMode(bypass64BitRedirection));
+        }
+
+        /// <summary>
+        /// Reads an integer or returns the default; the bool chooses the view as above.
+        /// </summary>
+        public static int ReadInt(Hive hive, string registryRoot, string valueName, int defaultValue, bool bypass64BitRedirection)
+        {
+            return ReadInt(hive, registryRoot, valueName, defaultValue, ToRedirectionMode(bypass64BitRedirection));
+        }
+
+        /// <summary>
+        /// Reads a string; the bool chooses the view as above.
+        /// </summary>
+        /// <exception cref="RegistryValueMissingException">Thrown if the value doesn’t exist.</exception>
+        public static string ReadString(Hive hive, string registryRoot, string valueName, bool bypass64BitRedirection)
+        {
+            return ReadString(hive, registryRoot, valueName, ToRedirectionMode(bypass64BitRedirection));
+        }
+
+        /// <summary>
+        /// Reads a string or returns the default; the bool chooses the view as above.
+        /// </summary>
+        public static string ReadString(Hive hive, string registryRoot, string valueName, string defaultValue, bool bypass64BitRedirection)
+        {
+            return ReadString(hive, registryRoot, valueName, defaultValue, ToRedirectionMode(bypass64BitRedirection));
+        }
+
+        /// <summary>
+        /// Writes a value; the bool chooses the view as above.
+        /// </summary>
+        public static void Write(RegistryHive hive, string keyPath, string valueName, object value, bool bypass64BitRedirection)
+        {
+            Write(hive, keyPath, valueName, value, ToRedirectionMode(bypass64BitRedirection));
+        }
+
+        /// <summary>
+        /// Deletes a key; the bool chooses the view as above.
+        /// </summary>
+        public static void DeleteKey(RegistryHive hive, string keyPath, bool bypass64BitRedirection)
+        {
+            DeleteKey(hive, keyPath, ToRedirectionMode(bypass64BitRedirection));
+        }
+
+        /// <summary>
+        /// Gets the value names of a key; the bool chooses the view as above.
+        /// </summary>
+        public static IEnumerable<string> GetValueNames(RegistryHive hive, string registryPath, bool bypass64BitRedirection)
+        {
+            return GetValueNames(hive, registryPath, ToRedirectionMode(bypass64BitRedirection));
+        }
+
+        private static RegistryRedirectionMode ToRedirectionMode(bool bypass64BitRedirection)
+        {
+            return bypass64BitRedirection ? RegistryRedirectionMode.Windows64To64 : RegistryRedirectionMode.Default;
+        }
+
+        /// <summary>
         /// Main method to read any value from the registry.
         /// </summary>
         /// <typeparam name="T">The expected type of the registry value.</typeparam>

@@ -4,7 +4,7 @@ using System.Diagnostics;
 using System.Runtime.InteropServices;
 using Dalnovik.Diagnostics;
 
-namespace Dalnovik.Io
+namespace Dalnovik.IO
 {
 	/// <summary>
 	/// Disables/enables SysWow64 while the object of this class is alive

@@ -89,7 +89,7 @@ namespace Dalnovik.Installer
 
             // The assembly-level ComVisible value is the fallback for types that carry no
             // ComVisible attribute of their own.
-            ComVisibleAttribute assemblyComVisibleAttribute = (ComVisibleAttribute)Settings.ReflectionHelper.GetAttribute(assembly, typeof(ComVisibleAttribute));
+            ComVisibleAttribute assemblyComVisibleAttribute = (ComVisibleAttribute)Reflection.ReflectionHelper.GetAttribute(assembly, typeof(ComVisibleAttribute));
             string assemblyFullName = assembly.FullName;
             string assemblyFullPath = assembly.Location;
             string runtimeVersion = assembly.ImageRuntimeVersion;
@@ -102,8 +102,8 @@ namespace Dalnovik.Installer
             {
                 // Both attributes are looked up once per type and passed on to
                 // TypeShouldBeRegistered, which tolerates a null from either lookup.
-                GuidAttribute guidAttribute = (GuidAttribute)Settings.ReflectionHelper.GetAttribute(type, typeof(GuidAttribute));
-                ComVisibleAttribute typeComVisibleAttribute = (ComVisibleAttribute)Settings.ReflectionHelper.GetAttribute(type, typeof(ComVisibleAttribute));
+                GuidAttribute guidAttribute = (GuidAttribute)Reflection.ReflectionHelper.GetAttribute(type, typeof(GuidAttribute));
+                ComVisibleAttribute typeComVisibleAttribute = (ComVisibleAttribute)Reflection.ReflectionHelper.GetAttribute(type, typeof(ComVisibleAttribute));
 
                 // ...if GUID attribute is found and class should be visible (explicitly or by default), create a new ComComponent
                 if (TypeShouldBeRegistered(guidAttribute, assemblyComVisibleAttribute, typeComVisibleAttribute))
@@ -114,7 +114,7 @@ namespace Dalnovik.Installer
                     Guid typeGuid = new Guid(guidAttribute.Value);
                     string componentGuid = typeGuid.ToString("B").ToUpper();
                     string componentName = type.FullName;
-                    List<Attribute> categoryAttributes = Settings.ReflectionHelper.GetAttributes(type, typeof(ComComponentCategoryAttribute));
+                    IList<Attribute> categoryAttributes = Reflection.ReflectionHelper.GetAttributes(type, typeof(ComComponentCategoryAttribute));
 
                     List<string> categories = new List<string>();
                     // An empty list is still passed on, so the "Implemented Categories" key is

@@ -64,7 +64,7 @@ namespace Dalnovik.Installer
             foreach (Type type in assembly.GetTypes())
             {
                 // AllowMultiple is false, so each type yields at most one snap-in.
-                MmcSnapInAttribute attribute = (MmcSnapInAttribute)Settings.ReflectionHelper.GetAttribute(type, typeof(MmcSnapInAttribute));
+                MmcSnapInAttribute attribute = (MmcSnapInAttribute)Reflection.ReflectionHelper.GetAttribute(type, typeof(MmcSnapInAttribute));
                 if (attribute != null)
                 {
                     string id = attribute.Id;

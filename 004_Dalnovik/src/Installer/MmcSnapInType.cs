@@ -7,6 +7,10 @@ namespace Dalnovik.Installer
 	public enum MmcSnapInType
 	{
 		StandAlone,
-		NameSpace
+		NameSpace,
+		/// <summary>
+		/// The name MmcSnapIn uses for StandAlone.
+		/// </summary>
+		Standalone = StandAlone
 	}
 }

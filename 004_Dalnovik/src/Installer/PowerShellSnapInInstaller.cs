@@ -2,6 +2,7 @@ using System.Collections;
 using System.Configuration.Install;
 using System.Reflection;
 
+using Dalnovik.Reflection;
 using Dalnovik.Settings;
 
 namespace Dalnovik.Installer

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Configuration.Install;
 using System.IO;
 using System.Reflection;
+using Dalnovik.Reflection;
 using Dalnovik.Settings;
 using Microsoft.Win32;
 using Dalnovik.Diagnostics;

@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using Dalnovik.Diagnostics;
 using Dalnovik.Exceptions;
+using Dalnovik.Reflection;
 using Dalnovik.Settings;
 
 namespace Dalnovik.License
@@ -21,8 +22,8 @@ namespace Dalnovik.License
     public abstract class LicenseBase
     {
         /// <summary>
-        /// Dates are saved as yyyyMMdd, for example 20240131, and Load reads them back with
-        /// DateTime.Parse.
+        /// Dates are saved as yyyyMMdd, for example 20240131, and Load reads them back in that
+        /// format (other date forms through DateTime.Parse).
         /// </summary>
         protected internal const string dateFormat = "yyyyMMdd";
 
@@ -282,7 +283,7 @@ namespace Dalnovik.License
                             }
                             else if (propInfo.PropertyType == typeof(DateTime?))
                             {
-                                DateTime dtVal = DateTime.Parse(pair.Value);
+                                DateTime dtVal = DateTime.TryParseExact(pair.Value, dateFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime saved) ? saved : DateTime.Parse(pair.Value);
                                 propInfo.SetValue(this, dtVal, BindingFlags.SetProperty, null, null, CultureInfo.InvariantCulture);
                             }
                             else if (propInfo.PropertyType == typeof(LicenseType))

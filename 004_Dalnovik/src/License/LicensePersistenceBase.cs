@@ -144,7 +144,7 @@ namespace Dalnovik.License
             {
                 // Every pair becomes a key in an INI section named after the product. Keys left
                 // over from an earlier save stay in place.
-                IniWrapper.Write(fileName, productName, pair.Key, pair.Value);
+                new IO.IniFile(fileName).Write(productName, pair.Key, pair.Value);
             }
             Tracer.LogExit();
         }
@@ -158,7 +158,7 @@ namespace Dalnovik.License
             // passes on whatever GetSection returns.
             if (File.Exists(fileName))
             {
-                propertyBag = IniWrapper.GetSection(fileName, productName);
+                propertyBag = new IO.IniFile(fileName).GetSection(productName);
             }
             else
             {

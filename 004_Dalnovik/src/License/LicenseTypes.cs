@@ -8,7 +8,10 @@ namespace Dalnovik.License
 		Free,
 		Full,
 		FullExceeded,
-		Invalid
+		Invalid,
+		// The names LicenseBase gives Full and FullExceeded.
+		Licensed = Full,
+		Softt = FullExceeded
 	}
 
 	public enum LicenseType

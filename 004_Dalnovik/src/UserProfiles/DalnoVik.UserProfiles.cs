@@ -70,7 +70,7 @@ namespace Dalnovik.UserProfiles
 				// The key is created once and cached, so every call returns the same instance
 				// until the finalizer closes it.
 				if (_hProfile != IntPtr.Zero)
-					return _hkcuRegistryKey ?? (_hkcuRegistryKey = DalnoVik.UserProfiles.RegistryKeyInterop.FromHandle(_hProfile));
+					return _hkcuRegistryKey ?? (_hkcuRegistryKey = RegistryKey.FromHandle(new Microsoft.Win32.SafeHandles.SafeRegistryHandle(_hProfile, false)));
 				else
 					throw new Win32Exception(6, "The user profile must be loaded before the user Registry key can be accessed.");
 			}

@@ -27,7 +27,7 @@ namespace Dalnovik.Security.License
 			{
 				if (_isLegacyDomain == null)
 				{
-					var forest = Forest.GetCurrentForest();
+					var forest = System.DirectoryServices.ActiveDirectory.Forest.GetCurrentForest();
 					_isLegacyDomain = forest.ForestMode == ForestMode.Windows2000Forest;
 				}
 				return _isLegacyDomain.Value;

@@ -334,7 +334,7 @@ namespace Dalnovik.Security.License
 						}
 						else if (prop.PropertyType == typeof(DateTime?))
 						{
-							var value = DateTime.Parse(property.Value);
+							var value = DateTime.TryParseExact(property.Value, dateFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime saved) ? saved : DateTime.Parse(property.Value);
 							prop.SetValue(this, value, BindingFlags.SetProperty, null, null, CultureInfo.InvariantCulture);
 						}
 						else if (prop.PropertyType == typeof(LicenseType))

@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Security.Cryptography;
 using System.Collections.Generic;
 
-using Dalnovik.Maths;
 using Dalnovik.Diagnostics;
 using Dalnovik.Reflection;
 

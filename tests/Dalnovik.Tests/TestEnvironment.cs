@@ -15,20 +15,19 @@ namespace Dalnovik.Tests
     /// <summary>
     /// Runs when the test assembly loads, before any test touches the registry: Mono keeps the
     /// registry in files, the machine hive under MONO_REGISTRY_PATH and the user hive under HOME,
-    /// which test.runsettings points at <see cref="Home"/>. Both start empty on every run.
+    /// which the test run points at bin/test-home (see the test project). Both start empty on every run.
     /// </summary>
     internal static class TestEnvironment
     {
-        public const string Home = "/tmp/dalnovik-tests-home";
-
         [System.Runtime.CompilerServices.ModuleInitializer]
         internal static void Initialize()
         {
-            if (Environment.GetEnvironmentVariable("HOME") != Home)
+            var home = Environment.GetEnvironmentVariable("HOME");
+            if (home == null || !home.EndsWith("/bin/test-home"))
                 return;
-            if (Directory.Exists(Home))
-                Directory.Delete(Home, true);
-            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Home, "machine-registry"));
+            if (Directory.Exists(home))
+                Directory.Delete(home, true);
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(home, "machine-registry"));
         }
     }
 }

@@ -13,6 +13,10 @@ namespace Dalnovik.Identity
         WindowsServer2003 = 0x00050201,
         WindowsServer2003R2 = 0x00050209,
         WindowsVista = 0x00060000,
+        /// <summary>
+        /// Windows NT 6.0, the first version of the Vista and Server 2008 family.
+        /// </summary>
+        Windows6_0 = WindowsVista,
         WindowsServer2008 = 0x00060001,
         Windows7 = 0x00060100,
         WindowsServer2008R2 = 0x00060101,

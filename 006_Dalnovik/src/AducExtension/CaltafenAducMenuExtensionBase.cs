@@ -635,7 +635,7 @@ namespace DalnoVik.AducExtension
 			for (int objectIndex = 0; objectIndex < (int)selectedObjectCount; objectIndex++)
 			{
 				// Read the AD path
-				var namedObjectWithPath = Marshal.PtrToStringAuto(
+				var namedObjectWithPath = Marshal.PtrToStringUni(
 					PointerOffset(dataObject, offset));
 
 				if (namedObjectWithPath == null)
@@ -647,7 +647,7 @@ namespace DalnoVik.AducExtension
 				offset += (namedObjectWithPath.Length * 2) + 2;
 
 				// read class
-				var namedObjectType = Marshal.PtrToStringAuto(
+				var namedObjectType = Marshal.PtrToStringUni(
 					PointerOffset(dataObject, offset));
 
 				if (namedObjectType == null)

@@ -1,0 +1,28 @@
+using System;
+using Dalnovik.Diagnostics;
+
+namespace DalnoVik.AducExtension.Diagnostics
+{
+	/// <summary>
+	/// Information about the process the extension is loaded into.
+	/// </summary>
+	internal static class CurrentProcessInformation
+	{
+		/// <summary>
+		/// The bitness of this process and of the operating system, e.g. ProcessIs32BitOn64BitOs
+		/// for 32-bit mmc.exe on 64-bit Windows.
+		/// </summary>
+		public static ProcessArchitecture ProcessArchitecture
+		{
+			get
+			{
+				if (Environment.Is64BitProcess)
+					return ProcessArchitecture.ProcessIs64BitOn64BitOs;
+
+				return Environment.Is64BitOperatingSystem
+					? ProcessArchitecture.ProcessIs32BitOn64BitOs
+					: ProcessArchitecture.ProcessIs32BitOn32BitOs;
+			}
+		}
+	}
+}

@@ -12,7 +12,7 @@ namespace Dalnovik.Reflection
         /// Returns the first matching attribute, including inherited ones, or null when there is
         /// none.
         /// </summary>
-        public static Attribute GetAttribute(ICustomAttributeProvider type, Type attribute)
+        public static Attribute GetAttribute(this ICustomAttributeProvider type, Type attribute)
         {
             Attribute result = null;
             var attrs = GetAttributes(type, attribute);

@@ -145,6 +145,10 @@ namespace Dalnovik.Setup
         NoChange = 0,
         Default = 1,
         None = 2,
+        /// <summary>
+        /// The name callers use for a run without any user interface.
+        /// </summary>
+        Hidden = None,
         Basic = 3,
         Reduced = 4,
         Full = 5,
@@ -152,6 +156,20 @@ namespace Dalnovik.Setup
         ProgressOnly = 64,
         HideCancel = 32,
         SourceResolution = 256,
+    }
+
+    /// <summary>
+    /// The states a patch enumeration is filtered by; All takes every state.
+    /// </summary>
+    [Flags]
+    public enum MsiPatchState
+    {
+        MSIPATCHSTATE_INVALID = 0,
+        MSIPATCHSTATE_APPLIED = 1,
+        MSIPATCHSTATE_SUPERSEDED = 2,
+        MSIPATCHSTATE_OBSOLETED = 4,
+        MSIPATCHSTATE_REGISTERED = 8,
+        MSIPATCHSTATE_ALL = 15
     }
 
     public struct WindowsInstallerProductContextInformation

@@ -14,6 +14,16 @@ namespace Dalnovik.Setup
     /// </summary>
     public class NativeWindowsInstaller
     {
+        #region Return codes
+
+        public const int ERROR_SUCCESS = 0;
+        public const int ERROR_MORE_DATA = 234;
+        public const int ERROR_UNKNOWN_PRODUCT = 1605;
+        public const int ERROR_SUCCESS_REBOOT_INITIATED = 1641;
+        public const int ERROR_UNKNOWN_PATCH = 1647;
+        public const int ERROR_SUCCESS_REBOOT_REQUIRED = 3010;
+        #endregion
+
         #region PInvoke Signatures
 
         [System.Runtime.InteropServices.DllImport("msi.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode, SetLastError = true)]

@@ -24,6 +24,11 @@ namespace Dalnovik.GroupPolicy
         User,
 
         Machine,
+
+        /// <summary>
+        /// The name the software installation code uses for the machine part.
+        /// </summary>
+        Computer = Machine,
     }
 
     /// <summary>

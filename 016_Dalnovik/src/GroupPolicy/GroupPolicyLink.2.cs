@@ -6,6 +6,13 @@ namespace Dalnovik.GroupPolicy
 
         Ou,
 
+        /// <summary>
+        /// The name the loaders and persisters use for a link on an organizational unit.
+        /// </summary>
+        OrganizationalUnit = Ou,
+
+        OrganizationUnit = Ou,
+
         Site,
     }
 

@@ -2,6 +2,8 @@ namespace Dalnovik.GroupPolicy
 {
     using System;
 
+    using Identity;
+
     /// <summary>
     /// A link item enabling a GPO for a specific organizational unit
     /// </summary>
@@ -23,6 +25,18 @@ namespace Dalnovik.GroupPolicy
         }
 
         /// <summary>
+        /// Initializes a new instance of the <see cref="GroupPolicyLink"/> class for a container
+        /// given by its distinguished name.
+        /// </summary>
+        /// <param name="distinguishedName">The distinguished name of the linked container.</param>
+        /// <param name="gpoGuid">The GPO GUID.</param>
+        /// <param name="linkType">Type of the link.</param>
+        public GroupPolicyLink(NameDistinguished distinguishedName, Guid gpoGuid, LinkType linkType)
+            : this(distinguishedName.ToLdapPath().Value, gpoGuid, linkType)
+        {
+        }
+
+        /// <summary>
         /// Gets the LDAP path of the link.
         /// </summary>
         /// <value>The LDAP path of the link.</value>
@@ -39,5 +53,15 @@ namespace Dalnovik.GroupPolicy
         /// </summary>
         /// <value>The type of the link.</value>
         public LinkType LinkType { get; private set; }
+
+        /// <summary>
+        /// Gets the distinguished name of the linked container: the LDAP path without its prefix
+        /// and server.
+        /// </summary>
+        /// <value>The distinguished name of the link.</value>
+        public string DistinguishedName
+        {
+            get { return new NameLdapPath(LdapPath).ToDistinguishedName().Value; }
+        }
     }
 }

@@ -2,6 +2,7 @@ namespace Dalnovik.GroupPolicy
 {
     using System;
     using System.DirectoryServices;
+    using System.Security.AccessControl;
 
     /// <summary>
     /// Specifies an object which represent a Group Policy Object.
@@ -30,6 +31,24 @@ namespace Dalnovik.GroupPolicy
         public GroupPolicyObject(Guid id, string displayName, string ldapPath, string filePath, int version, string computerExtensions, string userExtensions)
             : this(id, displayName, new GroupPolicyPath(ldapPath, filePath), version, computerExtensions, userExtensions)
         {
+        }
+
+        /// <summary>
+        /// Initializes a new instance of the <see cref="GroupPolicyObject" /> class with the security
+        /// descriptor read from the directory.
+        /// </summary>
+        /// <param name="id">The unique identifier of the Group Policy Object.</param>
+        /// <param name="displayName">The display name (GPO name).</param>
+        /// <param name="ldapPath">The Distinguished Name (DN).</param>
+        /// <param name="filePath">The path to GPO on filesystem.</param>
+        /// <param name="version">The version number (from LDAP).</param>
+        /// <param name="securityDescriptor">The security descriptor of the Group Policy Object.</param>
+        /// <param name="computerExtensions">The computer settings extensions</param>
+        /// <param name="userExtensions">The user settings extensions</param>
+        public GroupPolicyObject(Guid id, string displayName, string ldapPath, string filePath, int version, RawSecurityDescriptor securityDescriptor, string computerExtensions, string userExtensions)
+            : this(id, displayName, ldapPath, filePath, version, computerExtensions, userExtensions)
+        {
+            SecurityDescriptor = securityDescriptor;
         }
 
         /// <summary>
@@ -123,6 +142,12 @@ namespace Dalnovik.GroupPolicy
         /// </summary>
         /// <value>The extended computer properties.</value>
         public IGroupPolicyPart ComputerPart { get; private set; }
+
+        /// <summary>
+        /// Gets the security descriptor, when it was read with the object.
+        /// </summary>
+        /// <value>The security descriptor, or null.</value>
+        public RawSecurityDescriptor SecurityDescriptor { get; private set; }
 
         #endregion
 

@@ -406,7 +406,7 @@ namespace Dalnovik.Ifp
 
             if (sddl.Length > 0)
             {
-                Authorization.SetSecurityWithSDDL(directoryName, sddl);
+                Security.Authorization.SetSecurityWithSDDL(directoryName, sddl);
             }
 
             if (shareName.Length > 0)

@@ -12,6 +12,12 @@ namespace Dalnovik.Setup.Msi
 
         Reduced, 
 
-        Full
+        Full,
+
+        /// <summary>
+        /// No level chosen by the caller: the installer shows its full interface, as msiexec does
+        /// without a /q switch.
+        /// </summary>
+        Unspecified = Full
     }
 }

@@ -191,7 +191,7 @@ namespace Dalnovik.Setup.Msi
 							Tracer.Log("Remove the patch from all packages on the computer.");
 						// Every installed product is checked, and the patch is removed only where
 						// it is applied, so products without it are skipped without a call.
-						string[] allProducts = WindowsInstallerProduct.GetAllInstalledApplications(null);
+						string[] allProducts = WindowsInstallerProduct.GetAllInstalledApplications(null).ToArray();
 						foreach (string product in allProducts)
 						{
 							WindowsInstallerProduct installerProduct = new WindowsInstallerProduct(new Guid(product));

@@ -29,6 +29,12 @@ namespace Dalnovik.SetupAssistant.Model
         MinimalInstallUI = 0x8000, //n
         NotInstallInWin64 = 0x10000, //y
         IgnoreLanguage = 0x20000, //n
-        UILevelBasic = 0x80000 //n
+        UILevelBasic = 0x80000, //n
+        /// <summary>
+        /// The names the software installation code tests for an assigned package and for one
+        /// that is removed from the computers that installed it.
+        /// </summary>
+        AssignedAndAutoInstall = Assign,
+        ForceUpgradeAlreadyInstalledApp = RemoveAlreadyInstalledApp
     }
 }

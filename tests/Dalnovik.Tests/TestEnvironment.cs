@@ -25,8 +25,15 @@ namespace Dalnovik.Tests
             var home = Environment.GetEnvironmentVariable("HOME");
             if (home == null || !home.EndsWith("/bin/test-home"))
                 return;
-            if (Directory.Exists(home))
+            // The test host may load this assembly twice at once (discovery and run), so another
+            // process can be emptying the same folder.
+            try
+            {
                 Directory.Delete(home, true);
+            }
+            catch (IOException)
+            {
+            }
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(home, "machine-registry"));
         }
     }

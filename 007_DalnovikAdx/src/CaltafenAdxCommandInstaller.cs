@@ -8,6 +8,7 @@ using System.Reflection;
 using Microsoft.Win32;
 using Dalnovik.Diagnostics;
 using Dalnovik.Installer;
+using Dalnovik.Reflection;
 using Dalnovik.Settings;
 
 namespace Dalnovik.Adx
@@ -33,7 +34,7 @@ namespace Dalnovik.Adx
                 commandKey.SetValue("Assembly", assemblyPath);
                 commandKey.SetValue("TypeName", typeName);
                 commandKey.SetValue("DisplayName", displayName);
-				commandKey.SetValue("Snapin", snapinName);
+				commandKey.SetValue("SnapIn", snapinName);
                 RegistryWrapper.WriteBool(commandKey, "SupportsMultiSelect", supportsMultiSelect);
                 RegistryWrapper.WriteBool(commandKey, "SupportsUsers", supportsUsers);
                 RegistryWrapper.WriteBool(commandKey, "SupportsCustomComputerProperties", supportsCustomComputerProperties);

@@ -205,7 +205,9 @@ namespace Dalnovik.Adx
                 foreach (String member in directoryEntry.Properties["member"])
                 {
                     Tracer.Log(LogLevels.Verbose, "Processing member " + member);
-                    string ldapPath = DnToLdap(member);
+                    // The member is looked up on the server the group was read from, when its
+                    // path names one (as the paths from ADUC do).
+                    string ldapPath = new Dalnovik.Identity.NameDistinguished(member).ToLdapPath(new Dalnovik.Identity.NameLdapPath(directoryEntry.Path).GetDomainController()).Value;
                     if (DirectoryEntry.Exists(ldapPath))
                     {
                         using (DirectoryEntry entry = new DirectoryEntry(ldapPath))

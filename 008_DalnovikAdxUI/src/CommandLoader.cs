@@ -134,7 +134,7 @@ namespace Dalnovik.Adx.UI
 
                                     string displayName = (string)key.GetValue(@"DisplayName");
                                     string snapInAssembly = (string)key.GetValue(@"SnapIn");
-                                    bool supportUsers = ReadBool(key, @"SupportUsers", false);
+                                    bool supportUsers = ReadBool(key, @"SupportsUsers", false);
                                     // Multi-select defaults to true, unlike the other flags.
                                     bool supportsMultiSelect = ReadBool(key, @"SupportsMultiSelect", true);
                                     bool supportsCustomComputerProperties = ReadBool(key, @"SupportsCustomComputerProperties", false);

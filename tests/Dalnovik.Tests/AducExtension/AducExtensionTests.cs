@@ -191,18 +191,13 @@ namespace Dalnovik.Tests.AducExtension
             }
         }
 
+        /// <summary>
+        /// InstallUtil runs in this process: Mono's registry caches keys per process, so a second
+        /// process's writes would not be seen here.
+        /// </summary>
         private static int RunInstallUtil(params string[] arguments)
         {
-            var info = new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "InstallUtil.exe"), string.Join(" ", arguments.Select(a => "\"" + a + "\"")))
-            {
-                UseShellExecute = false
-            };
-            info.EnvironmentVariables["MONO_REGISTRY_PATH"] = Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH");
-            using (var process = Process.Start(info))
-            {
-                process.WaitForExit();
-                return process.ExitCode;
-            }
+            return InstallUtil.Program.Main(arguments);
         }
 
         [Fact]

@@ -6,6 +6,9 @@ using Dalnovik.SetupAssistant.License;
 
 namespace Dalnovik.Adx
 {
+    // The licence's type; namespace Dalnovik's own LicenseType would otherwise be found first.
+    using LicenseType = Dalnovik.Security.License.LicenseType;
+
     /// <summary>
     /// Lazily created singleton. The licence loads once; if loading fails, License is null and
     /// ErrorMessage holds the cause.
@@ -47,8 +50,7 @@ namespace Dalnovik.Adx
             string message = string.Empty;
             switch (licenseState)
             {
-                case LicenseState.FUBAR:
-                case LicenseState.NoSigningKey:
+                case LicenseState.Invalid:
                     message = LicenseResources.InvalidLicense;
                     break;
                 case LicenseState.Unregistered:

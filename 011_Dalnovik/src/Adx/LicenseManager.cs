@@ -6,6 +6,9 @@ using Dalnovik.Security.License;
 
 namespace Dalnovik.Adx
 {
+    // The licence's type; namespace Dalnovik's own LicenseType would otherwise be found first.
+    using LicenseType = Dalnovik.Security.License.LicenseType;
+
     /// <summary>
     /// Centralized module for taking decisions based on business logic licesning. 
     /// This should not be verified anywhere else in the plugin code than this module.
@@ -62,7 +65,7 @@ namespace Dalnovik.Adx
         }
 
         /// <summary>
-        /// Invalid and Tampered share one message. Any state not listed gives an empty string.
+        /// Invalid (a tampered licence) has its own message. Any state not listed gives an empty string.
         /// </summary>
         private static string GetLicenseErrorMessage(LicenseState licenseState)
         {
@@ -71,7 +74,6 @@ namespace Dalnovik.Adx
             switch (licenseState)
             {
                 case LicenseState.Invalid:
-                case LicenseState.Tampered:
                     result = LicenseResources.InvalidLicense;
                     break;
                 case LicenseState.Unlicensed:

@@ -9,7 +9,7 @@ namespace Dalnovik.GPUpdate.Command
     /// Opens the local Event Viewer pointed at one remote computer; the launch is skipped when the
     /// reachability check fails unless NoPing is set.
     /// </summary>
-    [Cmdlet(VerbsCommon.Start, "CaltafenEventViewer", SupportsShouldProcess = true)]
+    [Cmdlet(VerbsLifecycle.Start, "CaltafenEventViewer", SupportsShouldProcess = true)]
     [GpUpdateCommand(SupportsMultiSelect = false, SupportsUsers = false, DisplayName = "Start Event Viewer")]
     public class StartCaltafenEventViewerCommand : GPUpdateProPingableCommand
     {

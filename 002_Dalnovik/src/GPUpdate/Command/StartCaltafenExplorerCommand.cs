@@ -9,7 +9,7 @@ namespace Dalnovik.GPUpdate.Command
     using Adx;
     using Diagnostics;
 
-    [Cmdlet(VerbsCommon.Start, "CaltafenExplorer", SupportsShouldProcess = true)]
+    [Cmdlet(VerbsLifecycle.Start, "CaltafenExplorer", SupportsShouldProcess = true)]
     [GpUpdateCommand(SupportsMultiSelect = false, SupportsUsers = false, DisplayName = "Start Explorer")]
     public class StartCaltafenExplorerCommand : GPUpdateProPingableCommand
     {

@@ -8,7 +8,7 @@ namespace Dalnovik.GPUpdate.Command
     using System.IO;
     using System;
 
-    [Cmdlet(VerbsCommon.Start, "CaltafenRemoteAssistance", SupportsShouldProcess = true)]
+    [Cmdlet(VerbsLifecycle.Start, "CaltafenRemoteAssistance", SupportsShouldProcess = true)]
     [GpUpdateCommand(SupportsMultiSelect = false, SupportsUsers = false, DisplayName = "Start Remote Assistance")]
     public class StartCaltafenRemoteAssistanceCommand : GPUpdateProPingableCommand
     {

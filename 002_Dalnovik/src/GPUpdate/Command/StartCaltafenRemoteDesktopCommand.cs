@@ -6,7 +6,7 @@ namespace Dalnovik.GPUpdate.Command
     using Adx;
     using Diagnostics;
 
-    [Cmdlet(VerbsCommon.Start, "CaltafenRemoteDesktop", SupportsShouldProcess = true)]
+    [Cmdlet(VerbsLifecycle.Start, "CaltafenRemoteDesktop", SupportsShouldProcess = true)]
     [GpUpdateCommand(SupportsMultiSelect = false, SupportsUsers = false, DisplayName = "Start Remote Desktop")]
     public class StartCaltafenRemoteDesktopCommand : GPUpdateProPingableCommand
     {

@@ -6,7 +6,7 @@ using Dalnovik.Diagnostics;
 
 namespace Dalnovik.GPUpdate.Command
 {
-    [Cmdlet(VerbsCommon.Restart, "CaltafenComputer", SupportsShouldProcess = true)]
+    [Cmdlet(VerbsLifecycle.Restart, "CaltafenComputer", SupportsShouldProcess = true)]
     [GpUpdateCommand(SupportsMultiSelect = true, SupportsUsers = false, DisplayName = "Restart Computer")]
     public class RestartCaltafenComputerCommand : GPUpdatePingableCommand
     {

@@ -53,10 +53,10 @@ namespace Dalnovik.Adx
                 case LicenseState.Invalid:
                     message = LicenseResources.InvalidLicense;
                     break;
-                case LicenseState.Unregistered:
+                case LicenseState.UnLicensed:
                     message = LicenseResources.UnLicensed;
                     break;
-                case LicenseState.TrialLimitExceeded:
+                case LicenseState.Expired:
                     message = LicenseResources.TrialExpired;
                     break;
             }
@@ -68,8 +68,8 @@ namespace Dalnovik.Adx
             bool isValid = true;
             reason = string.Empty;
 
-            // A missing licence counts as MissingFile.
-            var licenseState = License == null ? LicenseState.MissingFile : License.GetLicenseState();
+            // A missing licence counts as Missing.
+            var licenseState = License == null ? LicenseState.Missing : License.GetLicenseState();
 
             if (License == null)
             {
@@ -81,7 +81,7 @@ namespace Dalnovik.Adx
                 reason = LicenseResources.FreeLicense;
                 isValid = false;
             }
-            else if (licenseState != LicenseState.Valid && License.LicenseType != LicenseType.Trial)
+            else if (licenseState != LicenseState.Ok && License.LicenseType != LicenseType.Trial)
             {
                 reason = GetLicenseErrorMessage(licenseState);
                 isValid = false;

@@ -76,10 +76,10 @@ namespace Dalnovik.Adx
                 case LicenseState.Invalid:
                     result = LicenseResources.InvalidLicense;
                     break;
-                case LicenseState.Unlicensed:
+                case LicenseState.UnLicensed:
                     result = LicenseResources.UnLicensed;
                     break;
-                case LicenseState.TrialExpired:
+                case LicenseState.Expired:
                     result = LicenseResources.TrialExpired;
                     break;
             }
@@ -91,8 +91,8 @@ namespace Dalnovik.Adx
         {
             var result = true;
             reason = string.Empty;
-            // A null licence maps to LicenseMissing, so GetLicenseState is never called on null.
-            var lcState = License == null ? LicenseState.LicenseMissing : License.GetLicenseState();
+            // A null licence maps to Missing, so GetLicenseState is never called on null.
+            var lcState = License == null ? LicenseState.Missing : License.GetLicenseState();
 
             if (License == null)
             {
@@ -104,7 +104,7 @@ namespace Dalnovik.Adx
                 reason = LicenseResources.FreeLicense;
                 result = false;
             }
-            else if (lcState != LicenseState.Valid && License.LicenseType != LicenseType.Trial)
+            else if (lcState != LicenseState.Ok && License.LicenseType != LicenseType.Trial)
             {
                 reason = GetLicenseErrorMessage(lcState);
                 result = false;

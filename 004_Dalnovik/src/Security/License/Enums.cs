@@ -11,15 +11,7 @@ namespace Dalnovik.Security.License
         Exceeded = 2,
         Invalid = 3,
         Ok = 4,
-        Missing = 5,
-        // The names the LicenseManagers of the computer commands (011, 002) give these states.
-        Valid = Ok,
-        Unlicensed = UnLicensed,
-        Unregistered = UnLicensed,
-        TrialExpired = Expired,
-        TrialLimitExceeded = Expired,
-        LicenseMissing = Missing,
-        MissingFile = Missing
+        Missing = 5
     }
 
     /// <summary>

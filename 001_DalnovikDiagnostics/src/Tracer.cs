@@ -365,6 +365,18 @@ namespace Dalnovik.Diagnostics
             WriteEntrance(Assembly.GetCallingAssembly(), new StackFrame(1), parameters);
         }
 
+        /// <summary>
+        /// As <see cref="LogEntrance(object[])"/> for the method of <paramref name="callerFrame"/>:
+        /// for a tracer that fronts this one, and so is not itself the traced method.
+        /// </summary>
+        public static void LogEntranceOf(StackFrame callerFrame, params object[] parameters)
+        {
+            if (TracingEnabled)
+            {
+                WriteEntrance(callerFrame.GetMethod().DeclaringType.Assembly, callerFrame, parameters);
+            }
+        }
+
         private static void WriteEntrance(Assembly caller, StackFrame frame, object[] parameters)
         {
             string assemblyName = GetAssemblyName(caller);
@@ -460,6 +472,29 @@ namespace Dalnovik.Diagnostics
             if (ShouldLog(level))
             {
                 WriteExit(Assembly.GetCallingAssembly(), new StackFrame(1), returnValues);
+            }
+        }
+
+        /// <summary>
+        /// As <see cref="LogExit{T}(T)"/> for the method of <paramref name="callerFrame"/>.
+        /// </summary>
+        public static T LogExitOf<T>(StackFrame callerFrame, T returnValue)
+        {
+            if (TracingEnabled)
+            {
+                WriteExit(callerFrame.GetMethod().DeclaringType.Assembly, callerFrame, returnValue);
+            }
+            return returnValue;
+        }
+
+        /// <summary>
+        /// As <see cref="LogExit(object[])"/> for the method of <paramref name="callerFrame"/>.
+        /// </summary>
+        public static void LogExitOf(StackFrame callerFrame, params object[] returnValues)
+        {
+            if (TracingEnabled)
+            {
+                WriteExit(callerFrame.GetMethod().DeclaringType.Assembly, callerFrame, returnValues);
             }
         }
 
@@ -609,6 +644,18 @@ namespace Dalnovik.Diagnostics
             // here.
             sb.Append(exception.Message);
             InnerLog(sb.ToString());
+        }
+
+        /// <summary>
+        /// As <see cref="Log(Exception)"/>, when the configured log level includes
+        /// <paramref name="level"/>.
+        /// </summary>
+        public static void Log(LogLevels level, Exception exception)
+        {
+            if (ShouldLog(level))
+            {
+                InnerLog(GetAssemblyName(Assembly.GetCallingAssembly()) + MessageException + exception.Message);
+            }
         }
 
         internal static void InternalLog(string message, string callerName)

@@ -1,3 +1,5 @@
+using Dalnovik.Identity;
+
 namespace Dalnovik.SetupAssistant
 {
 	/// <summary>
@@ -11,6 +13,14 @@ namespace Dalnovik.SetupAssistant
 		public string Upn { get; private set; }
 
 		public string LdapPath { get; private set; }
+
+		/// <summary>
+		/// The DNS name of the computer this object is, read from the directory.
+		/// </summary>
+		public NameDns DnsName
+		{
+			get { return new ComputerIdentity(LdapPath).DnsName; }
+		}
 
 		public ADObject(string name, string upn, string ldapPath)
 		{

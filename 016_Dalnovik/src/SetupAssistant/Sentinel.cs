@@ -151,8 +151,8 @@ namespace Dalnovik.SetupAssistant
                 }
 
                 // Only the first processor is read. Any value other than "32", including null when
-                // no processor is returned, counts as Amd64. Any exception gives Unknown.
-                retVal = colSize == "32" ? ServerArchitecture.X86 : ServerArchitecture.Amd64;
+                // no processor is returned, counts as x64. Any exception gives Unknown.
+                retVal = colSize == "32" ? ServerArchitecture.x86 : ServerArchitecture.x64;
             }
             catch
             {

@@ -6,6 +6,8 @@ using Dalnovik.SetupAssistant.License;
 
 namespace Dalnovik.SetupAssistant
 {
+    using LicenseType = Dalnovik.Security.License.LicenseType;
+
     /// <summary>
     /// Wraps the license of one product. It is loaded once in the constructor and replaced only by
     /// a valid UpdateLicense.
@@ -63,12 +65,12 @@ namespace Dalnovik.SetupAssistant
 
                 switch (_license.GetLicenseState())
                 {
-                    case LicenseState.TrialExpired:
+                    case LicenseState.Expired:
                         return "License expired";
 
-                    case LicenseState.MissingLicense:
-                    case LicenseState.UnDefined:
-                    case LicenseState.InvalidSignature:
+                    case LicenseState.Missing:
+                    case LicenseState.UnLicensed:
+                    case LicenseState.Invalid:
                         return "License required, click below to add the license.";
                        
                     default:
@@ -87,13 +89,13 @@ namespace Dalnovik.SetupAssistant
 
                 switch (_license.GetLicenseState())
                 {
-                    case LicenseState.TrialExpired:
+                    case LicenseState.Expired:
                         // The date uses the current culture's short date format.
                         return "Trial ended " + _license.TrialValidTo.Value.ToShortDateString();
 
-                    case LicenseState.MissingLicense:
-                    case LicenseState.InvalidSignature:
-                    case LicenseState.UnDefined:
+                    case LicenseState.Missing:
+                    case LicenseState.Invalid:
+                    case LicenseState.UnLicensed:
                         return string.Empty;
 
                     default:
@@ -101,7 +103,7 @@ namespace Dalnovik.SetupAssistant
                         var retVal = _license.CustomerName;
                         // A null seat count formats as an empty string, so TryParse fails and
                         // seats are appended only when present, e.g. "Customer, 25 seats".
-                        if (_license.LicenseType == LicenseType.Permanent && Single.TryParse(_license.NumberOfSeats.ToString(), out size))
+                        if (_license.LicenseType == LicenseType.Full && Single.TryParse(_license.NumberOfSeats.ToString(), out size))
                         {
                             retVal += ", " + _license.NumberOfSeats + " seats";
                         }
@@ -125,7 +127,7 @@ namespace Dalnovik.SetupAssistant
             {
                 LicenseState state = _license.GetLicenseState();
                 // These are the same three states that State reports as "License required".
-                return state == LicenseState.MissingLicense || state == LicenseState.InvalidSignature || state == LicenseState.UnDefined;
+                return state == LicenseState.Missing || state == LicenseState.Invalid || state == LicenseState.UnLicensed;
             }
         }
 
@@ -143,7 +145,7 @@ namespace Dalnovik.SetupAssistant
         {
             get
             {
-                return _license.GetLicenseState() == LicenseState.TrialExpired;
+                return _license.GetLicenseState() == LicenseState.Expired;
             }
         }
 

@@ -4,7 +4,6 @@ namespace Dalnovik.SetupAssistant.Model
     using System.Data;
     using System.Globalization;
     using Dalnovik.Diagnostics;
-    using Dalnovik.Entities;
     using Dalnovik.Identity;
 
     /// <devdoc>

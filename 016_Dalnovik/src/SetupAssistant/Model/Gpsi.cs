@@ -158,7 +158,7 @@ namespace Dalnovik.SetupAssistant.Model
         /// </summary>
         /// <param name="gpo">A Group Policy object to save.</param>
         /// <param name="gpoPart">The scope to determine the appropriate extension guids</param>
-        private static void SaveGpoChanges(GroupPolicyObject gpo, GpoPart gpoPart)
+        private static void SaveGpoChanges(IGroupPolicyObject gpo, GpoPart gpoPart)
         {
             Tracer.LogEntrance(new object[] { gpo, gpoPart });
             // Software Installation extension; the second GUID picks the computer or user snap-in,
@@ -226,7 +226,7 @@ namespace Dalnovik.SetupAssistant.Model
             RemoveExistingPackages(gpoPart, package);
             Tracer.LogExit();
         }
-        internal static void RemoveExistingPackages(GroupPolicyPart gpoPart, WindowsInstallerPackage package)
+        internal static void RemoveExistingPackages(IGroupPolicyPart gpoPart, WindowsInstallerPackage package)
         {
             Tracer.LogEntrance(new object[] { gpoPart, package});
             var filter = GetFilter(package);
@@ -461,7 +461,7 @@ namespace Dalnovik.SetupAssistant.Model
         /// <param name="package">The Windows Installer package.</param>
         /// <param name="gpoPart">The GPO type.</param>
         /// <returns>The path of the advertisement script file created by this method.</returns>
-        private static String CreateAdvertiseScript(WindowsInstallerPackage package, GroupPolicyPart gpoPart)
+        private static String CreateAdvertiseScript(WindowsInstallerPackage package, IGroupPolicyPart gpoPart)
         {
             Tracer.LogEntrance(new object[] { package, gpoPart});
             var appCache = Path.Combine(gpoPart.FilePath, "Applications");

@@ -14,9 +14,9 @@ namespace Dalnovik.SetupAssistant.Model
     using Microsoft.Win32;
 
     using Dalnovik.Diagnostics;
-    using Dalnovik.Entities;
     using Dalnovik.IO;
     using Dalnovik.Identity;
+    using ProcessorArchitecture = Dalnovik.Identity.ProcessorArchitecture;
 
     /// <summary>
     /// Class representing InstallUpdate the step in setup.
@@ -29,7 +29,7 @@ namespace Dalnovik.SetupAssistant.Model
         private List<UpdateInformation> _updateFiles;
         private UpdateInformation _updateToInstall;
 
-        public InstallUpdateCommand(Entities.Component parentComponent, string path)
+        public InstallUpdateCommand(Component parentComponent, string path)
             : base(parentComponent, path)
         {
         }

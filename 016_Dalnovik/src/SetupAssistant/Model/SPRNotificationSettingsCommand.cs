@@ -1,14 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Dalnovik.Abstractions.Messaging;
 using Dalnovik.DependencyManagement;
 using Dalnovik.Email;
 using Dalnovik.GroupPolicy;
-using Dalnovik.WMI;
-using Dalnovik.SetupAssistant.Model.Exceptions;
 using Dalnovik.SetupAssistant.ViewModel;
-using Dalnovik.GroupPolicy.Utilities;
 
 namespace Dalnovik.SetupAssistant.Model
 {

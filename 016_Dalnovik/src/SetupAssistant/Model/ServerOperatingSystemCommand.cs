@@ -2,7 +2,6 @@ using System;
 using System.Globalization;
 
 using Dalnovik.Identity;
-using Dalnovik.SetupAssistant.Property;
 
 namespace Dalnovik.SetupAssistant.Model
 {

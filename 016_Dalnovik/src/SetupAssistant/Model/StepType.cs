@@ -69,6 +69,17 @@ namespace Dalnovik.SetupAssistant.Model
         /// <summary>
         /// Add new step kinds after this member so that earlier values stay unchanged.
         /// </summary>
-        SPDownloadClientInstallationFiles
+        SPDownloadClientInstallationFiles,
+        /// <summary>
+        /// The names the setup assistant's dialogs use for some of the steps above, with their
+        /// values. New step kinds go above these names.
+        /// </summary>
+        SelectSqlInstance = SelectDatabase,
+        DownloadClientInstallationFiles = SPDownloadClientInstallationFiles,
+        SelectWebSite = SelectWebsite,
+        SPRSelectWebSite = SPRSelectWebsite,
+        ActiveDirectoryBrowser = SelectLdapPath,
+        SPRNotificationSettingsStep = SPRNotificationSettings,
+        SPRHelpdeskNotificationSettingsStep = SPRHelpdeskNotificationSettings
     }
 }

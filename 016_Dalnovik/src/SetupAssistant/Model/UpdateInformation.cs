@@ -3,11 +3,7 @@ using System.Data.SqlClient;
 using System.IO;
 using System.Security.Cryptography.X509Certificates;
 using System.ServiceProcess;
-using Ionic.Zip;
-using Dalnovik.Diagnostics;
-using Dalnovik.Diagnostics.Logging;
 using Dalnovik.Identity;
-using Dalnovik.Localization;
 
 namespace Dalnovik.SetupAssistant.Model
 {

@@ -12,6 +12,14 @@ namespace Dalnovik.SetupAssistant.ModelEnums
         Success,
         RequiresAttention,
         RequiresAttentionOptional,
-        Warning
+        Warning,
+        /// <summary>
+        /// The names the setup assistant's views use: a step not yet validated, a step whose action
+        /// is waiting to be run, and a step that succeeded (so needs no run).
+        /// </summary>
+        NotReady = Unknown,
+        Ready = RequiresAttention,
+        Completed = Success,
+        StepNotNeeded = Success
     }
 }

@@ -21,7 +21,7 @@ namespace Dalnovik.SetupAssistant.Model.Steps
         /// </summary>
         /// <param name="parentComponent">The parentComponent.</param>
         /// <param name="path">The path.</param>
-        public HttpServerReservationCommand(Component parentComponent, string path)
+        public HttpServerReservationCommand(Model.Component parentComponent, string path)
             : base(parentComponent, path)
         {
             // Add is the default; callers set Remove to delete the reservation instead.

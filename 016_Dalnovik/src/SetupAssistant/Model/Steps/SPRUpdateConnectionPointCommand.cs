@@ -3,7 +3,6 @@ using System.Globalization;
 using Dalnovik.ActiveDirectory;
 using Dalnovik.Diagnostics;
 using Dalnovik.Identity;
-using Dalnovik.SetupAssistant.Interfaces.Steps;
 
 namespace Dalnovik.SetupAssistant.Model.Steps
 {

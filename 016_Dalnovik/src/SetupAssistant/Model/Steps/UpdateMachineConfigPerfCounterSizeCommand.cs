@@ -1,6 +1,5 @@
 using System;
 using Dalnovik.Diagnostics;
-using Dalnovik.Entities;
 
 namespace Dalnovik.SetupAssistant.Model.Steps
 {

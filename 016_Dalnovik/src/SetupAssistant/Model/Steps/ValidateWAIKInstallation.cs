@@ -2,7 +2,6 @@ using System;
 using System.Text.RegularExpressions;
 using Microsoft.Win32;
 using Dalnovik.IO;
-using Dalnovik.SetupAssistant.Interfaces.Steps;
 
 namespace Dalnovik.SetupAssistant.Model.Steps
 {

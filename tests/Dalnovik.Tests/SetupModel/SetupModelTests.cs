@@ -61,6 +61,16 @@ namespace Dalnovik.Tests.SetupModel
             Assert.Equal(1, order.Order);
         }
 
+        [Fact]
+        public void EveryStepClassHasItsOwnTypeAndTheConstructorTheParserCalls()
+        {
+            var stepClasses = typeof(StepBase).Assembly.GetTypes().Where(type => type.IsDefined(typeof(StepCommandAttribute), false)).ToList();
+
+            Assert.Subset(new HashSet<Type>(stepClasses), new HashSet<Type> { typeof(InstallUpdateCommand), typeof(HttpServerReservationCommand), typeof(SPRNotificationSettingsCommand) });
+            Assert.All(stepClasses, type => Assert.NotNull(type.GetConstructor(new[] { typeof(Component), typeof(string) })));
+            Assert.Equal(stepClasses.Count, stepClasses.Select(type => ((StepCommandAttribute)type.GetCustomAttributes(typeof(StepCommandAttribute), false)[0]).StepType).Distinct().Count());
+        }
+
         [Theory]
         [InlineData("NoSuchStep", "not a known setup assistant step")]
         [InlineData("SelectDatabase", "no class registered")]

@@ -57,7 +57,7 @@ namespace Dalnovik.Adx.UI
         {
             get
             {
-                return License.LicenseType == LicenseType.Trial;
+                return License.LicenseType == Security.License.LicenseType.Trial;
             }
         }
 
@@ -74,7 +74,7 @@ namespace Dalnovik.Adx.UI
                 bool returnValue;
                 try
                 {
-                    returnValue = License.GetLicenseState() != LicenseState.Valid;
+                    returnValue = License.GetLicenseState() != LicenseState.Ok;
                 }
                 catch (LicenseMissingException)
                 {

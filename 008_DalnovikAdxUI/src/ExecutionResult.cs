@@ -16,8 +16,7 @@ namespace Dalnovik.Adx.UI {
          set {
             if (value != _computer) {
                _computer = value;
-               // The notification names "ComputerName", not "Computer".
-               OnPropertyChanged("ComputerName");
+               OnPropertyChanged("Computer");
             }
          }
       }

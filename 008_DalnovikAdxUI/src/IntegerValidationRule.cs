@@ -19,7 +19,7 @@ namespace Dalnovik.Adx.UI
                 return ValidationResult.ValidResult;
 
             }
-            return new ValidationResult(false, Resources.ValidationMessageInteger);
+            return new ValidationResult(false, Properties.Resources.ValidationMessageInteger);
 
         }
     }

@@ -62,8 +62,8 @@ namespace Dalnovik.Adx.UI
                 {
                     MessageBox.Show(
                         ExecutionController.Instance.MainWindow,
-                        Resources.Message_ScheduledJobAdded,
-                        Resources.MessageCaption_ScheduledJobAdded,
+                        Properties.Resources.Message_ScheduledJobAdded,
+                        Properties.Resources.MessageCaption_ScheduledJobAdded,
                         MessageBoxButton.OK, MessageBoxImage.Information);
                 }
             }

@@ -95,10 +95,10 @@ namespace Dalnovik.Adx.UI
 
         private void OnValueChanged()
         {
-            // Raises "Value" rather than the property name. CommandInstance rebuilds on any name.
+            // CommandInstance rebuilds its command line on any change of this instance.
             var h = PropertyChanged;
             if (h != null)
-                h(this, new PropertyChangedEventArgs("Value"));
+                h(this, new PropertyChangedEventArgs("ParameterValue"));
         }
 
         /// <summary>

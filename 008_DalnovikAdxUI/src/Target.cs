@@ -5,7 +5,6 @@ using System.DirectoryServices;
 using System.Globalization;
 using System.Linq;
 using System.Text;
-using Dalnovik.Adx.DirectoryEntryTypeExtensions;
 using Dalnovik.Diagnostics;
 using Dalnovik.Identity;
 

@@ -70,9 +70,10 @@ namespace Dalnovik.Adx.UI.PowerShellParser
 
 		private static string ExpandString(string input)
 		{
-			// Remove quotes and replace "" and `" with "
+			// Remove quotes and replace "" and `" with ", and `$ (as ParameterDefinition escapes
+			// paths) with $
 			input = input.Substring(1, input.Length - 2).Replace("\"\"", "\"");
-			input = input.Replace("`\"", "\"");
+			input = input.Replace("`\"", "\"").Replace("`$", "$");
 
 			// Replace `` with `
 			return input.Replace("``", "`");

@@ -17,13 +17,15 @@ namespace Dalnovik.Tests.Adx
     {
     }
 
+    // The Adx UI's tests register this assembly's commands too, and uninstalling them here would pull them away.
+    [Collection("Tracer")]
     public class CaltafenAdxCommandInstallerTests
     {
         private const string SnapInKey = @"Software\Microsoft\PowerShell\1\PowerShellSnapIns\Dalnovik.Tests.Adx";
         private const string CommandKey = @"Software\Dalnovik\Caltafen Adx\Commands\Test-AdxInstallerCommand";
 
         /// <summary>The installer two levels under a TransactedInstaller, as InstallUtil runs it.</summary>
-        private static CaltafenAdxCommandInstaller CreateInstaller(string assemblyPath)
+        internal static CaltafenAdxCommandInstaller CreateInstaller(string assemblyPath)
         {
             var context = new InstallContext();
             context.Parameters["assemblypath"] = assemblyPath;

@@ -1,0 +1,4 @@
+# Written by the Adx UI's Schedule command: loads the snap-ins, then runs the command on the target computers,
+# appending all its output and errors to the log file.
+Add-PSSnapIn <snapIn> -ErrorAction:0
+<targetCmd> | <actionCmd> *>> '<logFile>'

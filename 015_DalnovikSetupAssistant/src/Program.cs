@@ -90,7 +90,7 @@ namespace Dalnovik.SetupAssistant
 
     private static SetupAssistantSettings GetSettings()
     {
-      var settingsFile = Path.Combine(Settings.ApplicationRootFolder, "SetupAssistantSettings.xml");
+      var settingsFile = Path.Combine(Model.Settings.ApplicationRootFolder, "SetupAssistantSettings.xml");
       // A missing settings file yields null, which the GUI path treats as no configured product
       // order.
       if (File.Exists(settingsFile))
@@ -112,7 +112,7 @@ namespace Dalnovik.SetupAssistant
     {
       SetupTracer.LogEntrance();
       var allProductXmlFiles = new List<string>();
-      var productsFolder = Settings.ProductsRootFolder;
+      var productsFolder = Model.Settings.ProductsRootFolder;
       var productFolders = Directory.GetDirectories(productsFolder);
       foreach (var folder in productFolders)
       {

@@ -17,6 +17,11 @@ namespace Dalnovik.Diagnostics
         /// <summary>
         /// A 64-Bit process on a 64-Bit operating system
         /// </summary>
-        ProcessIs64BitOn64BitOs = 2
+        ProcessIs64BitOn64BitOs = 2,
+        /// <summary>
+        /// The name the Setup Assistant uses for the 32-bit architecture: a 32-bit process on a
+        /// 32-bit operating system (on a 64-bit one it runs the x64 programs).
+        /// </summary>
+        X86 = ProcessIs32BitOn32BitOs
     }
 }

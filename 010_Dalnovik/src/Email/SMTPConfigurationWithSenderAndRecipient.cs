@@ -30,7 +30,7 @@ namespace Dalnovik.Email
             base.FromDictionary(properties);
             // A missing "To" gives an empty string, not null, so a loaded object can have a
             // recipient that the constructor would reject.
-            RecipientAddress = properties.GetString("To", String.Empty);
+            RecipientAddress = properties.GetString(new[] {"To", "ToEmail"}, String.Empty);
         }
 
 

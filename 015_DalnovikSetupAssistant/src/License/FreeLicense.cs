@@ -3,10 +3,12 @@ using Dalnovik.License;
 
 namespace Dalnovik.SetupAssistant.License
 {
+    using LicenseType = Dalnovik.License.LicenseType;
+
     public class FreeLicense : Dalnovik.License.LicenseBase
     {
         public FreeLicense()
-            : base(string.Empty, LicenseType.FreeLicense, null, null, null, string.Empty, null)
+            : base(string.Empty, LicenseType.Free, null, null, null, string.Empty, null)
         {
         }
 

@@ -6,6 +6,7 @@ using System.Security.Permissions;
 
 using Dalnovik.Diagnostics;
 using Dalnovik.Gui;
+using Dalnovik.SetupAssistant.ModelEnums;
 
 namespace Dalnovik.SetupAssistant.Steps {
     [DirectoryServicesPermission(SecurityAction.Demand, Unrestricted = true)]

@@ -7,6 +7,7 @@ using Microsoft.Win32;
 
 using Dalnovik.Diagnostics;
 using Dalnovik.SetupAssistant.Model;
+using Dalnovik.SetupAssistant.ModelEnums;
 
 namespace Dalnovik.SetupAssistant.Steps {
     public partial class DotNetFrameworkInstalled : LabelStep {

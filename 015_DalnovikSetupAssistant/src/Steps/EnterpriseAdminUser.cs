@@ -7,6 +7,7 @@ using System.Collections.Generic;
 
 using System.Globalization;
 using Dalnovik.SetupAssistant.Model;
+using Dalnovik.SetupAssistant.ModelEnums;
 
 namespace Dalnovik.SetupAssistant.Steps
 {

@@ -5,8 +5,6 @@ namespace Dalnovik.SetupAssistant.Steps
     using System.Drawing;
     using System.Windows.Forms;
     using Dalnovik.Gui;
-    using Dalnovik.SetupAssistant.Controls;
-    using Dalnovik.Utilities;
 
     //-////////////////////////////////////////////////////
     /// <summary>

@@ -10,6 +10,7 @@ using System.Threading;
 using System.Windows.Forms;
 using Dalnovik.Diagnostics;
 using Dalnovik.Gui;
+using Dalnovik.SetupAssistant.ModelEnums;
 
 namespace Dalnovik.SetupAssistant.Steps
 {

@@ -32,9 +32,9 @@ namespace Dalnovik.License
                     case LicenseState.TrialExpired:
                         return GetResourceString("TrialExpired");
                     case LicenseState.TrialInvalid:
-                    case LicenseState.InvalidLicense:
+                    case LicenseState.Invalid:
                         return GetResourceString("InvalidLicense");
-                    case LicenseState.FreeLicense:
+                    case LicenseState.Free:
                         return GetResourceString("FreeLicense");
                     default:
                         return GetResourceString("ValidLicense");

@@ -82,6 +82,9 @@ namespace Dalnovik.SetupAssistant.Model
             // the registry untouched.
             if (VMServices.GetUserInput(this))
             {
+                // An answer file gives the settings as input properties, under the names
+                // UpdateInputProperties gives them; a dialog has already put them there.
+                SmtpConfiguration.FromDictionary(InputProperties);
                 var smtpSettingsPersister = new RegistrySmtpSettingsPersister(RegistryRoot);
                 smtpSettingsPersister.SaveSmtpSettings(SmtpConfiguration);
             }

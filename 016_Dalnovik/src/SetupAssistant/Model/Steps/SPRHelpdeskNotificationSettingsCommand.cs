@@ -35,8 +35,8 @@ namespace Dalnovik.SetupAssistant.Model.Steps
 
 
         /// <summary>
-        /// Not stored in the input properties, unlike the other fields; it is only read from and
-        /// written to the registry.
+        /// Not kept in the input properties, unlike the other fields: read from and written to the
+        /// registry, and taken from the input property Body that an answer file gives.
         /// </summary>
         public string[] Body { get; set; }
 
@@ -59,6 +59,9 @@ namespace Dalnovik.SetupAssistant.Model.Steps
 			var ok = VMServices.GetUserInput(this);
 			if (ok)
 			{
+				// An answer file gives the body as the input property Body, a line for each of its lines.
+				if (InputProperties.ContainsKey(BodyKey))
+					Body = InputProperties[BodyKey].Split(new[] { "\r\n", "\n" }, System.StringSplitOptions.None);
 				RegistrySettings.Write(RegistryHive.LocalMachine, RegistryRoot, SubjectNameKey, Subject);
 				// The registry value names differ from the property keys for both addresses.
 				RegistrySettings.Write(RegistryHive.LocalMachine, RegistryRoot, "ToEMailAddress", ToEmail);

@@ -1,12 +1,11 @@
 using System;
-using Dalnovik.Diagnostics;
 
-namespace DalnoVik.AducExtension.Diagnostics
+namespace Dalnovik.Diagnostics
 {
 	/// <summary>
-	/// Information about the process the extension is loaded into.
+	/// Information about the current process (the ADUC extension's host, the Setup Assistant).
 	/// </summary>
-	internal static class CurrentProcessInformation
+	public static class CurrentProcessInformation
 	{
 		/// <summary>
 		/// The bitness of this process and of the operating system, e.g. ProcessIs32BitOn64BitOs

@@ -21,6 +21,7 @@ namespace Dalnovik.Tests.SetupModel
     /// The Setup Assistant's model on the product it ships. One class: the tests share VMServices'
     /// IO manager and the registry keys of the product's steps.
     /// </summary>
+    [Collection("SetupAssistant")]
     public class SetupModelTests
     {
         private const string Client = "CaltafenSelfServicePortal/Client/Share/";

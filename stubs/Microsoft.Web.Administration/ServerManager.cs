@@ -17,8 +17,14 @@ namespace Microsoft.Web.Administration
     /// </summary>
     public sealed class ServerManager : IDisposable
     {
+        /// <summary>
+        /// Opens the local server's configuration. A 32-bit process on 64-bit Windows reads it through
+        /// Sysnative, since its System32 is redirected to SysWOW64, which has no IIS configuration.
+        /// </summary>
         public ServerManager()
-            : this(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), @"inetsrv\config\applicationHost.config"))
+            : this(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows),
+                Environment.Is64BitOperatingSystem && !Environment.Is64BitProcess ? "Sysnative" : "System32",
+                @"inetsrv\config\applicationHost.config"))
         {
         }
 

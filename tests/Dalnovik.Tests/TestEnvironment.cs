@@ -15,7 +15,8 @@ namespace Dalnovik.Tests
     /// <summary>
     /// Runs when the test assembly loads, before any test touches the registry: Mono keeps the
     /// registry in files, the machine hive under MONO_REGISTRY_PATH and the user hive under HOME,
-    /// which the test run points at bin/test-home (see the test project). Both start empty on every run.
+    /// which the test run points at bin/test-home (see the test project, which empties it when it
+    /// builds). Each test process gets a machine hive of its own there.
     /// </summary>
     internal static class TestEnvironment
     {
@@ -25,16 +26,7 @@ namespace Dalnovik.Tests
             var home = Environment.GetEnvironmentVariable("HOME");
             if (home == null || !home.EndsWith("/bin/test-home"))
                 return;
-            // The test host may load this assembly twice at once (discovery and run), so another
-            // process can be emptying the same folder.
-            try
-            {
-                Directory.Delete(home, true);
-            }
-            catch (IOException)
-            {
-            }
-            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(home, "machine-registry"));
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(home, "machine-registry-" + System.Diagnostics.Process.GetCurrentProcess().Id));
         }
     }
 }

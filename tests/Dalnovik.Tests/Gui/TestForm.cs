@@ -1,6 +1,8 @@
 using System;
 using System.Windows.Forms;
 using Dalnovik.Gui;
+using Microsoft.Win32;
+using Xunit;
 
 namespace Dalnovik.Tests.Gui
 {
@@ -30,6 +32,22 @@ namespace Dalnovik.Tests.Gui
         {
             InvokeOnClick(control, EventArgs.Empty);
             Application.DoEvents();
+        }
+    }
+
+    /// <summary>
+    /// The collection of the Gui tests starts with none of the state an earlier run left in the
+    /// user's registry.
+    /// </summary>
+    [CollectionDefinition("Gui")]
+    public class GuiCollection : ICollectionFixture<GuiCollection.EmptyRoot>
+    {
+        public sealed class EmptyRoot
+        {
+            public EmptyRoot()
+            {
+                Registry.CurrentUser.DeleteSubKeyTree(@"Software\Dalnovik Tests\Gui", false);
+            }
         }
     }
 }

@@ -762,13 +762,14 @@ namespace Dalnovik.Diagnostics
         #region Implementation
 
         /// <summary>
-        /// Each public log method checks this first, so nothing is formatted when tracing is off.
+        /// Each public log method checks this first, so nothing is formatted when tracing is off,
+        /// also when the configured log level is Off.
         /// </summary>
         private static bool TracingEnabled
         {
             get
             {
-                return (Enabled) && (writer != null || !string.IsNullOrEmpty(TraceFile));
+                return (Enabled) && (writer != null || !string.IsNullOrEmpty(TraceFile)) && (config == null || config.LogLevel != (int)LogLevels.Off);
             }
         }
 

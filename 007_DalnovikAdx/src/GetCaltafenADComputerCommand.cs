@@ -1,4 +1,4 @@
-using System;
+﻿using System;
 using System.Collections.Generic;
 using System.DirectoryServices;
 using System.IO;
@@ -339,8 +339,8 @@ namespace Dalnovik.Adx
             
             // Computes the default domain before any record is processed, so every ProcessRecord
             // call reuses it.
-            if (ParameterSetName == "Domain" ||
-                (ParameterSetName == "Name" && (Domain == null || Domain.Length == 0))
+            if ((ParameterSetName == "Domain" || ParameterSetName == "Name") &&
+                (Domain == null || Domain.Length == 0)
                )
             {
                 Domain = new[] { Environment.GetEnvironmentVariable("USERDNSDOMAIN") };

@@ -2,11 +2,12 @@ namespace Dalnovik.Adx.UI
 {
     using System;
     using System.Globalization;
+    using System.Linq;
     using System.Windows.Data;
 
     /// <summary>
     /// Shows a string array parameter as one comma-separated text and splits the text back on the
-    /// commas, as a parsed command line's list is split.
+    /// commas, each element trimmed.
     /// </summary>
     [ValueConversion(sourceType: typeof(string[]), targetType: typeof(string))]
     class StringArrayConverter : IValueConverter
@@ -23,7 +24,7 @@ namespace Dalnovik.Adx.UI
         {
             // An empty text is no value, so the parameter keeps out of the command line.
             var text = value as string;
-            return string.IsNullOrEmpty(text) ? null : text.Split(',');
+            return string.IsNullOrEmpty(text) ? null : text.Split(',').Select(s => s.Trim()).ToArray();
         }
 
         #endregion

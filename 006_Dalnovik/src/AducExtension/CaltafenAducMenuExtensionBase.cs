@@ -775,7 +775,7 @@ namespace DalnoVik.AducExtension
 				// dependencies are resolved from there.
 				var appDomain = CreateAppDomain(pathToAssemblyDirectory, evidence);
 
-				appDomain.ExecuteAssembly(serverCommand.Assembly, evidence, args);
+				appDomain.ExecuteAssembly(serverCommand.Assembly, args);
 
 				// The domain is unloaded only after ExecuteAssembly returns, so the invoked
 				// program blocks the console until it ends.
@@ -893,8 +893,8 @@ namespace DalnoVik.AducExtension
 				ApplicationBase = pathToAssemblyDirectory
 			};
 
-			// The domain gets MyComputer zone evidence, and this same evidence is also passed to
-			// ExecuteAssembly.
+			// The domain gets MyComputer zone evidence; the assembly executed in it runs with the
+			// domain's evidence.
 			evidence.AddHost(new Zone(SecurityZone.MyComputer));
 
 			AppDomain appDomain = AppDomain.CreateDomain("CaltafenADX", evidence, appDomainInformation);

@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.DirectoryServices;
 using System.IO;
@@ -78,6 +79,18 @@ member: cn=Nested,ou=Sales,dc=test,dc=local");
                 Assert.Equal("Hall \"A\", floor 2", pc1.Properties.Single(p => p.Name == "Location").Value);
                 Assert.Equal("00-11-22-33-44-55", pc1.Properties.Single(p => p.Name == "MacAddress").Value);
             }
+        }
+
+        [Fact]
+        public void TheDomainSetSearchesTheGivenDomain()
+        {
+            CaltafenAdxCommandInstallerTests.CreateInstaller(typeof(GetCaltafenADComputerCommand).Assembly.Location).Install(new Hashtable());
+            IList errors;
+
+            new RunspaceInvoke().Invoke("Add-PSSnapIn Caltafen.Adx; Get-CaltafenADComputer -Domain corp.example", null, out errors);
+
+            // Mono can't translate a domain name: the error names the domain that was searched.
+            Assert.Contains("corp.example", Assert.Single(errors).ToString());
         }
 
         [Fact]

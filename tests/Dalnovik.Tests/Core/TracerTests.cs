@@ -45,17 +45,20 @@ namespace Dalnovik.Tests.Core
             }
         }
 
-        [Fact]
-        public void FileTracingWritesOnlyTheLevelsThatTheRegistryAllows()
+        [Theory]
+        [InlineData(LogLevels.Normal)]
+        [InlineData(LogLevels.Off)]
+        public void FileTracingWritesOnlyTheLevelsThatTheRegistryAllows(LogLevels level)
         {
             const string root = @"SOFTWARE\DalnovikTests\Tracer";
-            RegistrySettings.Write(RegistryHive.LocalMachine, root, "Debug", (int)LogLevels.Normal, RegistryRedirectionMode.Windows64To64);
+            RegistrySettings.Write(RegistryHive.LocalMachine, root, "Debug", (int)level, RegistryRedirectionMode.Windows64To64);
             using (var folder = new TestFolder())
             {
                 var file = folder.File("trace.log");
                 Tracer.InitializeFileTracing(root, file, true);
                 try
                 {
+                    TracedAdd(2, 3);
                     Tracer.Log(LogLevels.Normal, "written at normal");
                     Tracer.Log(LogLevels.Verbose, "left out at verbose");
                 }
@@ -64,8 +67,9 @@ namespace Dalnovik.Tests.Core
                     Tracer.Enabled = false;
                 }
 
-                var text = File.ReadAllText(file, Encoding.Unicode);
-                Assert.Contains("Dalnovik.Tests: written at normal", text);
+                var text = File.Exists(file) ? File.ReadAllText(file, Encoding.Unicode) : "";
+                Assert.Equal(level == LogLevels.Normal, text.Contains("Dalnovik.Tests: written at normal"));
+                Assert.Equal(level == LogLevels.Normal, text.Contains("TracerTests.TracedAdd (2, 3)"));
                 Assert.DoesNotContain("left out at verbose", text);
             }
         }

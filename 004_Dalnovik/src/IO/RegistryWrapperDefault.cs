@@ -39,14 +39,17 @@ namespace Dalnovik.IO
         }
 
         /// <summary>
-        /// Creates the key when it is missing.
+        /// Creates the key when it is missing; a null value removes the value.
         /// </summary>
         public void WriteValue(RegistryHive hive, string keyPath, string valueName, object value)
         {
             using (var baseKey = RegistryKey.OpenBaseKey(hive, View))
             using (var key = baseKey.CreateSubKey(keyPath))
             {
-                key.SetValue(valueName, value);
+                if (value == null)
+                    key.DeleteValue(valueName, false);
+                else
+                    key.SetValue(valueName, value);
             }
         }
 

@@ -38,8 +38,11 @@ namespace Dalnovik.Tests.SetupAssistant
             return "<Step Id='" + Product + "/Client/Share/ClientShare'><Share>" + share + "</Share></Step>";
         }
 
-        [Fact]
-        public void AnAnswerFileInstallsTheSelectedComponentsStepByStep()
+        /// <summary>The optional values (the sender's display name, the help desk body) may be left out.</summary>
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void AnAnswerFileInstallsTheSelectedComponentsStepByStep(bool optionalValues)
         {
             Registry.LocalMachine.DeleteSubKeyTree(MailKey, false);
             Registry.LocalMachine.DeleteSubKeyTree(HelpDeskKey, false);
@@ -50,20 +53,20 @@ namespace Dalnovik.Tests.SetupAssistant
                 var answers = WriteAnswers(folder,
                     "<Component Id='" + Product + "/Notifications' /><Component Id='" + Product + "/Client' />",
                     "<Step Id='" + Product + "/Notifications/Mail/MailSettings'><ServerName>mail.test.local</ServerName><PortNumber>587</PortNumber>" +
-                    "<FromEmail>portal@test.local</FromEmail><FromDisplayName>Portal</FromDisplayName><ToEmail>helpdesk@test.local</ToEmail></Step>" +
+                    "<FromEmail>portal@test.local</FromEmail>" + (optionalValues ? "<FromDisplayName>Portal</FromDisplayName>" : "") + "<ToEmail>helpdesk@test.local</ToEmail></Step>" +
                     "<Step Id='" + Product + "/Notifications/Mail/HelpdeskNotification'><Subject>Password help</Subject>" +
-                    "<FromEmail>portal@test.local</FromEmail><ToEmail>helpdesk@test.local</ToEmail><Body>A user asks for help.</Body></Step>" +
+                    "<FromEmail>portal@test.local</FromEmail><ToEmail>helpdesk@test.local</ToEmail>" + (optionalValues ? "<Body>A user asks for help.</Body>" : "") + "</Step>" +
                     ShareAnswer(share.Path));
 
                 AutomatedInstall.Install(answers);
 
                 var mail = new RegistrySmtpSettingsPersister(MailKey).LoadSmtpSettingsWithRecipient();
-                Assert.Equal(new object[] { "mail.test.local", 587, "portal@test.local", "helpdesk@test.local" },
-                    new object[] { mail.ServerName, mail.PortNumber, mail.SenderAddress, mail.RecipientAddress });
+                Assert.Equal(new object[] { "mail.test.local", 587, "portal@test.local", optionalValues ? "Portal" : "", "helpdesk@test.local" },
+                    new object[] { mail.ServerName, mail.PortNumber, mail.SenderAddress, mail.SenderDisplayName, mail.RecipientAddress });
                 using (var helpDesk = Registry.LocalMachine.OpenSubKey(HelpDeskKey))
                 {
                     Assert.Equal("Password help", helpDesk.GetValue("Subject"));
-                    Assert.Equal(new[] { "A user asks for help." }, helpDesk.GetValue("Body"));
+                    Assert.Equal(optionalValues ? new[] { "A user asks for help." } : null, helpDesk.GetValue("Body"));
                 }
                 Assert.True(File.Exists(Path.Combine(share.Path, "ReadMe.txt")));
             }

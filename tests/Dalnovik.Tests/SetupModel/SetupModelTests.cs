@@ -180,6 +180,23 @@ namespace Dalnovik.Tests.SetupModel
         }
 
         [Fact]
+        public void TheMailStepSavesNoCredentialsWhenTheDialogSwitchesThemOff()
+        {
+            var persister = new RegistrySmtpSettingsPersister(MailKey);
+            persister.SaveSmtpSettings(new SmtpConfigurationWithSenderAndRecipient("mail.test.local", "portal@test.local", "Portal", "helpdesk@test.local", 587, false, "mailer", "secret"));
+            var mail = ParseShippedProduct().Components[0].GetStep("CaltafenSelfServicePortal/Notifications/Mail/MailSettings");
+            VMServices.UserIOManager = new AnsweringIOManager(step =>
+            {
+                ((SPRNotificationSettingsCommand)step).UpdateInput(new SmtpConfigurationWithSenderAndRecipient("mail.test.local", "portal@test.local", "Portal", "helpdesk@test.local", 587));
+                return true;
+            });
+
+            mail.ExecuteCommand();
+
+            Assert.Null(persister.LoadSmtpSettingsWithRecipient().UserName);
+        }
+
+        [Fact]
         public void TheSmtpPersisterReadsBackWhatItSavedAndDropsOldCredentials()
         {
             var persister = new RegistrySmtpSettingsPersister(@"SOFTWARE\DalnovikTests\SetupModel\Smtp");

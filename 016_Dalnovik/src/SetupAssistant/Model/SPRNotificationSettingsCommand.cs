@@ -70,6 +70,10 @@ namespace Dalnovik.SetupAssistant.Model
 
         public void UpdateInput(SmtpConfigurationWithSenderAndRecipient smtpConfiguration)
         {
+            // Values the new settings no longer give (the credentials, when switched off) go, so
+            // that Execute does not read them back.
+            foreach (var key in SmtpConfiguration.ToDictionary().Keys)
+                InputProperties.Remove(key);
             // The whole configuration object is swapped, so the four properties read from the new
             // instance from here on.
             SmtpConfiguration = smtpConfiguration;

@@ -2,9 +2,9 @@ using System;
 using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.IO;
-using System.Reflection;
+using System.Linq;
+using System.Xml.Linq;
 using Dalnovik.Email;
-using Dalnovik.SetupAssistant;
 using Dalnovik.SetupAssistant.Model;
 using Dalnovik.SetupAssistant.ViewModel;
 using Microsoft.Win32;
@@ -103,15 +103,17 @@ namespace Dalnovik.Tests.SetupAssistant
     }
 
     /// <summary>
-    /// What App does with an answer file (App.RunAutomatedAssistant), on the products Program parses from
-    /// beside the program.
+    /// What App does with an answer file (App.RunAutomatedAssistant), on the products beside the program.
+    /// Program parses them all; on Mono three step classes of other products can't be made (see
+    /// SetupModelTests), so the products the answer file names are parsed, each file as Program parses it.
     /// </summary>
     public static class AutomatedInstall
     {
         public static void Install(string answerFile)
         {
-            var getProducts = typeof(Program).GetMethod("GetProducts", BindingFlags.NonPublic | BindingFlags.Static);
-            var products = (Collection<Product>)getProducts.Invoke(null, null);
+            var products = new Collection<Product>(XDocument.Load(answerFile).Root.Elements("Product")
+                .SelectMany(product => Directory.GetFiles(Path.Combine(Dalnovik.SetupAssistant.Model.Settings.ProductsRootFolder, (string)product.Attribute("Id")), "*.xml"))
+                .Select(ProductParser.Parse).ToList());
             VMServices.UserIOManager = new AutomationIOManager(answerFile);
             AutomationIOManager.InstallProducts(answerFile, products);
         }

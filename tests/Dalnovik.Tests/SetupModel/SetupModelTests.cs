@@ -2,7 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Xml;
+using System.Xml.Linq;
+using Dalnovik.Diagnostics;
 using Dalnovik.Email;
 using Dalnovik.Security.License;
 using Dalnovik.SetupAssistant;
@@ -46,20 +49,50 @@ namespace Dalnovik.Tests.SetupModel
 
             Assert.Equal("Caltafen Self Service Portal", product.DisplayName);
             Assert.True(product.RequiresLicense);
-            Assert.Equal(new[] { "CaltafenSelfServicePortal/Notifications", "CaltafenSelfServicePortal/Client" }, product.Components.Select(component => component.Id));
+            Assert.Equal(new[] { "CaltafenSelfServicePortal/Notifications", "CaltafenSelfServicePortal/Client", "CaltafenSelfServicePortal/ClientDownload", "CaltafenSelfServicePortal/Server" }, product.Components.Select(component => component.Id));
             Assert.Contains(Environment.NewLine, product.Components[0].Introduction);
             Assert.Equal(new[] { typeof(DotNetFrameworkInstalledCommand), typeof(SPRNotificationSettingsCommand), typeof(SPRHelpdeskNotificationSettingsCommand), typeof(SelectShareCommand), typeof(CopyFilesCommand) },
-                product.Components.SelectMany(component => component.Groups).SelectMany(group => group.Steps).Select(step => step.GetType()));
+                product.Components.Take(2).SelectMany(component => component.Groups).SelectMany(group => group.Steps).Select(step => step.GetType()));
             var files = product.Components[1].GetStep(Client + "ClientFiles");
             Assert.True(files.IsFinalStep);
             Assert.Equal(Client + "ClientShare", files.DependsOn.Single(dependsOn => dependsOn.ValidateOnSuccess).StepPath);
             Assert.True(files.ExecuteStep.Single(execute => execute.StepPath == Client + "ClientShare").ExecuteBefore);
             Assert.Equal("Share", files.OutputProperties.Single().PropertyName);
             Assert.Contains("<File Path=", files.CustomProperties);
+        }
 
-            var order = SetupAssistantSettings.Parse(Path.Combine(Settings.ApplicationRootFolder, "SetupAssistantSettings.xml")).ProductOrder.Single();
-            Assert.Equal(product.Id, order.Name);
-            Assert.Equal(1, order.Order);
+        /// <summary>
+        /// Mono lacks what three step classes call when they are made: the computer's domain (FindSpn and the
+        /// sentinel) and the system folder (the machine.config updater). Their products are parsed without them.
+        /// </summary>
+        [Fact]
+        public void EveryShippedProductParsesWithItsPlaceInTheOrderAndEveryStepClassIsNamedByOne()
+        {
+            var getStepClass = typeof(ProductParser).GetMethod("GetStepCommandClass", BindingFlags.NonPublic | BindingFlags.Static);
+            Func<XElement, Type> stepClass = step => ((ConstructorInfo)getStepClass.Invoke(null, new[] { Enum.Parse(typeof(StepType), step.Attribute("Type").Value) })).DeclaringType;
+            var notOnMono = new[] { "FindSpn", "SPPSentinelInstallation", "UpdateMachineConfigPerfCounterSize" };
+            var order = SetupAssistantSettings.Parse(Path.Combine(Settings.ApplicationRootFolder, "SetupAssistantSettings.xml")).ProductOrder;
+            var named = new HashSet<Type>();
+            using (var folder = new TestFolder())
+            {
+                foreach (var file in Directory.GetFiles(Settings.ProductsRootFolder, "*.xml", SearchOption.AllDirectories))
+                {
+                    var xml = XDocument.Load(file);
+                    var steps = xml.Root.Elements("Component").Elements().Elements().ToList();
+                    named.UnionWith(steps.Select(stepClass));
+                    steps.Where(step => notOnMono.Contains(step.Attribute("Type").Value)).Remove();
+                    var copy = folder.File(Path.GetFileName(file));
+                    xml.Save(copy);
+
+                    var product = ProductParser.Parse(copy);
+
+                    Assert.Equal(xml.Root.Elements("Component").Elements().Elements().Select(stepClass),
+                        product.Components.SelectMany(component => component.Groups).SelectMany(group => group.Steps).Select(step => step.GetType()));
+                    Assert.Contains(order, productOrder => productOrder.Name == product.Id);
+                }
+            }
+
+            Assert.Empty(typeof(StepBase).Assembly.GetTypes().Where(type => type.IsDefined(typeof(StepCommandAttribute), false)).Except(named));
         }
 
         [Fact]
@@ -74,7 +107,7 @@ namespace Dalnovik.Tests.SetupModel
 
         [Theory]
         [InlineData("NoSuchStep", "not a known setup assistant step")]
-        [InlineData("SelectDatabase", "no class registered")]
+        [InlineData("InstallMsi", "no class registered")]
         public void AStepTypeWithoutAClassStopsTheParse(string type, string message)
         {
             using (var folder = new TestFolder())
@@ -194,6 +227,34 @@ namespace Dalnovik.Tests.SetupModel
             mail.ExecuteCommand();
 
             Assert.Null(persister.LoadSmtpSettingsWithRecipient().UserName);
+        }
+
+        [Fact]
+        public void TheDatabaseStepInstallsTheProductsDatabaseOnTheInstanceChosenBeforeIt()
+        {
+            var server = ParseShippedProduct().Components.Single(component => component.Id == "CaltafenSelfServicePortal/Server");
+            var database = server.GetStep("CaltafenSelfServicePortal/Server/Database/Database");
+            VMServices.UserIOManager = new AnsweringIOManager(step => { step.InputProperties["DatabaseInstance"] = @"SQL1\PORTAL"; return true; });
+            using (var folder = new TestFolder())
+            {
+                var trace = folder.File("trace.log");
+                Tracer.InitializeTracing(true, trace, true);
+                try
+                {
+                    // SMO cannot connect on Mono: the installer fails at its first look at the server, and the step shows why.
+                    var error = Assert.ThrowsAny<Exception>(() => database.ExecuteCommand());
+
+                    Assert.Equal((StepState.Error, error.Message), (database.StepState, database.StatusMessage));
+                }
+                finally
+                {
+                    // The failed calls leave their indentation behind.
+                    Tracer.ClearIndentation();
+                    Tracer.Enabled = false;
+                }
+
+                Assert.Contains(@"Services.Install (SQL1\PORTAL, SelfServicePortal, None, ", File.ReadAllText(trace, Tracer.Encoding));
+            }
         }
 
         [Fact]

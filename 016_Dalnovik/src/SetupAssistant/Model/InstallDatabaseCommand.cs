@@ -51,15 +51,10 @@ namespace Dalnovik.SetupAssistant.Model
         protected internal override void Execute()
         {
             Tracer.LogEntrance(DatabaseInstance, DatabaseName, DatabaseType, SecurityConfiguration);
+            // A failure ends the progress in ExecuteCommand, which shows it.
             StartProgress();
-            try
-            {
-                DatabaseInstaller.Services.Install(DatabaseInstance, DatabaseName, SecurityConfiguration, OnProgressChanged, DatabaseType);
-            }
-            finally
-            {
-                EndProgress();
-            }
+            DatabaseInstaller.Services.Install(DatabaseInstance, DatabaseName, SecurityConfiguration, OnProgressChanged, DatabaseType);
+            EndProgress();
             Tracer.LogExit();
         }
 

@@ -177,7 +177,7 @@ namespace Dalnovik.Gui
 				// until one is non-empty.
 				if (string.IsNullOrEmpty(helpText) && control.Controls.Count == 0)
 				{
-					for (var parent = control.Parent; parent != null && string.IsNullOrEmpty(helpText); helpText = (string) parent.Tag, parent = parent.Parent)
+					for (var parent = control.Parent; parent != null && string.IsNullOrEmpty(helpText); helpText = parent.Tag as string, parent = parent.Parent)
 					{
 					}
 				}

@@ -100,9 +100,9 @@ namespace Dalnovik.Bits
 
 		public int PercentComplete
 		{
-			// Reads Progress twice and divides in decimal, so the result truncates toward zero.
-			// For example, 750 of 1000 bytes gives 75, and 999 of 1000 gives 99.
-			get { return (int) (100*((decimal) Progress.BytesTransferred/(decimal) Progress.BytesTotal)); }
+			// Reads Progress more than once and divides in decimal, so the result truncates toward zero.
+			// For example, 750 of 1000 bytes gives 75, and 999 of 1000 gives 99. A zero total gives 0.
+			get { return Progress.BytesTotal == 0 ? 0 : (int) (100*((decimal) Progress.BytesTransferred/(decimal) Progress.BytesTotal)); }
 		}
 
 		public BitsJobProgress Progress
@@ -402,6 +402,8 @@ namespace Dalnovik.Bits
 				{
 					throw new ArgumentException("The job id does not match any jobs in the queue", "jobId");
 				}
+
+				throw;
 			}
 
 			var bitsJob = new BitsJob {BackgroundCopyJob = backgroundCopyJob};

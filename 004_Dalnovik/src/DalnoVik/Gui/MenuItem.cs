@@ -13,6 +13,7 @@ namespace Dalnovik.Gui
         private readonly string name;
         private readonly string text;
         private MenuItemImageLink itm;
+        private bool enabled = true;
 
         public MenuItem(string name, string text, EventHandler menuItemClicked, IHelpProvider helpProvider, string helpText)
             : this(name, text, menuItemClicked, helpProvider, helpText, false)
@@ -34,8 +35,8 @@ namespace Dalnovik.Gui
         public bool HideSelection { get { return hideSelection; } }
 
         /// <summary>
-        /// Reads and writes the rendered link, so RenderOnControl must run first; until then itm is
-        /// null.
+        /// Reads the rendered link, so RenderOnControl must run before reading; until then itm is
+        /// null. A written value is kept and applied to each link that is rendered.
         /// </summary>
         public override bool Enabled
         {
@@ -46,7 +47,9 @@ namespace Dalnovik.Gui
             }
             set
             {
-                itm.Enabled = value;
+                enabled = value;
+                if (itm != null)
+                    itm.Enabled = value;
                 
             }
         }
@@ -83,6 +86,7 @@ namespace Dalnovik.Gui
             // then act only on the newest link.
             itm = new MenuItemImageLink();
             itm.Text = text;
+            itm.Enabled = enabled;
             itm.Top = top;
             itm.Left = MenuManager.ItemExtraMargin;
             itm.Height = MenuManager.ItemHeight;

@@ -111,10 +111,12 @@ namespace DalnoVik.Net.ActiveDirectory
                 {
                     // Organizational units are always included. A plain container is included only
                     // when its showInAdvancedViewOnly value equals the argument, so false lists
-                    // the normally visible containers and true lists only the hidden ones.
+                    // the normally visible containers and true lists only the hidden ones. A
+                    // missing value counts as false.
                     if (subnode.SchemaClassName == "organizationalUnit" ||
                         (subnode.SchemaClassName == "container" &&
-                         ((bool)subnode.Properties["showInAdvancedViewOnly"][0]) == showAdvancedViewContainers))
+                         (subnode.Properties["showInAdvancedViewOnly"].Count > 0 &&
+                          (bool)subnode.Properties["showInAdvancedViewOnly"][0]) == showAdvancedViewContainers))
                     {
                         try
                         {
@@ -150,8 +152,9 @@ namespace DalnoVik.Net.ActiveDirectory
             List<AdObjectName> retVal = new List<AdObjectName>();
             try
             {
-                var de = new System.DirectoryServices.DirectoryEntry(LDAPPath);
-                var deSearch = new System.DirectoryServices.DirectorySearcher(de);
+                using (var de = new System.DirectoryServices.DirectoryEntry(LDAPPath))
+                using (var deSearch = new System.DirectoryServices.DirectorySearcher(de))
+                {
                 // A non-zero PageSize makes the searcher fetch results page by page, so a result
                 // larger than the server's per-query limit is still returned in full.
                 deSearch.PageSize = 1000;
@@ -160,7 +163,7 @@ namespace DalnoVik.Net.ActiveDirectory
                 deSearch.SearchScope = recursive
                                            ? System.DirectoryServices.SearchScope.Subtree
                                            : System.DirectoryServices.SearchScope.OneLevel;
-                System.DirectoryServices.SearchResultCollection results = deSearch.FindAll();
+                using (System.DirectoryServices.SearchResultCollection results = deSearch.FindAll())
                 foreach (System.DirectoryServices.SearchResult child in results)
                 {
                     string name = "";
@@ -174,6 +177,7 @@ namespace DalnoVik.Net.ActiveDirectory
 
                     AdObjectName computerObject = new AdObjectName(name, child.Path, RootDomain);
                     retVal.Add(computerObject);
+                }
                 }
             }
             catch
@@ -192,8 +196,9 @@ namespace DalnoVik.Net.ActiveDirectory
             List<AdObjectName> retVal = new List<AdObjectName>();
             try
             {
-                var de = new System.DirectoryServices.DirectoryEntry(LDAPPath);
-                var deSearch = new System.DirectoryServices.DirectorySearcher(de);
+                using (var de = new System.DirectoryServices.DirectoryEntry(LDAPPath))
+                using (var deSearch = new System.DirectoryServices.DirectorySearcher(de))
+                {
                 deSearch.PageSize = 1000;
                 // Matches user objects whose userAccountControl has bit 512 (normal account) set.
                 // The OID selects a bitwise-AND comparison.
@@ -203,7 +208,7 @@ namespace DalnoVik.Net.ActiveDirectory
                 deSearch.SearchScope = recursive
                                            ? System.DirectoryServices.SearchScope.Subtree
                                            : System.DirectoryServices.SearchScope.OneLevel;
-                System.DirectoryServices.SearchResultCollection results = deSearch.FindAll();
+                using (System.DirectoryServices.SearchResultCollection results = deSearch.FindAll())
                 foreach (System.DirectoryServices.SearchResult child in results)
                 {
                     // Entries without a SAMAccountName are skipped rather than added with an empty
@@ -214,6 +219,7 @@ namespace DalnoVik.Net.ActiveDirectory
                         AdObjectName computerObject = new AdObjectName(name, child.Path, RootDomain);
                         retVal.Add(computerObject);
                     }
+                }
                 }
             }
             catch

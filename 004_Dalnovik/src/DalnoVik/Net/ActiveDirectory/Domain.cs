@@ -160,8 +160,7 @@ namespace DalnoVik.Net.ActiveDirectory
 		{
 			get
 			{
-				DirectoryEntry rootDE = new DirectoryEntry("LDAP://rootDSE");
-				DirectoryEntry de = new DirectoryEntry("LDAP://" + (string)rootDE.Properties["defaultNamingContext"].Value);
+				DirectoryEntry de = new DirectoryEntry(LDAPPath);
 				int onlineDomainVersion;
 				try
 				{
@@ -193,8 +192,7 @@ namespace DalnoVik.Net.ActiveDirectory
 		{
 			get
 			{
-				DirectoryEntry rootDE = new DirectoryEntry("LDAP://rootDSE");
-				DirectoryEntry de = new DirectoryEntry("LDAP://" + (string)rootDE.Properties["defaultNamingContext"].Value);
+				DirectoryEntry de = new DirectoryEntry(LDAPPath);
 				// The fsmoRoleOwner value is the DN of the owner's settings object, so its parent
 				// is the server object that carries dNSHostName.
 				de = new DirectoryEntry("LDAP://" + (string)de.Properties["fsmoRoleOwner"].Value);
@@ -207,10 +205,9 @@ namespace DalnoVik.Net.ActiveDirectory
 		{
 			get
 			{
-				DirectoryEntry rootDE = new DirectoryEntry("LDAP://rootDSE");
 				// The spaces after commas in this DN must stay as written, since the RID manager
-				// object is addressed under CN=System of the default naming context.
-				DirectoryEntry de = new DirectoryEntry("LDAP://CN=RID Manager$, CN=System," + (string)rootDE.Properties["defaultNamingContext"].Value);
+				// object is addressed under CN=System of this domain's naming context.
+				DirectoryEntry de = new DirectoryEntry("LDAP://CN=RID Manager$, CN=System," + LDAPPath.Substring(7));
 				de = new DirectoryEntry("LDAP://" + (string)de.Properties["fsmoRoleOwner"].Value);
 				string DCname = (string)de.Parent.Properties["dNSHostName"][0];
 				return DCname;
@@ -221,8 +218,7 @@ namespace DalnoVik.Net.ActiveDirectory
 		{
 			get
 			{
-				DirectoryEntry rootDE = new DirectoryEntry("LDAP://rootDSE");
-				DirectoryEntry de = new DirectoryEntry("LDAP://CN=Infrastructure, " + (string)rootDE.Properties["defaultNamingContext"].Value);
+				DirectoryEntry de = new DirectoryEntry("LDAP://CN=Infrastructure, " + LDAPPath.Substring(7));
 				de = new DirectoryEntry("LDAP://" + (string)de.Properties["fsmoRoleOwner"].Value);
 				string DCname = (string)de.Parent.Properties["dNSHostName"][0];
 				return DCname;
@@ -278,10 +274,9 @@ namespace DalnoVik.Net.ActiveDirectory
 					{
 						IntPtr trustPointer = buffer;
 						int MarshalDomainTrusts = Marshal.SizeOf(typeof(DS_DOMAIN_TRUSTS));
-						// With count 0, count - 1 wraps around as uint, but comparing the int
-						// counter with a uint widens both to long, so the result is -1 and the
+						// The counter is compared as strictly below count, so with count 0 the
 						// loop body never runs.
-						for (int cntr = 0; cntr <= count - 1; cntr++)
+						for (int cntr = 0; cntr < count; cntr++)
 						{
 							// A failure on one trust is logged and skipped so the remaining
 							// records are still read.
@@ -705,12 +700,7 @@ namespace DalnoVik.Net.ActiveDirectory
 			ds.PropertiesToLoad.Add("sAMAccountName");
 			ds.PropertiesToLoad.Add("displayName");
 			string compare = name;
-			// A dot ends the match value, so "first.last" is searched only as "first".
-			int dot = compare.IndexOf(".");
-			if (dot > 0)
-			{
-				compare = compare.Substring(0, dot);
-			}
+			// The whole name, dots included, is the match value.
 			compare = EscapeLdapFilterValue(compare);
 			// Exact match on any of the three attributes; with several matches, FindOne returns
 			// only the first.

@@ -28,7 +28,7 @@ namespace DalnoVik.Net.ActiveDirectory
 		NameSamCompatible = 2,
 		NameCanonical = 7,
 		NameFullyQualifiedDNUnescaped = 13,
-		NameDisplay = 6,
+		NameDisplay = 3,
 		NameUniqueID = 5,
 		NameService = 11,
 		NameUnknown2 = 9,

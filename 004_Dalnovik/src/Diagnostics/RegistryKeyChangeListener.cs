@@ -65,8 +65,8 @@ namespace Dalnovik.Diagnostics
                 // applies to the watched key.
                 UIntPtr hKey = registryWrapper.GetKeyHandleForNotification(_hive, _keyPath);
 
-                // Manual reset: once signaled the event stays set until reset, so WaitAny returns
-                // index 1 again on the next loop.
+                // Manual reset: once signaled the event stays set until reset, so it is reset
+                // after each change is handled.
                 var registryChangedEvent = new ManualResetEvent(false);
                 
                 var eventsToWait = new WaitHandle[] {_stopListenForRegistryChangesEvent, registryChangedEvent};
@@ -101,6 +101,7 @@ namespace Dalnovik.Diagnostics
                             break;
 
                         case 1: // registry changed event signaled
+                            registryChangedEvent.Reset();
                             InvokeRegistryKeyValueChanged();
                             break;
                     }
@@ -112,6 +113,7 @@ namespace Dalnovik.Diagnostics
             {
                 var message = string.Format("Unexpected crash while listening for changes in to Log Level.\r\n\r\n{0}\r\n\r\n{1}",
                                             ex.Message, ex.ToString());
+                Tracer.Log(LogLevels.Verbose, "{0}", message);
             }
         }
 

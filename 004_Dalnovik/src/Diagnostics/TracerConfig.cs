@@ -147,7 +147,7 @@ namespace Dalnovik.Diagnostics
 
             if (LogLevel < 2)
             {
-                LogLevel = 0;
+                LogLevel = 2;
             }
         }
 

@@ -139,7 +139,7 @@ namespace Dalnovik.Email
 
             // The output from CreateAlternateViewFromString seems to be encoded as base64. Would have been nicer, if
             // the body could just be changed from quoted-printable to 7-bit. 
-            var plainView = AlternateView.CreateAlternateViewFromString(mailMessage.Body, System.Text.Encoding.ASCII, "text/plain");
+            var plainView = AlternateView.CreateAlternateViewFromString(mailMessage.Body, System.Text.Encoding.ASCII, mailMessage.IsBodyHtml ? "text/html" : "text/plain");
             plainView.TransferEncoding = TransferEncoding.SevenBit;
             mailMessage.AlternateViews.Add(plainView);
             // The body now lives only in the alternate view, so it is cleared to avoid sending it

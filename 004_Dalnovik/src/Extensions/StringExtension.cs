@@ -75,6 +75,10 @@ namespace Dalnovik.Extensions
             var returnString = path;
             var file = Path.GetFileName(path);
             var origPath = Path.GetDirectoryName(path);
+            if (string.IsNullOrEmpty(origPath))
+            {
+                return returnString;
+            }
 
             var path2 = new DirectoryInfo(origPath);
 

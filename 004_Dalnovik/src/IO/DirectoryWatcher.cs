@@ -210,6 +210,7 @@ namespace Dalnovik.Io
 
                 // Close event handle.
                 FindCloseChangeNotification(handles[1].SafeWaitHandle);
+                handles[1].SafeWaitHandle.SetHandleAsInvalid();
             }
             catch (ThreadAbortException e)
             {
@@ -235,7 +236,7 @@ namespace Dalnovik.Io
 
         /// <summary>
         /// This queue is static, so every DirectoryWatcher in the process shares one history of
-        /// file names. Names are stored without their directory.
+        /// file names. Names are stored with their directory.
         /// </summary>
         private static readonly System.Collections.Generic.Queue<string> processedFiles = new System.Collections.Generic.Queue<string>(12);
         /// <summary>
@@ -264,20 +265,29 @@ namespace Dalnovik.Io
                     if (Tracer.Enabled)
                         Tracer.Log("Processing file '{0}'.", directory + findData.fileName);
 
-                    if (processedFiles.Contains(findData.fileName))
+                    string fullName = directory + findData.fileName;
+                    bool seen;
+                    lock (processedFiles)
+                    {
+                        seen = processedFiles.Contains(fullName);
+                        if (!seen)
+                        {
+                            processedFiles.Enqueue(fullName);
+                            // Only the nine most recent names are kept. A tenth new file pushes out
+                            // the oldest, so if that file is still present, the next scan reports it
+                            // again.
+                            while (processedFiles.Count > 9)
+                                processedFiles.Dequeue();
+                        }
+                    }
+
+                    if (seen)
                     {
                         if (Tracer.Enabled)
                             Tracer.Log("Processing file twice.");
                     }
                     else
                     {
-                        processedFiles.Enqueue(findData.fileName);
-                        // Only the nine most recent names are kept. A tenth new file pushes out
-                        // the oldest, so if that file is still present, the next scan reports it
-                        // again.
-                        while (processedFiles.Count > 9)
-                            processedFiles.Dequeue();
-
                         // Beware it is file watcher, directory name contains "\" on the end.
                         dirChangedDelegates(directory + findData.fileName);
 

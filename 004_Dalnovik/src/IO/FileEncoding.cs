@@ -72,7 +72,9 @@ namespace Dalnovik.Io
         public static string CreateTemporaryFile(string content, Encoding encoding, string extension)
         {
             Tracer.LogEntrance(content);
-            string result = Path.GetTempFileName().Replace(".tmp", "." + extension);
+            string tempName = Path.GetTempFileName();
+            string result = tempName.Replace(".tmp", "." + extension);
+            File.Delete(tempName);
             File.WriteAllText(result, content, encoding);
             Tracer.LogExit(result);
             
@@ -138,7 +140,7 @@ namespace Dalnovik.Io
                     Tracer.Log("Read the content of the file");
                 // Reading continues from the current position, so when the BOM was read first the
                 // sample starts at byte 4.
-                File.Read(fileContents, 0, sampleSize);
+                sampleSize = File.Read(fileContents, 0, sampleSize);
                 if (Tracer.Enabled)
                     Tracer.Log("File information read.");
             }
@@ -156,9 +158,8 @@ namespace Dalnovik.Io
                 Tracer.Log("Check to see if this is a Unicode file");
             // Check if it is a Unicode file.  
             lpi = (int)FileEncoding.TextEncodingTypes.UnicodeMask;
-            // The full buffer length is passed, so any bytes past the sample are still zero when
-            // they are tested.
-            iret = IsTextUnicode(fileContents, fileContents.Length, ref lpi);
+            // Only the bytes actually read are passed, so the unread zero bytes are not tested.
+            iret = IsTextUnicode(fileContents, sampleSize, ref lpi);
             if (iret == 1)
             {
                 if (Tracer.Enabled)

@@ -53,7 +53,7 @@ namespace Dalnovik.IO
             {
                 try
                 {
-                    var buffer = new byte[MaxEntry];
+                    var buffer = new byte[MaxEntry * sizeof(char)];
                     // The return count is ignored; the zero-filled buffer is decoded as a whole
                     // and the trailing nulls are removed below.
                     NativeMethods.GetPrivateProfileSectionNames(buffer, MaxEntry, _fileName);
@@ -541,7 +541,7 @@ namespace Dalnovik.IO
             while (size-n == 2)
             {
                 size += MaxEntry;
-                var returnBuffer = new byte[size];
+                var returnBuffer = new byte[size * sizeof(char)];
                 n = NativeMethods.GetPrivateProfileSection(sectionName, returnBuffer, size, _fileName);
             }
             // A section that exists but has no entries returns 0 and so counts as missing here.
@@ -565,7 +565,7 @@ namespace Dalnovik.IO
             while (size-n == 2)
             {
                 size += MaxEntry;
-                returnBuffer = new byte[size];
+                returnBuffer = new byte[size * sizeof(char)];
                 n = NativeMethods.GetPrivateProfileSection(sectionName, returnBuffer, size, _fileName);
             }
 

@@ -588,7 +588,7 @@ namespace Dalnovik.Identity
         public override string ToString()
         {
             // Reading DnsName may query the directory for dNSHostName.
-            return String.IsNullOrEmpty(DnsName.Value) ? _nameSamCompatible.Value : DnsName.Value;
+            return HasDnsName ? DnsName.Value : _nameSamCompatible.Value;
         }
     }
 }

@@ -62,9 +62,9 @@ namespace Dalnovik.Identity
         {
             Tracer.LogEntrance(LogLevels.Verbose, distinguishedName);
             var name = VerifyDn(distinguishedName);
-            // The "DC=" match is case-sensitive. "CN=PC1,OU=X,DC=example,DC=local" gives
+            // The "DC=" match ignores case. "CN=PC1,OU=X,DC=example,DC=local" gives
             // "DC=example,DC=local", and an LDAP path input also gives a plain distinguished name.
-            var result = ExplodedDnToString(GetExplodedDn(name.Value).Where(p => p.StartsWith("DC=")));
+            var result = ExplodedDnToString(GetExplodedDn(name.Value).Where(p => p.StartsWith("DC=", StringComparison.OrdinalIgnoreCase)));
             return Tracer.LogExit(LogLevels.Verbose, result);
         }
 

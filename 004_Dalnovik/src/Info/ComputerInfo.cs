@@ -79,9 +79,9 @@ namespace Dalnovik.Info
             //these numbers can be found at the msdn
             switch(os.dwMajorVersion)
             {
-                // Every major version other than 6 uses this table; a minor version not listed
+                // Major version 5 uses this table; a minor version not listed
                 // leaves the name empty.
-                default:
+                case 5:
                     switch(os.dwMinorVersion)
                     {
                         case 0:

@@ -72,10 +72,10 @@ namespace Dalnovik.Installer
                     string provider = attribute.Provider;
                     MmcSnapInType snapInType = attribute.Type;
                     IEnumerable<string> extendedNodeList = attribute.ExtendedNodeList;
-                    // The assembly's full name is passed as the type argument and written as the
-                    // Type value, not the snap-in class name.
+                    // The snap-in class's assembly-qualified name is passed as the type argument and
+                    // written as the Type value.
                     mmcSnapIns.Add(new MmcSnapIn(applicationBase, assemblyNameString, moduleName, runtimeVersion,
-                        fullName, id, nameString, provider, snapInType, extendedNodeList));
+                        type.AssemblyQualifiedName, id, nameString, provider, snapInType, extendedNodeList));
                 }
             }
 

@@ -116,15 +116,16 @@ namespace Dalnovik.Net.ActiveDirectory
 			List<AdObjectName> securityGroups = new List<AdObjectName>();
 			try
 			{
-				DirectoryEntry rootOUEntry = new DirectoryEntry(LDAPPath);
-				DirectorySearcher searcher = new DirectorySearcher(rootOUEntry);
+				using (DirectoryEntry rootOUEntry = new DirectoryEntry(LDAPPath))
+				using (DirectorySearcher searcher = new DirectorySearcher(rootOUEntry))
+				{
 				// Setting a PageSize turns on paged search, so more results than the server's size
 				// limit are returned.
 				searcher.PageSize = 1000;
 				searcher.Filter = "(objectCategory=group)";
 				// OneLevel lists only groups directly under this container, not nested ones.
 				searcher.SearchScope = SearchScope.OneLevel;
-				SearchResultCollection objects = searcher.FindAll();
+				using (SearchResultCollection objects = searcher.FindAll())
 				foreach (SearchResult result in objects)
 				{
 					string name = "";
@@ -133,6 +134,7 @@ namespace Dalnovik.Net.ActiveDirectory
 
 					AdObjectName objName = new AdObjectName(name, result.Path, RootDomain);
 					securityGroups.Add(objName);
+				}
 				}
 			}
 			catch
@@ -157,9 +159,8 @@ namespace Dalnovik.Net.ActiveDirectory
 				foreach (DirectoryEntry child in de.Children)
 				{
 					// A plain container is included only when its showInAdvancedViewOnly flag
-					// equals the argument; if the flag is missing the cast throws outside the
-					// per-child catch.
-					if (child.SchemaClassName == "organizationalUnit" || (child.SchemaClassName == "container" && (((bool)child.Properties["showInAdvancedViewOnly"][0]) == showAdvancedViewContainers)))
+					// equals the argument; a missing flag counts as false.
+					if (child.SchemaClassName == "organizationalUnit" || (child.SchemaClassName == "container" && (((child.Properties["showInAdvancedViewOnly"].Value as bool?) ?? false) == showAdvancedViewContainers)))
 					{
 						try
 						{
@@ -192,8 +193,9 @@ namespace Dalnovik.Net.ActiveDirectory
 			List<AdObjectName> computers = new List<AdObjectName>();
 			try
 			{
-				DirectoryEntry rootOUEntry = new DirectoryEntry(LDAPPath);
-				DirectorySearcher searcher = new DirectorySearcher(rootOUEntry);
+				using (DirectoryEntry rootOUEntry = new DirectoryEntry(LDAPPath))
+				using (DirectorySearcher searcher = new DirectorySearcher(rootOUEntry))
+				{
 				searcher.PageSize = 1000;
 				searcher.Filter = "(objectCategory=computer)";
 
@@ -206,7 +208,7 @@ namespace Dalnovik.Net.ActiveDirectory
 					searcher.SearchScope = SearchScope.OneLevel;
 				}
 
-				SearchResultCollection objects = searcher.FindAll();
+				using (SearchResultCollection objects = searcher.FindAll())
 				foreach (SearchResult result in objects)
 				{
 					string name = "";
@@ -219,6 +221,7 @@ namespace Dalnovik.Net.ActiveDirectory
 
 					AdObjectName objName = new AdObjectName(name, result.Path, RootDomain);
 					computers.Add(objName);
+				}
 				}
 			}
 			catch
@@ -241,8 +244,9 @@ namespace Dalnovik.Net.ActiveDirectory
 			List<AdObjectName> users = new List<AdObjectName>();
 			try
 			{
-				DirectoryEntry rootOUEntry = new DirectoryEntry(LDAPPath);
-				DirectorySearcher searcher = new DirectorySearcher(rootOUEntry);
+				using (DirectoryEntry rootOUEntry = new DirectoryEntry(LDAPPath))
+				using (DirectorySearcher searcher = new DirectorySearcher(rootOUEntry))
+				{
 				searcher.PageSize = 1000;
 			 	// The bitwise-AND matching rule keeps only users whose userAccountControl includes
 			 	// the 512 flag.
@@ -258,7 +262,7 @@ namespace Dalnovik.Net.ActiveDirectory
 					searcher.SearchScope = SearchScope.OneLevel;
 				}
 
-				SearchResultCollection objects = searcher.FindAll();
+				using (SearchResultCollection objects = searcher.FindAll())
 				foreach (SearchResult result in objects)
 				{
 					// Users without SAMAccountName are left out of the list.
@@ -268,6 +272,7 @@ namespace Dalnovik.Net.ActiveDirectory
 						AdObjectName objName = new AdObjectName(name, result.Path, RootDomain);
 						users.Add(objName);
 					}
+				}
 				}
 			}
 			catch

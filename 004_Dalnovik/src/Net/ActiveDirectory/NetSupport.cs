@@ -259,7 +259,7 @@ namespace Dalnovik.Net.ActiveDirectory {
 
             using (DirectoryEntry rootEntry = new DirectoryEntry("LDAP://RootDSE"))
             {
-                DirectoryEntry en = new DirectoryEntry("LDAP:// " + rootEntry.Properties["defaultNamingContext"].Value);
+                DirectoryEntry en = new DirectoryEntry("LDAP://" + rootEntry.Properties["defaultNamingContext"].Value);
 
                 // first, lets try to locate the "Program Data" container
                 try

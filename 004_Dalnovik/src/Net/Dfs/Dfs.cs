@@ -90,7 +90,7 @@ namespace Dalnovik.Net.Dfs
             // Level 200 returns DFS_INFO_200 entries, which hold only a root name.
             int err = NetDfsEnum(domain,   //Name of domain
                 200,
-                0,
+                -1, // MAX_PREFERRED_LENGTH
                 out uintPtr,
                 ref readEntries,
                 ref resumeHandle

@@ -26,7 +26,7 @@ namespace Dalnovik.Net.Icmp
 
         static Icmp()
         {
-            sentICMPMessages = new Hashtable(500);
+            sentICMPMessages = Hashtable.Synchronized(new Hashtable(500));
             recieverThread = null;
 
             Random r = new Random(Environment.TickCount);
@@ -108,9 +108,10 @@ namespace Dalnovik.Net.Icmp
 
             VerifyUseOfRawSockets();
             VerifyRecieverThread();
-            // Blocks until the receiver has signalled that it is about to listen, so an early
-            // reply is not lost.
-            Icmp.recieverThreadLock.WaitOne();
+            // Waits up to timeOut for the receiver to signal that it is about to listen, so an
+            // early reply is not lost.
+            if (!Icmp.recieverThreadLock.WaitOne(timeOut, false))
+                throw new SocketException(10060);
 
             int elapsedTime = 0;
 			
@@ -123,7 +124,7 @@ namespace Dalnovik.Net.Icmp
                 id = GetNextId();
                 SentICMPMessage theAssociatedMessage = new SentICMPMessage();
                 byte[] sendPacket = CreateIcmpMessagePacket(id, 0, PACKET_SIZE);
-				s.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.ReuseAddress, MAX_TTL-1); //time-to-live = 255
+				s.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.IpTimeToLive, ttl); //time-to-live = ttl
                 s.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.SendTimeout, timeOut);  //send timeout in miliseconds
 
 				//send all data		

@@ -80,7 +80,7 @@ namespace Dalnovik.Net.NamedPipes
             /// <summary>
             /// the pipe is in message mode for both writing and reading
             /// </summary>
-            PIPE_TYPE_READ_MESSAGE_WRITE_MESSAGE = 0x00000004
+            PIPE_TYPE_READ_MESSAGE_WRITE_MESSAGE = 0x00000006
         }
 
         /// <summary>

@@ -668,6 +668,14 @@ namespace Dalnovik.Net.NamedPipes
         /// </summary>
         public void ClosePipe()
         {
+            // The streams own handlePipe and close it, so flush and disconnect while it is open.
+            if (!handlePipe.IsInvalid && !handlePipe.IsClosed)
+            {
+                if (pipeStreamWriter != null)
+                    pipeStreamWriter.Flush();
+                FlushFileBuffers(handlePipe);
+                DisconnectNamedPipe(handlePipe);
+            }
             //If the connection to the pipe exists
             if (pipeStreamWriter != null)
             {
@@ -688,8 +696,6 @@ namespace Dalnovik.Net.NamedPipes
             }
             if (!handlePipe.IsInvalid)
             {
-                FlushFileBuffers(handlePipe);
-                DisconnectNamedPipe(handlePipe);
                 handlePipe.Close();
             }
 

@@ -82,6 +82,7 @@ namespace Dalnovik.Net.WakeOnLan
             IPEndPoint endPoint = new IPEndPoint(subnetBroadcastAddress, port);
             byte[] magicPacket = CreateMagicPacket(macAddress);
             UdpClient client = new UdpClient();
+            client.EnableBroadcast = true;
             client.Send(magicPacket, magicPacket.Length, endPoint);
             client.Close();
             Tracer.LogExit();

@@ -82,6 +82,11 @@ namespace Dalnovik.ProcessExecution
                 IntPtr hProcess,
                 out Int32 lpExitCode);
 
+            [DllImport("kernel32.dll", EntryPoint = "CloseHandle", SetLastError = true, CallingConvention = CallingConvention.Winapi)]
+            [return: MarshalAs(UnmanagedType.Bool)]
+            public static extern Boolean CloseHandle(
+                IntPtr hObject);
+
             public struct ProcessInformation
             {
                 public readonly IntPtr hProcess;
@@ -190,6 +195,7 @@ namespace Dalnovik.ProcessExecution
                 // native call may sit between the failure and this read.
                 throw new Win32Exception(Marshal.GetLastWin32Error());
             }
+            NativeMethods.CloseHandle(pi.hThread);
         
             // Blocks the calling thread. A five-minute timeout passes 300000. TimeSpan.Zero checks
             // once and throws at once if the process is still running.
@@ -198,11 +204,13 @@ namespace Dalnovik.ProcessExecution
             {
                 // The child keeps running after this is thrown. TotalMinutes is fractional, so 90
                 // seconds is reported as 1.5 minutes.
+                NativeMethods.CloseHandle(pi.hProcess);
                 throw new TimeoutException(string.Format("The process did not finish within the {0} minutes time limit.", timeout.TotalMinutes));
             }
 
             int exitCode;
             NativeMethods.GetExitCodeProcess(pi.hProcess, out exitCode);
+            NativeMethods.CloseHandle(pi.hProcess);
             return Tracer.LogExit(exitCode);
         }
 

@@ -223,7 +223,12 @@ namespace Dalnovik.Scheduling
         /// <returns>The hash code</returns>
         public override int GetHashCode()
         {
-            return weekSchedule.GetHashCode();
+            int hash = 0;
+            foreach (TimeSpan ts in weekSchedule)
+            {
+                unchecked { hash += ts.GetHashCode(); }
+            }
+            return hash;
         }
 
         /// <summary>
@@ -236,7 +241,18 @@ namespace Dalnovik.Scheduling
             if (obj == null || GetType() != obj.GetType())
                 return false;
 
-            return (GetHashCode() == obj.GetHashCode());
+            List<TimeSpan> mine = new List<TimeSpan>(weekSchedule);
+            List<TimeSpan> theirs = new List<TimeSpan>(((WeeklyRecurrence)obj).weekSchedule);
+            if (mine.Count != theirs.Count)
+                return false;
+            mine.Sort();
+            theirs.Sort();
+            for (int i = 0; i < mine.Count; i++)
+            {
+                if (mine[i] != theirs[i])
+                    return false;
+            }
+            return true;
         }
 
         /// <summary>

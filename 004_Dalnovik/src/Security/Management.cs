@@ -23,6 +23,7 @@ namespace Dalnovik.Security
                                                       ref LOCALGROUP_INFO_1 buf, ref int parm_err);
 
             public const int NERR_GroupNotFound = 2220;
+            public const int ERROR_NO_SUCH_ALIAS = 1376;
             public const int ERROR_ALIAS_EXISTS = 1379;
 
             [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
@@ -95,7 +96,13 @@ namespace Dalnovik.Security
             int level = 1;
 
             int err = Win32.NetLocalGroupGetInfo(computerName, groupName, level, out bufptr);
-            bool result = (err != Win32.NERR_GroupNotFound);
+            if (err != 0 && err != Win32.NERR_GroupNotFound && err != Win32.ERROR_NO_SUCH_ALIAS)
+            {
+                Win32Exception e = new Win32Exception(err);
+                Tracer.LogExit(e);
+                throw e;
+            }
+            bool result = (err == 0);
             return Tracer.LogExit(result);
         }
 

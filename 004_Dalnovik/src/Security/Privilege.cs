@@ -235,7 +235,7 @@ namespace Dalnovik.Security
             {
                 //
                 // Allocate memory
-                ptrTokenInformation = Marshal.AllocHGlobal((int)tokenLength);
+                ptrTokenInformation = Marshal.AllocHGlobal(Math.Max((int)tokenLength, Marshal.SizeOf(typeof(Win32.TOKEN_PRIVILEGES))));
 
                 //
                 // Read token information
@@ -337,6 +337,11 @@ namespace Dalnovik.Security
                     Tracer.Log("En error occurred when adjusting the token privilegies, error code is {0}", errorCode);
                 }
                 throw new Win32Exception(errorCode);
+            }
+            else if (Marshal.GetLastWin32Error() == 1300)
+            {
+                // ERROR_NOT_ALL_ASSIGNED: the token does not hold the privilege.
+                throw new Win32Exception(1300);
             }
         }
     }

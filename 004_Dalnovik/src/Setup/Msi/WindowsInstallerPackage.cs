@@ -141,6 +141,8 @@ namespace Dalnovik.Setup.Msi
                 throw new Win32Exception(result);
             }
 
+            try
+            {
             // Get the size of the summary property
             result = NativeWindowsInstaller.MsiSummaryInfoGetProperty(msiHandle, 7, out valueType, out propertyCount, out fileTime, null, ref bufferSize);
 
@@ -187,6 +189,11 @@ namespace Dalnovik.Setup.Msi
 
             Tracer.LogExit();
             return platformName;
+            }
+            finally
+            {
+                NativeWindowsInstaller.MsiCloseHandle(msiHandle);
+            }
         }
 
         /// <summary>
@@ -457,9 +464,16 @@ namespace Dalnovik.Setup.Msi
                     }
 
                     // ignore errors here, let the original function always work
-                    if(handler != null)
+                    try
                     {
                         NativeWindowsInstaller.MsiSetExternalUI(handler, MsiInstallLogMode.None, IntPtr.Zero);
+                    }
+                    catch
+                    {
+                        if(Tracer.Enabled)
+                        {
+                            Tracer.Log("Could not revert the callback to the original callback.");
+                        }
                     }
 
                     // The native side keeps only a function pointer to thisHandler. KeepAlive
@@ -753,10 +767,7 @@ namespace Dalnovik.Setup.Msi
                     try
                     {
                         // ignore errors here, let the original function always work
-                        if(handler != null)
-                        {
-                            NativeWindowsInstaller.MsiSetExternalUI(handler, MsiInstallLogMode.None, IntPtr.Zero);
-                        }
+                        NativeWindowsInstaller.MsiSetExternalUI(handler, MsiInstallLogMode.None, IntPtr.Zero);
                         // Holds the delegate reachable until the previous handler is restored, as
                         // in AdvertiseWithScript.
                         GC.KeepAlive(thisHandler);

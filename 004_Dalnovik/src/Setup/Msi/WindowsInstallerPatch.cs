@@ -120,6 +120,7 @@ namespace Dalnovik.Setup.Msi
 		NativeWindowsInstaller.MsiSetInternalUI(userInterfaceLevel, ref parentWindow);
 
 		NativeWindowsInstaller.MsiInstallUiHandler priorMsiUiToken = null;
+		bool msiUiHandlerRegistered = false;
 		// The delegate is kept in a local and passed to GC.KeepAlive in the finally block, so
 		// native code can still call it while the removal runs.
 		NativeWindowsInstaller.MsiInstallUiHandler msiUiHandler = new NativeWindowsInstaller.MsiInstallUiHandler(OnExternalUi);
@@ -131,6 +132,7 @@ namespace Dalnovik.Setup.Msi
 			// Only error and fatal-exit messages are routed to OnExternalUi. If registration
 			// fails, the removal still runs and errors surface only as codes.
 			priorMsiUiToken = NativeWindowsInstaller.MsiSetExternalUI(msiUiHandler, MsiInstallLogMode.FatalExit | MsiInstallLogMode.Error, IntPtr.Zero);
+			msiUiHandlerRegistered = true;
 
 			if(Tracer.Enabled)
 			  Tracer.Log("Windows Installer messages will be intercepted");
@@ -178,8 +180,8 @@ namespace Dalnovik.Setup.Msi
 		}
 		finally
 		{
-		  // The previous handler is put back only if registration succeeded and returned one.
-		  if(priorMsiUiToken != null)
+		  // The previous handler, or none, is put back only if registration succeeded.
+		  if(msiUiHandlerRegistered)
 		    NativeWindowsInstaller.MsiSetExternalUI(priorMsiUiToken, MsiInstallLogMode.None, IntPtr.Zero);
 
 		  GC.KeepAlive(msiUiHandler);

@@ -341,6 +341,7 @@ namespace Dalnovik.Setup.Msi
 		NativeWindowsInstaller.MsiSetInternalUI(userInterfaceLevel, ref parentWindow);
 
 		NativeWindowsInstaller.MsiInstallUiHandler priorMsiUiToken = null;
+		bool externalUiSet = false;
 		// The handler is a field-holding delegate. It is kept alive until the external UI is
 		// restored in the finally block below.
 		NativeWindowsInstaller.MsiInstallUiHandler msiUiHandler = new NativeWindowsInstaller.MsiInstallUiHandler(OnExternalUi);
@@ -350,6 +351,7 @@ namespace Dalnovik.Setup.Msi
 		  try
 		  {
 			priorMsiUiToken = NativeWindowsInstaller.MsiSetExternalUI(msiUiHandler, MsiInstallLogMode.FatalExit | MsiInstallLogMode.Error, IntPtr.Zero);
+			externalUiSet = true;
 				
 			if(Tracer.Enabled)
 			  Tracer.Log("Windows Installer messages will be intercepted");
@@ -390,7 +392,7 @@ namespace Dalnovik.Setup.Msi
 		}
 		finally
 		{
-		  if(priorMsiUiToken != null)
+		  if(externalUiSet)
 		    NativeWindowsInstaller.MsiSetExternalUI(priorMsiUiToken, MsiInstallLogMode.None, IntPtr.Zero);
 
 		  GC.KeepAlive(msiUiHandler);

@@ -683,6 +683,7 @@ namespace Dalnovik.Setup.Msi
                     ((error = NativeWindowsInstaller.MsiEnumPatches(productGuid, index++, szProductCode, script, ref scriptLength)) ==
                      NativeWindowsInstaller.ERROR_SUCCESS) || error == NativeWindowsInstaller.ERROR_MORE_DATA)
                 {
+                    scriptLength = script.Capacity;
                     guids.Add(szProductCode.ToString());
                     if (Tracer.Enabled) Tracer.Log("Found patch " + szProductCode);
                     szProductCode = new StringBuilder(39);

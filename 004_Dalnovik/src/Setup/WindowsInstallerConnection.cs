@@ -58,6 +58,7 @@ namespace Dalnovik.Setup
             if (Database != null && !Database.IsInvalid)
             {
                 Database.Dispose();
+                Database = null;
             }
         }
 

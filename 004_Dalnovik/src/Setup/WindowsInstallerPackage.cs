@@ -352,6 +352,7 @@ namespace Dalnovik.Setup
                     }
 
                     NativeWindowsInstaller.MsiInstallUiHandler previousUiHandlerCallback = null;
+                    bool uiHandlerSet = false;
 
                     // See if we can get status, if we can't no biggie, just move on with the installation
                     NativeWindowsInstaller.MsiInstallUiHandler currentInstallUiHandlerCallback = this.OnExternalUi;
@@ -370,6 +371,7 @@ namespace Dalnovik.Setup
                             // text can be captured.
                             previousUiHandlerCallback = NativeWindowsInstaller.MsiSetExternalUI(
                                 currentInstallUiHandlerCallback, MsiInstallLogMode.FatalExit | MsiInstallLogMode.Error, IntPtr.Zero);
+                            uiHandlerSet = true;
 
                             if (Tracer.Enabled)
                             {
@@ -431,9 +433,9 @@ namespace Dalnovik.Setup
                             Tracer.Log("Reset to the previous UI handler");
                         }
 
-                        // The previous handler is restored only when one was returned; when none
-                        // was registered before, this handler stays registered after the call.
-                        if (previousUiHandlerCallback != null)
+                        // The previous handler, or none if none was registered before, is
+                        // restored whenever this handler was registered.
+                        if (uiHandlerSet)
                         {
                             NativeWindowsInstaller.MsiSetExternalUI(previousUiHandlerCallback, MsiInstallLogMode.None, IntPtr.Zero);
                         }
@@ -698,6 +700,7 @@ namespace Dalnovik.Setup
                 }
 
                 NativeWindowsInstaller.MsiInstallUiHandler previousUiHandlerCallback = null;
+                bool uiHandlerSet = false;
 
                 if (Tracer.Enabled)
                 {
@@ -718,6 +721,7 @@ namespace Dalnovik.Setup
                     try
                     {
                         previousUiHandlerCallback = NativeWindowsInstaller.MsiSetExternalUI(currentUiHandlerCallback, MsiInstallLogMode.FatalExit | MsiInstallLogMode.Error, IntPtr.Zero);
+                        uiHandlerSet = true;
                         if (Tracer.Enabled)
                         {
                             Tracer.Log("Windows Installer messages will be intercepted");
@@ -784,7 +788,7 @@ namespace Dalnovik.Setup
                     try
                     {
                         // Reset to the previous UI handler
-                        if (previousUiHandlerCallback != null)
+                        if (uiHandlerSet)
                         {
                             // Restoring with MsiInstallLogMode.None still reinstates the earlier
                             // callback. Errors here are swallowed so they cannot hide the install

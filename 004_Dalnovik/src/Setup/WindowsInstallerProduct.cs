@@ -1175,9 +1175,13 @@ namespace Dalnovik.Setup
                     // revert
                     if (previousExternalUserInterface != null)
                     {
-                        // The previous handler is restored only if one was returned. If none was
-                        // set before, this handler stays registered after the operation.
+                        // The previous handler is restored if one was returned. If none was set
+                        // before, this handler is cleared in the else branch.
                         NativeWindowsInstaller.MsiSetExternalUI(previousExternalUserInterface, MsiInstallLogMode.None, IntPtr.Zero);
+                    }
+                    else
+                    {
+                        NativeWindowsInstaller.MsiSetExternalUI(null, MsiInstallLogMode.None, IntPtr.Zero);
                     }
                     // prevent premature garbage collection
                     GC.KeepAlive(newInstallUIHandler);
@@ -1343,6 +1347,10 @@ namespace Dalnovik.Setup
                     {
                         NativeWindowsInstaller.MsiSetExternalUI(previousExternalUserInterface, MsiInstallLogMode.None, IntPtr.Zero);
                     }
+                    else
+                    {
+                        NativeWindowsInstaller.MsiSetExternalUI(null, MsiInstallLogMode.None, IntPtr.Zero);
+                    }
                     // prevent premature garbage collection
                     GC.KeepAlive(newInstallUIHandler);
                 }
@@ -1354,9 +1362,8 @@ namespace Dalnovik.Setup
                 switch (result)
                 {
                     case (int)SystemCodes.ERROR_SUCCESS:
-                    // Unknown product counts as success here as well, so the call returns normally
-                    // for a product code that is not registered.
-                    case (int)SystemCodes.ERROR_UNKNOWN_PRODUCT:
+                    // Unknown product is not counted as success here; it falls to the default
+                    // branch and throws.
                         if (Tracer.Enabled)
                         {
                             Tracer.Log("Uninstallation succeeded.");
@@ -1549,6 +1556,10 @@ namespace Dalnovik.Setup
                     if (previousExternalUserInterface != null)
                     {
                         NativeWindowsInstaller.MsiSetExternalUI(previousExternalUserInterface, MsiInstallLogMode.None, IntPtr.Zero);
+                    }
+                    else
+                    {
+                        NativeWindowsInstaller.MsiSetExternalUI(null, MsiInstallLogMode.None, IntPtr.Zero);
                     }
                     // prevent premature garbage collection
                     GC.KeepAlive(newInstallUIHandler);
@@ -1806,9 +1817,9 @@ namespace Dalnovik.Setup
                 case (int)SystemCodes.ERROR_SUCCESS:
                     installed = true;
                     break;
-                // ERROR_UNKNOWN_PROPERTY means not installed here. ERROR_UNKNOWN_PRODUCT falls to
-                // the default branch and throws.
+                // ERROR_UNKNOWN_PROPERTY and ERROR_UNKNOWN_PRODUCT mean not installed here.
                 case (int)SystemCodes.ERROR_UNKNOWN_PROPERTY:
+                case (int)SystemCodes.ERROR_UNKNOWN_PRODUCT:
                     installed = false;
                         break;
 
@@ -1983,6 +1994,10 @@ namespace Dalnovik.Setup
                     if (previousExternalUserInterface != null)
                     {
                         NativeWindowsInstaller.MsiSetExternalUI(previousExternalUserInterface, MsiInstallLogMode.None, IntPtr.Zero);
+                    }
+                    else
+                    {
+                        NativeWindowsInstaller.MsiSetExternalUI(null, MsiInstallLogMode.None, IntPtr.Zero);
                     }
                     // prevent premature garbage collection
                     GC.KeepAlive(newInstallUIHandler);

@@ -36,6 +36,8 @@ namespace Dalnovik.Threading
 			Tracer.LogEntrance();
 
 			// local clean up
+			if (_pollingThread != null && _pollingThread.IsAlive)
+				Stop();
 			_checkQueueEvent.Close();
 			_stopEvent.Close();
 
@@ -96,7 +98,7 @@ namespace Dalnovik.Threading
 					//empty queue before returning
 					while (_queue.Count > 0)
 					{
-						Consume(_queue.Dequeue());
+						Consume(Dequeue());
 					}
 					return;
 				}

@@ -68,7 +68,7 @@ namespace Dalnovik.UserProfiles
 			get
 			{
 				// The key is created once and cached, so every call returns the same instance
-				// until the finalizer closes it.
+				// until the profile is unloaded.
 				if (_hProfile != IntPtr.Zero)
 					return _hkcuRegistryKey ?? (_hkcuRegistryKey = RegistryKey.FromHandle(new Microsoft.Win32.SafeHandles.SafeRegistryHandle(_hProfile, false)));
 				else
@@ -294,6 +294,12 @@ namespace Dalnovik.UserProfiles
 
 			if (_hProfile != IntPtr.Zero)
 			{
+				if (_hkcuRegistryKey != null)
+				{
+					_hkcuRegistryKey.Close();
+					_hkcuRegistryKey = null;
+				}
+
 				var result = NativeMethods.UnloadUserProfile(GetUserToken(), _hProfile);
 				if (result == 0)
 				{

@@ -864,9 +864,10 @@ namespace DalnoVik.AducExtension
 			var argumentsText = new StringBuilder();
 
 			var arguments = new List<string>();
-			// GetCommandLineArgs includes the program path as its first element, so that path is
-			// passed on as the first argument as well.
+			// GetCommandLineArgs includes the program path as its first element, so that element
+			// is dropped and only the real arguments are passed on.
 			arguments.AddRange(Environment.GetCommandLineArgs());
+			arguments.RemoveAt(0);
 			arguments.Remove("-32");
 			arguments.Add("-64");
 

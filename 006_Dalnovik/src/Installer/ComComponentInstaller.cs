@@ -23,7 +23,7 @@ namespace Dalnovik.Installer
             // Only the simple name is stored, and it is written as the Assembly value.
             String assemblyLongName = assemblyName.Name;
             string assemblyFullPath = assembly.Location;
-            string assemblyRuntimeVersion = Environment.Version.ToString();
+            string assemblyRuntimeVersion = "v" + Environment.Version.ToString(3);
             string assemblyVersion = assemblyName.Version.ToString();
             foreach (Type tempType in assembly.GetTypes())
             {

@@ -126,10 +126,10 @@ namespace Dalnovik.Installer
             // A null list writes no categories; an empty list only writes the log line.
             if (_categories != null)
             {
-                // Category keys are created under InprocServer32\Implemented Categories, not
-                // directly under the CLSID key; each category is an empty key named by its braced
+                // Category keys are created under Implemented Categories directly under the
+                // CLSID key; each category is an empty key named by its braced
                 // GUID.
-                using (RegistryKey implementedCategoriesKey = clsIdRoot.CreateSubKey(Path.Combine(inProcServerPath, @"Implemented Categories")))
+                using (RegistryKey implementedCategoriesKey = clsIdRoot.CreateSubKey(Path.Combine(rootPath, @"Implemented Categories")))
                 {
                     foreach (string category in _categories)
                     {

@@ -68,8 +68,8 @@ namespace Dalnovik.Installer
             string dllName = assemblyName.Name;
             string moduleName = System.IO.Path.GetFileName(assembly.Location);
             string runtimeVersion = assembly.ImageRuntimeVersion;
-            // The full display name of the assembly is passed as the "Type" registry value, not
-            // the class name.
+            // The full display name of the assembly; the "Type" registry value uses the class's
+            // assembly-qualified name instead.
             string assemblyFullName = assembly.FullName;
 
             // GetTypes throws ReflectionTypeLoadException when any type fails to load, which
@@ -84,7 +84,7 @@ namespace Dalnovik.Installer
                     string provider = attribute.Provider;
                     MmcSnapInType mmcSnapInType = attribute.Type;
                     IEnumerable<string> extendedNodes = attribute.ExtendedNodeList;
-                    snapIns.Add(new MmcSnapIn(applicationBase, dllName, moduleName, runtimeVersion, assemblyFullName, id, name, provider, mmcSnapInType, extendedNodes));
+                    snapIns.Add(new MmcSnapIn(applicationBase, dllName, moduleName, runtimeVersion, type.AssemblyQualifiedName, id, name, provider, mmcSnapInType, extendedNodes));
                 }
             }
             return snapIns;

@@ -47,6 +47,10 @@ namespace Dalnovik.Adx
 
             // FindOne returns only the first match.
             var computerSearchResult = searcher.FindOne();
+            if (computerSearchResult == null)
+            {
+                throw new ArgumentException(string.Format(CultureInfo.InvariantCulture, "No computer matching '{0}' was found in the directory.", computerName), "computerName");
+            }
             SetProperties(computerSearchResult);
         }
 

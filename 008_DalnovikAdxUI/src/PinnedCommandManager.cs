@@ -92,22 +92,30 @@ namespace Dalnovik.Adx.UI
             string commandLine = String.Format(CultureInfo.InvariantCulture, "{0} | {1}", command.Target.GetPowerShellCommandLine(), command.CommandInstance.PowerShellCommandLine);
             bool supportsMultipleSelection = command.CommandInstance.CommandDefinition.SupportsMultipleSelection;
 
-            // A new command gets a fresh Guid. An edited one keeps its Id and is first removed
-            // from both hives, so changing AllUsers moves it.
-            if (command.IsNew)
+            // A new command gets a fresh Guid. An edited one keeps its Id; it is removed from the
+            // target hive before the write and from the other hive after it, so changing AllUsers moves it.
+            bool isNew = command.IsNew;
+            RegistryHive targetHive = command.AllUsers ? RegistryHive.LocalMachine : RegistryHive.CurrentUser;
+            RegistryHive otherHive = command.AllUsers ? RegistryHive.CurrentUser : RegistryHive.LocalMachine;
+            if (isNew)
             {
                 // Save a new PinnedCommand
                 command.Id = Guid.NewGuid();
             }
             else
             {
-                // Editing, delete the old pinned command.
-                DeletePinnedCommand(command, registryRoot);
+                // Editing, delete the old pinned command from the target hive.
+                DeletePinnedCommand(command.Id.ToString(), registryRoot, targetHive);
             }
 
             string id = command.Id.ToString();
 
             SavePinnedCommand(command, registryRoot, id, commandName, commandLine, supportsMultipleSelection);
+
+            if (!isNew)
+            {
+                DeletePinnedCommand(id, registryRoot, otherHive);
+            }
         }
 
         

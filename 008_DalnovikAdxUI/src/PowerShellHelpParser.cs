@@ -109,16 +109,18 @@ namespace Dalnovik.Adx.UI
                 // The first maml:description after the name is skipped on purpose; the cmdlet text
                 // is taken from the paragraphs of the second one.
                 commandReader.ReadToFollowing("description", MamlNamespace);
-                commandReader.ReadToFollowing("description", MamlNamespace);
-                commandReader.ReadToFollowing("para", MamlNamespace);
-                do
+                if (commandReader.ReadToFollowing("description", MamlNamespace)
+                    && commandReader.ReadToDescendant("para", MamlNamespace))
                 {
-                    // Paragraphs are separated by a blank line. The final Trim drops the trailing
-                    // one.
-                    descriptionBuilder.AppendLine(commandReader.ReadElementString("para", MamlNamespace).Trim());
-                    descriptionBuilder.AppendLine();
+                    do
+                    {
+                        // Paragraphs are separated by a blank line. The final Trim drops the trailing
+                        // one.
+                        descriptionBuilder.AppendLine(commandReader.ReadElementString("para", MamlNamespace).Trim());
+                        descriptionBuilder.AppendLine();
+                    }
+                    while (commandReader.ReadToNextSibling("para", MamlNamespace));
                 }
-                while (commandReader.ReadToNextSibling("para", MamlNamespace));
                 string decription = descriptionBuilder.ToString().Trim();
 
                 var info = new CmdletHelpInfo(decription);
@@ -142,12 +144,14 @@ namespace Dalnovik.Adx.UI
         {
             using (var parameterReader = reader.ReadSubtree())
             {
-                parameterReader.ReadToDescendant("parameter", CommandNamespace);
-                do
+                if (parameterReader.ReadToDescendant("parameter", CommandNamespace))
                 {
-                    ReadParameter(parameterReader, info);
+                    do
+                    {
+                        ReadParameter(parameterReader, info);
+                    }
+                    while (parameterReader.ReadToNextSibling("parameter", CommandNamespace));
                 }
-                while (parameterReader.ReadToNextSibling("parameter", CommandNamespace));
             }
         }
 

@@ -232,7 +232,10 @@ namespace Dalnovik.Adx.UI
                 }
 
                 // Removes the ", " left after the last name.
-                displayNameBuilder.Length -= 2;
+                if (displayNameBuilder.Length >= 2)
+                {
+                    displayNameBuilder.Length -= 2;
+                }
 
                 if (this._targetDirectoryEntries.Length > 8)
                 {
@@ -379,7 +382,7 @@ namespace Dalnovik.Adx.UI
             // The list is rebuilt from every entry and appended in order. A computer reached
             // through two entries appears twice.
             this._targetComputers = new List<ADComputer>();
-            foreach (var directoryEntry in this._targetDirectoryEntries)
+            foreach (var directoryEntry in this._targetDirectoryEntries ?? Enumerable.Empty<DirectoryEntry>())
             {
                 this._targetComputers.AddRange(
                     GetCaltafenADComputerCommand.GetComputersFromDirectoryEntry(

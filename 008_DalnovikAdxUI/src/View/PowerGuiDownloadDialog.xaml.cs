@@ -73,7 +73,16 @@ namespace Dalnovik.Adx.UI.View
         /// </summary>
         private void StartGetPowerGuiLink()
         {
-            this.client.DownloadDataAsync(this.productInfoUrl);
+            var context = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(null);
+            try
+            {
+                this.client.DownloadDataAsync(this.productInfoUrl);
+            }
+            finally
+            {
+                SynchronizationContext.SetSynchronizationContext(context);
+            }
         }
 
         private void OnDownloadCompleted(object sender, DownloadDataCompletedEventArgs e)

@@ -19,9 +19,13 @@ namespace Dalnovik.DatabaseInstaller
         {
             _database = database;
             _allUpdateScripts = _database.GetScriptsFromResource("Update.", false);
-            // An ordinal name sort gives version order only when the version numbers have equal
-            // width. A five-digit version sorts before "9999".
-            _allUpdateScripts.Sort();
+            // Sort by the numeric from-version, then the numeric to-version, so that version
+            // numbers of different width are ordered by value.
+            _allUpdateScripts.Sort((a, b) =>
+            {
+                var byFrom = GetUpdateFromVersion(a.FullName).CompareTo(GetUpdateFromVersion(b.FullName));
+                return byFrom != 0 ? byFrom : GetUpdateToVersion(a.FullName).CompareTo(GetUpdateToVersion(b.FullName));
+            });
         }
 
         /// <summary>

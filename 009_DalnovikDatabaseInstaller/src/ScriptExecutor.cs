@@ -48,8 +48,13 @@ namespace Dalnovik.DatabaseInstaller
                     }
                 }
 
-                // If a pass runs nothing, the same list comes back unchanged and the recursion
-                // never ends. A missing or circular dependency therefore overflows the stack.
+                // If a pass runs nothing, the remaining scripts have a missing or circular
+                // dependency and can never run.
+                if (remainingScripts.Count == scripts.Count)
+                {
+                    throw new InvalidOperationException("The remaining scripts have a missing or circular dependency.");
+                }
+
                 ExecuteScripts(remainingScripts, database, executedScripts, progressManager);
             }
 

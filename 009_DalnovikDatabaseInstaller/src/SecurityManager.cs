@@ -306,7 +306,7 @@ namespace Dalnovik.DatabaseInstaller
 				CreateDatabaseUser(database.SqlDatabase, securityGroup.SqlUserName, flatName);
 
 				//... and role for read access and mapping to sql user
-				CreateDatabaseRole(database.SqlDatabase, securityGroup.RoleName, securityGroup.SqlUserName);
+				CreateDatabaseRole(database.SqlDatabase, securityGroup.RoleName, flatName);
 			}
 
 			Tracer.LogExit();
@@ -541,7 +541,7 @@ namespace Dalnovik.DatabaseInstaller
 		{
 			Tracer.LogEntrance(database, roleName, member);
 
-			var role = new DatabaseRole(database, roleName);
+			var role = database.Roles.Contains(roleName) ? database.Roles[roleName] : new DatabaseRole(database, roleName);
 
 			if (!database.Roles.Contains(roleName))
 			{

@@ -79,6 +79,7 @@ namespace Dalnovik.Net
             byte[] packet = CreateMagicPacket(macAddress);
 
             UdpClient client = new UdpClient();
+            client.EnableBroadcast = true;
             client.Send(packet, packet.Length, ipEndPoint);
             client.Close();
 

@@ -177,6 +177,11 @@ namespace Dalnovik.GroupPolicy
             // The second argument 0 keeps the "CN=" style type prefixes, which callers depend on.
             var addr = NativeMethods.LdapExplodeDn(value, 0);
 
+            if (addr == IntPtr.Zero)
+            {
+                return values;
+            }
+
             try
             {
                 var i = 0;

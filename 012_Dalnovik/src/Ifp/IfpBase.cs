@@ -67,6 +67,11 @@ namespace Dalnovik.Ifp
       string ext = xmlDoc.SelectSingleNode("//Extension").InnerText;
       string sender = xmlDoc.SelectSingleNode("//Sender").InnerText;
 
+      if (id.IndexOfAny(new char[] { '\\', '/' }) >= 0 || ext.IndexOfAny(new char[] { '\\', '/' }) >= 0 || ext == ".." || ext == ".")
+      {
+        throw new ArgumentException("Package id or extension is not a valid name");
+      }
+
       string serverDirectory = string.Format(@"\\{0}\{1}\{2}", destination, IfpShare, ext);
 
       if (!Directory.Exists(serverDirectory))
@@ -74,8 +79,8 @@ namespace Dalnovik.Ifp
         throw new DirectoryNotFoundException("Network path not found (" + serverDirectory.ToUpper() + ")");
       }
 
-      // Backslash (\) is not allowed in a filename, convert it into an at sign (@)
-      sender = sender.Replace(@"\", "@");
+      // Backslash (\) and slash (/) are not allowed in a filename, convert them into an at sign (@)
+      sender = sender.Replace(@"\", "@").Replace("/", "@");
 
       string filename = string.Format(@"{0}\{1} {2}", serverDirectory, sender, id);
       xmlDoc.Save(filename);

@@ -377,7 +377,7 @@ namespace Dalnovik.Ifp
         }
         catch (Win32Exception e)
         {
-          if (e.ErrorCode != 0 && e.ErrorCode != 2118)
+          if (e.NativeErrorCode != 0 && e.NativeErrorCode != 2118)
           {
             throw new Exception(string.Format(CultureInfo.InvariantCulture, "Failed to share {0} as {1} ({2})", directoryName, shareName, e.ErrorCode));
           }

@@ -18,12 +18,6 @@ namespace Dalnovik.RemoteAdmin.Command
     public class InvokeCaltafenCommandCommand : RemoteAdminPingableCommand
     {
         /// <summary>
-        /// Filled on the first read of FixedArguments and then reused for every computer in the
-        /// run.
-        /// </summary>
-        private string fixedArguments = null;
-
-        /// <summary>
         /// Full path (UNC or drive letter+path) of command to execute
         /// </summary>
         [Parameter(Mandatory = true)]
@@ -49,24 +43,17 @@ namespace Dalnovik.RemoteAdmin.Command
             get { return 50; }
         }
 
-        private string FixedArguments
+        private string FixArguments(ADComputer computer)
         {
-            get {
-                // Null Arguments stay null. A null cache is recomputed on every read, which gives
-                // the same null.
-                if (fixedArguments == null)
-                    fixedArguments = (this.Arguments == null) ? null : Arguments.Replace("%1%", "Computer.Name");
-
-                return fixedArguments;
-            }
+            return (this.Arguments == null) ? null : Arguments.Replace("%1%", computer.Name);
         }
 
         /// <summary>
-        /// Each computer gets its own executor, but the argument text is the same for every target.
+        /// Each computer gets its own executor, with %1% in the arguments replaced by that computer's name.
         /// </summary>
         protected override CommandExecutor GetCommandExecutor(ADComputer computer, IThreadedCmdletOutput cmdletOutput)
         {
-            return new InvokeCommandCommandExecutor(cmdletOutput, computer, NoPing, PingTimeout, PassThru, Command, FixedArguments);
+            return new InvokeCommandCommandExecutor(cmdletOutput, computer, NoPing, PingTimeout, PassThru, Command, FixArguments(computer));
         }
 
         /// <summary>
@@ -80,8 +67,8 @@ namespace Dalnovik.RemoteAdmin.Command
         /// </summary>
         protected override string GetProcessAction(ADComputer computer)
         {
-            // FixedArguments may be null, which formats as empty text.
-            return string.Format(CultureInfo.InvariantCulture, "InvokeCommand {0} {1}", Command, FixedArguments);
+            // The arguments may be null, which formats as empty text.
+            return string.Format(CultureInfo.InvariantCulture, "InvokeCommand {0} {1}", Command, FixArguments(computer));
         }
 
         #region Internal class InvokeCommandCommandExecutor
@@ -141,18 +128,19 @@ namespace Dalnovik.RemoteAdmin.Command
                 Process proc = Process.Start(startInfo);
                 try
                 {
+                    string stdErr = proc.StandardError.ReadToEnd();
                     // Blocks this executor until the process ends. There is no timeout.
                     proc.WaitForExit();
 
-                    // Only exit code 0 counts as success. Standard error is read only for a
-                    // nonzero code.
+                    // Only exit code 0 counts as success. Standard error is read before waiting and
+                    // reported only for a nonzero code.
                     if (proc.ExitCode == 0)
                     {
                         WriteUISuccess(null);
                     }
                     else
                     {
-                        string error = GetErrorMessage(command, proc);
+                        string error = GetErrorMessage(command, proc, stdErr);
                         WriteComputerError(new ProcessExecutionException(error), "InvokeCommandErrorExitCode",
                                            System.Management.Automation.ErrorCategory.FromStdErr);
                     }
@@ -166,10 +154,9 @@ namespace Dalnovik.RemoteAdmin.Command
                 Tracer.LogExit();
             }
 
-            private static string GetErrorMessage(string commandLine, Process proc)
+            private static string GetErrorMessage(string commandLine, Process proc, string error)
             {
                 // Empty error output is left out. Example: "C:\t\a.exe failed with exit code 5".
-                string error = proc.StandardError.ReadToEnd();
                 if (!string.IsNullOrEmpty(error))
                 {
                     return string.Format(CultureInfo.InvariantCulture, "{0} failed with exit code {1}: {2}", commandLine, proc.ExitCode, error);

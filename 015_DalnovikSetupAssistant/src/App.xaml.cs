@@ -51,15 +51,16 @@ namespace Dalnovik.SetupAssistant
       {
         RunGuiAssistant(this._products, this._settings);
       }
-      else if (args.Length == 2)
+      else
       {
-        // A lone /loglevel switch still means GUI mode; any other single argument is taken as an
+        // /loglevel switches alone still mean GUI mode; the first other argument is taken as an
         // answer file path.
-        if (args[1].StartsWith("/loglevel:", StringComparison.InvariantCultureIgnoreCase))
+        var answerFile = args.Skip(1).FirstOrDefault(arg => !arg.StartsWith("/loglevel:", StringComparison.InvariantCultureIgnoreCase));
+        if (answerFile == null)
           RunGuiAssistant(this._products, this._settings);
         else
         {
-          RunAutomatedAssistant(args[1], this._products);
+          RunAutomatedAssistant(answerFile, this._products);
         }
       }
     }

@@ -48,6 +48,11 @@ namespace Dalnovik.SetupAssistant.Extensions
             string abbreviatedPath = path;
             string fileName = Path.GetFileName(path);
             string dirPath = Path.GetDirectoryName(path);
+            if (string.IsNullOrEmpty(dirPath))
+            {
+                return path;
+            }
+
             DirectoryInfo dir = new DirectoryInfo(dirPath);
             // Paths no longer than length come back unchanged. With a short limit,
             // "C:\a\b\c\f.txt" becomes "C:\..\c\f.txt".

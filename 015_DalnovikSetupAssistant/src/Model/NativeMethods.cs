@@ -146,8 +146,8 @@ namespace Dalnovik.SetupAssistant.Model
          {
             get
             {
-               // A zero pointer means no SID; the SID check reads the pointer as 32 bits.
-               if (DomainSid.ToInt32() > 0)
+               // A zero pointer means no SID; the SID check compares the full pointer.
+               if (DomainSid != IntPtr.Zero)
                {
                   string sidValue;
                   IntPtr pSid;

@@ -602,6 +602,7 @@ namespace Dalnovik.SetupAssistant.Steps
 			{
 				// The dialog gets no owner because this runs off the UI thread.
 				ErrorDialog.DisplayError(null, exception, "An error occured when verifying the '" + HeaderText + "' step.");
+				StepState = StepState.Error;
 			}
 		}
 
@@ -622,7 +623,7 @@ namespace Dalnovik.SetupAssistant.Steps
 			}
 			else
 			{
-				MessageBox.Show(this, string.Format(CultureInfo.InvariantCulture, "Could not find the help file '{0}'.", AbsoluteReadMoreUrl), "Help file not found", MessageBoxButtons.OK, MessageBoxIcon.Error, MessageBoxDefaultButton.Button1, MessageBoxOptions.DefaultDesktopOnly);
+				MessageBox.Show(this, string.Format(CultureInfo.InvariantCulture, "Could not find the help file '{0}'.", AbsoluteReadMoreUrl), "Help file not found", MessageBoxButtons.OK, MessageBoxIcon.Error, MessageBoxDefaultButton.Button1);
 			}
 		}
 
@@ -682,6 +683,7 @@ namespace Dalnovik.SetupAssistant.Steps
 			catch (Exception exception)
 			{
 				ErrorDialog.DisplayError(this, exception, "An error occured when performing the action '" + HeaderText + "' step.");
+				StepState = StepState.Error;
 			}
 		}
 

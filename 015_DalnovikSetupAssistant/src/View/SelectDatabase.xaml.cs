@@ -42,6 +42,14 @@ namespace Dalnovik.SetupAssistant.View
 
 		private void worker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
 		{
+			if (e.Error != null)
+			{
+				ErrorDialog.DisplayError(e.Error);
+				DatabasesListView.Items.Clear();
+				LoadServerStackPanel.IsEnabled = true;
+				Cursor = null;
+				return;
+			}
 			_servers = (List<string>)e.Result;
 			PopulateServerList();
 		}

@@ -112,7 +112,7 @@ namespace Dalnovik.SetupAssistant.ViewModel
 		private void worker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
 		{
 			// Null when the lookup failed, in which case the list is left as it was.
-			var domainControllers = e.Result as List<DomainController>;
+			var domainControllers = e.Error == null ? e.Result as List<DomainController> : null;
 			if (domainControllers != null)
 			{
 				DomainControllers = new ListCollectionView(domainControllers);

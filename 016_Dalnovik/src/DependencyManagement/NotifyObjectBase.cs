@@ -67,7 +67,10 @@ namespace Dalnovik.DependencyManagement
 
         protected void OnPropertyChanged(string propertyName, bool useCache)
         {
-            this.ValidateProperty(propertyName);
+            if (propertyName != null)
+            {
+                this.ValidateProperty(propertyName);
+            }
 
             // The local copy keeps a concurrent unsubscribe from nulling the field between the
             // check and the call.
@@ -76,7 +79,7 @@ namespace Dalnovik.DependencyManagement
             if (Event != null)
             {
                 // If caching option is enabled this call refers a method that returns cached value.
-                var eventArgs = GetPropertyChangedEventArgs(propertyName, useCache);
+                var eventArgs = GetPropertyChangedEventArgs(propertyName, useCache && propertyName != null);
                 Event(this, eventArgs);
             }
         }

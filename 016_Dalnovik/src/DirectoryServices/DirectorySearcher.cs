@@ -71,9 +71,12 @@ namespace Dalnovik.DirectoryServices
         public IEnumerable<IDirectoryEntry> FindAll()
         {
             _searcher = CreateSearcher();
-            foreach (SearchResult result in _searcher.FindAll())
+            using (SearchResultCollection results = _searcher.FindAll())
             {
-                yield return new Dalnovik.DirectoryServices.DirectoryEntry(result);
+                foreach (SearchResult result in results)
+                {
+                    yield return new Dalnovik.DirectoryServices.DirectoryEntry(result);
+                }
             }
         }
 

@@ -53,7 +53,7 @@ namespace Dalnovik.GroupPolicy
                 // Any category other than domain or organizationalUnit is treated as a site link.
                 var linkType = objectCategory == "domain"
                                    ? LinkType.Domain
-                                   : objectCategory == "organizationalUnit" ? LinkType.OrganizationalUnit : LinkType.Site;
+                                   : objectCategory == "organizationalUnit" ? LinkType.Ou : LinkType.Site;
                 GroupPolicyLinkCreator.GreateGPOLink(gpo.LdapPath, ldapPath, true);
                 return new GroupPolicyLink(ldapPath, gpo.Id, linkType);
             }

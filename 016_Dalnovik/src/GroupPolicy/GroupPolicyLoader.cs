@@ -45,9 +45,9 @@ namespace Dalnovik.GroupPolicy
         {
             var result = new List<IGroupPolicyObject>();
 
-            // The name goes into the filter unescaped, so a display name containing LDAP filter
-            // characters such as '*', '(' or ')' changes what the filter matches.
-            string filter = string.Format("(&{0}(displayName={1}))", GPOTypeFilter, name);
+            // The name is escaped before it goes into the filter, so LDAP filter characters such
+            // as '*', '(' or ')' in a display name are matched literally.
+            string filter = string.Format("(&{0}(displayName={1}))", GPOTypeFilter, EscapeLdapFilterValue(name));
             var searcher = CreateGroupPolicySearcher(domain, filter, dcName);
 
             // Every returned entry is disposed after use, whether or not it is a valid policy, so
@@ -253,11 +253,12 @@ namespace Dalnovik.GroupPolicy
                 var path = directoryObject.Path;
                 var gpLinks = directoryObject.Properties["gPLink"].ToString();
                 var categoryString = directoryObject.Properties["objectCategory"].ToString();
-                // Any category that is neither "domain" nor "organizationalUnit" is classed as a
-                // Site, so an unexpected value is silently treated as a site link.
-                var category = (categoryString == "domain"
+                // objectCategory holds the schema distinguished name; any category that is neither
+                // Domain-DNS nor Organizational-Unit is classed as a Site, so an unexpected value is
+                // silently treated as a site link.
+                var category = (categoryString.StartsWith("CN=Domain-DNS,", StringComparison.OrdinalIgnoreCase)
                                    ? LinkType.Domain
-                                   : categoryString == "organizationalUnit" ? LinkType.OrganizationalUnit : LinkType.Site);
+                                   : categoryString.StartsWith("CN=Organizational-Unit,", StringComparison.OrdinalIgnoreCase) ? LinkType.OrganizationalUnit : LinkType.Site);
 
                 // One link is produced per GUID in gPLink, so an object that links three policies
                 // yields three GroupPolicyLink entries sharing the same path and type.
@@ -274,6 +275,30 @@ namespace Dalnovik.GroupPolicy
         #endregion
 
         #region Methods
+
+        private static string EscapeLdapFilterValue(string value)
+        {
+            if (value == null)
+            {
+                return value;
+            }
+
+            var builder = new System.Text.StringBuilder();
+            foreach (var c in value)
+            {
+                switch (c)
+                {
+                    case '\\': builder.Append("\\5c"); break;
+                    case '*': builder.Append("\\2a"); break;
+                    case '(': builder.Append("\\28"); break;
+                    case ')': builder.Append("\\29"); break;
+                    case '\0': builder.Append("\\00"); break;
+                    default: builder.Append(c); break;
+                }
+            }
+
+            return builder.ToString();
+        }
 
         private static string GetLdapPath(string dcName, string distinguishedName)
         {

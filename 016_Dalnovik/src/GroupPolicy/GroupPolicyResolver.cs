@@ -140,7 +140,19 @@ namespace Dalnovik.GroupPolicy
         private UserSecurityInfo GetUserSecurityInfo(string userDistinguishedName)
         {
             var request = new SearchRequest(userDistinguishedName, "(objectCategory=user)", SearchScope.Base, "objectSid", "tokenGroups");
-            var response = (SearchResponse)_ldapConnection.SendRequest(request);
+            SearchResponse response;
+            try
+            {
+                response = (SearchResponse)_ldapConnection.SendRequest(request);
+            }
+            catch (DirectoryOperationException e)
+            {
+                if (e.Response != null && e.Response.ResultCode == ResultCode.NoSuchObject)
+                    throw new InvalidDataException("User not found.", e);
+                throw;
+            }
+            if (response.Entries.Count == 0)
+                throw new InvalidDataException("User not found.");
             var tokenGroups = response.Entries[0].Attributes["tokenGroups"];
             var sidBytes = response.Entries[0].Attributes["objectSid"].Read<byte[]>();
 

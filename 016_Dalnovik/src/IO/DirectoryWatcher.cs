@@ -282,6 +282,7 @@ namespace Dalnovik.IO
                     // Reached only when the loop ends; if an exception is thrown, this close is
                     // skipped.
                     NativeMethods.FindCloseChangeNotification(events[1].SafeWaitHandle);
+                    events[1].SafeWaitHandle.SetHandleAsInvalid();
                 }
             }
             catch (ThreadAbortException e)
@@ -379,7 +380,11 @@ namespace Dalnovik.IO
         /// <param name="disposing"><c>true</c> to release both managed and unmanaged resources; <c>false</c> to release only unmanaged resources.</param>
         protected virtual void Dispose(bool disposing)
         {
-            // Dispose only closes the stop event; it does not signal or join the worker thread.
+            // Dispose stops a still running worker thread and closes the stop event.
+            if (disposing && _workerThread != null && _workerThread.IsAlive)
+            {
+                Stop();
+            }
             if (disposing && _waitStop != null)
             {
                 _waitStop.Close();

@@ -56,7 +56,7 @@ namespace Dalnovik.IO
                 try
                 {
                     var buffer = new Byte[MaxEntry]; // Maximum size of Environment variables /Also sections
-                    var bufferLength = NativeMethods.GetPrivateProfileSectionNames(buffer, MaxEntry, _fileName);
+                    var bufferLength = NativeMethods.GetPrivateProfileSectionNames(buffer, MaxEntry / 2, _fileName);
                     // The Unicode entry point fills the buffer with UTF-16, so the whole byte
                     // array is decoded, including the unused zero bytes after the list.
                     var onlySectionsBuffer = Encoding.Unicode.GetString(buffer);
@@ -382,13 +382,13 @@ namespace Dalnovik.IO
             int maxBuffer = 0;
             // Starting at -2 makes 0 - (-2) == 2, so the loop body runs at least once.
             var bytesReturned = -2;
-            // A result equal to the size minus 2 means the data was cut off. For example, 32766
-            // from a 32768 buffer triggers a retry with 65536.
-            while ((maxBuffer - bytesReturned) == 2) //Buffer too small
+            // A result equal to the size minus 2 means the data was cut off. For example, 16382
+            // from a 16384-character buffer triggers a retry with 32768 characters.
+            while ((maxBuffer / 2 - bytesReturned) == 2) //Buffer too small
             {
                 maxBuffer += MaxEntry;
                 var buffer = new byte[maxBuffer];
-                bytesReturned = NativeMethods.GetPrivateProfileSection(sectionName, buffer, maxBuffer, _fileName);
+                bytesReturned = NativeMethods.GetPrivateProfileSection(sectionName, buffer, maxBuffer / 2, _fileName);
             }
             // A section that exists but has no entries also returns 0, so it is reported as
             // missing.
@@ -409,11 +409,11 @@ namespace Dalnovik.IO
             var count = -2;
             // Same grow-until-it-fits rule as in SectionExists. The buffer grows by 32768 each
             // time it comes back full.
-            while ((maxBuffer - count) == 2) //Buffer too small
+            while ((maxBuffer / 2 - count) == 2) //Buffer too small
             {
                 maxBuffer += MaxEntry;
                 buffer = new byte[maxBuffer];
-                count = NativeMethods.GetPrivateProfileSection(sectionName, buffer, maxBuffer, _fileName);
+                count = NativeMethods.GetPrivateProfileSection(sectionName, buffer, maxBuffer / 2, _fileName);
             }
             if (count > 0)
             {
@@ -424,7 +424,7 @@ namespace Dalnovik.IO
                 {
                     // Only the first two parts are used. For example, "k=v" maps k to v, and an
                     // entry without '=' maps to null.
-                    var splittedBufferEntry = bufferEntry.Split(seperators, StringSplitOptions.None);
+                    var splittedBufferEntry = bufferEntry.Split(seperators, 2, StringSplitOptions.None);
                     if (splittedBufferEntry.Length > 1)
                     {
                         // Dictionary.Add throws ArgumentException if the same key occurs twice in

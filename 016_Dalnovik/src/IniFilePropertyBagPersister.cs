@@ -31,7 +31,7 @@ namespace Dalnovik
 
             // Create the directory if it does not exist
             string directoryPath = Path.GetDirectoryName(this._filePath);
-            if (Directory.Exists(directoryPath) == false)
+            if (string.IsNullOrEmpty(directoryPath) == false && Directory.Exists(directoryPath) == false)
             {
                 Directory.CreateDirectory(directoryPath);
             }

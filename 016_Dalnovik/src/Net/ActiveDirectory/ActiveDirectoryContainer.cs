@@ -50,7 +50,7 @@ namespace Dalnovik.Net.ActiveDirectory
 					using (var searcher = new DirectorySearcher(de) { SearchScope = SearchScope.OneLevel, PageSize = 1000, Filter = filter})
 					{
 						searcher.PropertiesToLoad.Add("Name");
-						var results = searcher.FindAll();
+						using (var results = searcher.FindAll())
 						foreach (SearchResult result in results)
 						{
 							try

@@ -159,9 +159,9 @@ namespace Dalnovik.Net.ActiveDirectory
 					// Enumerates direct children instead of searching. A container is kept only
 					// when its showInAdvancedViewOnly flag equals the argument, so passing true
 					// returns only advanced-view containers. A container lacking that attribute
-					// throws inside the query and aborts the whole call.
+					// is treated as not advanced-view-only.
 					foreach (var childObject in from DirectoryEntry childObject in myDe.Children 
-                                                where childObject.SchemaClassName == "organizationalUnit" || (childObject.SchemaClassName == "container" && (bool)childObject.Properties["showInAdvancedViewOnly"][0] == showAdvancedViewContainers) 
+                                                where childObject.SchemaClassName == "organizationalUnit" || (childObject.SchemaClassName == "container" && (childObject.Properties["showInAdvancedViewOnly"].Count > 0 && (bool)childObject.Properties["showInAdvancedViewOnly"][0]) == showAdvancedViewContainers) 
                                                 select childObject)
 					{
 						try
@@ -199,7 +199,7 @@ namespace Dalnovik.Net.ActiveDirectory
 			{
 				using (var myDe = new DirectoryEntry(LdapPath))
 				{
-					using (var mySearcher = new DirectorySearcher(myDe, "(objectCategory=computer)", new[] { "dNSHostName", "Name", "Path" }, SearchScope.OneLevel))
+					using (var mySearcher = new DirectorySearcher(myDe, "(objectCategory=computer)", new[] { "dNSHostName", "Name", "Path" }, recursive ? SearchScope.Subtree : SearchScope.OneLevel))
 					{
 						mySearcher.PageSize = 1000;
 						var results = mySearcher.FindAll();

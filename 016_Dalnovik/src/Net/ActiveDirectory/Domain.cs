@@ -205,8 +205,10 @@ namespace Dalnovik.Net.ActiveDirectory
                 // Only names are fetched, since just the number of hits is used.
                 searcher.PropertyNamesOnly = true;
                 searcher.Filter = "(objectCategory=computer)";
-                SearchResultCollection results = searcher.FindAll();
-                result = results.Count;
+                using (SearchResultCollection results = searcher.FindAll())
+                {
+                    result = results.Count;
+                }
                 Tracer.Log("Search finished, number of users found is '{0}'.", result.ToString(CultureInfo.InvariantCulture));
             }
             Tracer.LogExit();
@@ -233,8 +235,10 @@ namespace Dalnovik.Net.ActiveDirectory
                 // The 1.2.840.113556.1.4.803 matching rule is a bitwise AND on userAccountControl:
                 // flag 2 (disabled) must be clear and flag 512 (normal account) must be set.
                 searcher.Filter = "(&(objectCategory=user)(samAccountName=*)(!(userAccountControl:1.2.840.113556.1.4.803:=2))(userAccountControl:1.2.840.113556.1.4.803:=512))";
-                SearchResultCollection results = searcher.FindAll();
-                result = results.Count;
+                using (SearchResultCollection results = searcher.FindAll())
+                {
+                    result = results.Count;
+                }
                 Tracer.Log("Search finished, number of users found is '{0}'.", result.ToString(CultureInfo.InvariantCulture));
             }
             Tracer.LogExit();
@@ -253,7 +257,7 @@ namespace Dalnovik.Net.ActiveDirectory
             using (DirectorySearcher nameSearcher = new DirectorySearcher(root, "(&(objectCategory=computer)(userAccountControl:1.2.840.113556.1.4.803:=8192))", new string[] { "dNSHostName" }, SearchScope.Subtree))
             {
                 nameSearcher.PageSize = 2000;
-                var results = nameSearcher.FindAll();
+                using (var results = nameSearcher.FindAll())
                 foreach (SearchResult entry in results)
                 {
                     // DCs without dNSHostName are only traced and left out, so the array can be
@@ -317,6 +321,7 @@ namespace Dalnovik.Net.ActiveDirectory
                 searchResults = ds.FindAll();
             }
             // Returns null, not an empty array, when nothing matches.
+            using (searchResults)
             if (searchResults.Count > 0)
             {
                 ActiveDirectoryObjectName[] results = new ActiveDirectoryObjectName[searchResults.Count];
@@ -355,8 +360,9 @@ namespace Dalnovik.Net.ActiveDirectory
         public ActiveDirectoryObjectName[] GetUsersFromName(string name)
         {
 
-            DirectoryEntry de = new DirectoryEntry(LdapPath);
-            DirectorySearcher ds = new DirectorySearcher(de);
+            using (DirectoryEntry de = new DirectoryEntry(LdapPath))
+            using (DirectorySearcher ds = new DirectorySearcher(de))
+            {
             ds.PropertiesToLoad.Add("name");
             ds.PropertiesToLoad.Add("sAMAccountName");
             ds.PropertiesToLoad.Add("displayName");
@@ -365,7 +371,7 @@ namespace Dalnovik.Net.ActiveDirectory
             string sAMOrginalSearchName = EscapeLdapFilterValue(name);
             ds.Filter = "(&(objectCategory=user)(userAccountControl:1.2.840.113556.1.4.803:=512)(|(name=" +
                     sAMOrginalSearchName + "*)(sAMAccountName=" + sAMOrginalSearchName + "*)(displayName=" + sAMOrginalSearchName + "*)))";
-            SearchResultCollection results = ds.FindAll();
+            using (SearchResultCollection results = ds.FindAll())
             if (results.Count > 0)
             {
                 var result = new ActiveDirectoryObjectName[results.Count];
@@ -391,6 +397,7 @@ namespace Dalnovik.Net.ActiveDirectory
             else
             {
                 return null;
+            }
             }
         }
 
@@ -463,12 +470,7 @@ namespace Dalnovik.Net.ActiveDirectory
         {
             Tracer.LogEntrance("User: " + name);
             string searchName = name;
-            // Text after the first dot is dropped, so "john.doe" searches for "john".
-            int firstDot = searchName.IndexOf(".", StringComparison.OrdinalIgnoreCase);
-            if (firstDot > 0)
-            {
-                searchName = searchName.Substring(0, firstDot);
-            }
+            // The full name is searched, so "john.doe" searches for "john.doe".
             string sAMOrginalSearchName = EscapeLdapFilterValue(searchName);
 
             string searchString = "(&(objectCategory=user)(userAccountControl:1.2.840.113556.1.4.803:=512)(|(name=" +

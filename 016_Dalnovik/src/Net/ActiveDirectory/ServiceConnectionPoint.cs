@@ -137,7 +137,7 @@ namespace Dalnovik.Net.ActiveDirectory
 				// gives "cn=Svc,CN=SRV1,OU=Servers,DC=ex,DC=local".
 				string ldapPath = string.Format(CultureInfo.InvariantCulture, "cn={0},{1}", scpName, serverIdentity.DistinguishedName);
 				if (Tracer.Enabled) { Tracer.Log("Directory entry path: " + ldapPath); }
-				DirectoryEntry serverDirEntry = new DirectoryEntry();
+				DirectoryEntry serverDirEntry = new DirectoryEntry("LDAP://" + ldapPath);
 
 				scp = new ServiceConnectionPoint(serverDirEntry);
 			}
@@ -665,6 +665,8 @@ namespace Dalnovik.Net.ActiveDirectory
 				}
 
 				DirectoryEntry scpDirEntry = new DirectoryEntry(strLdapPath);
+				strLdapPath = "LDAP://" + scpDirEntry.Properties["distinguishedName"].Value;
+				scpDirEntry = new DirectoryEntry(strLdapPath);
 				// Remove only takes out the given values. With both arrays null nothing is
 				// removed, so the entry is deleted only if it already had no keywords and no
 				// bindings.

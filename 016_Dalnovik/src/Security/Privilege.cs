@@ -68,7 +68,7 @@ namespace Dalnovik.Security
             {
                 // Freed in finally, including when one of the Win32Exceptions below is thrown
                 // partway through the loop.
-                ipPrivileges = Marshal.AllocHGlobal((int)TokenInformationLength);
+                ipPrivileges = Marshal.AllocHGlobal(Math.Max((int)TokenInformationLength, Marshal.SizeOf(typeof(Win32.TOKEN_PRIVILEGES))));
                 bool success = Win32.GetTokenInformation(WindowsIdentity.GetCurrent().Token, Win32.TOKEN_INFORMATION_CLASS.TokenPrivileges, ipPrivileges, TokenInformationLength, out TokenInformationLength);
 
                 if (success == true)

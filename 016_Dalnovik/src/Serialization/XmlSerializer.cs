@@ -181,6 +181,13 @@ namespace Dalnovik.Serialization
 				return null;
 			}
 
+			// A null value was written as an empty element without type information. Lists and
+			// dictionaries are left out, since an empty one is written the same way.
+			if (element.IsEmpty && !element.HasAttributes && (type.IsSerializablePrimitive() || (type.IsSerializableObject() && GetSerializableProperties(type).Any())))
+			{
+				return null;
+			}
+
 			// Type attributes on the element override the declared type.
 			Type typeParseAs = GetTypeFromElementTypeInfo(type, element);
 

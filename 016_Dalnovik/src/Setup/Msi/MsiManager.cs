@@ -169,7 +169,7 @@ namespace Dalnovik.Setup.Msi
             processStartInfo.Arguments = string.Format(
                                                        CultureInfo.InvariantCulture,
                                                        "/i \"{0}\" ALLUSERS=1 {1} {2} {3}",
-                                                       this.packageFile,
+                                                       Path.GetFullPath(this.packageFile),
                                                        msiProperties,
                                                        displayParameter,
                                                        msiLogParameters);

@@ -598,10 +598,7 @@ namespace Dalnovik.Setup.Msi
                     }
 
                     // Remove our event handler. Setting the value to NULL is OK
-                    if (originalUiHandler != null)
-                    {
-                        NativeWindowsInstaller.MsiSetExternalUI(originalUiHandler, MsiInstallLogMode.None, IntPtr.Zero);
-                    }
+                    NativeWindowsInstaller.MsiSetExternalUI(originalUiHandler, MsiInstallLogMode.None, IntPtr.Zero);
 
                     // The delegate was handed to native code as a callback. Keeping it reachable
                     // until the handler has been swapped back stops the garbage collector from
@@ -918,10 +915,7 @@ namespace Dalnovik.Setup.Msi
                     // Remove our event handler. Setting the value to NULL is OK
                     try
                     {
-                        if (originalUiHandler != null)
-                        {
-                            NativeWindowsInstaller.MsiSetExternalUI(originalUiHandler, MsiInstallLogMode.None, IntPtr.Zero);
-                        }
+                        NativeWindowsInstaller.MsiSetExternalUI(originalUiHandler, MsiInstallLogMode.None, IntPtr.Zero);
 
                         // The delegate must stay reachable until the original handler is restored,
                         // or native code could call into a collected delegate.

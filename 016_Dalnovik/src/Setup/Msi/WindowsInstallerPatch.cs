@@ -159,6 +159,7 @@ namespace Dalnovik.Setup.Msi
 
 				//Use a handle to prevent garbage collector to remove the callback.
 				NativeWindowsInstaller.MsiInstallUiHandler orgHandler = null;
+				bool handlerSet = false;
 				// The delegate is held in a local and kept alive below, because native code calls
 				// it and would fault if it were collected mid-install.
 				NativeWindowsInstaller.MsiInstallUiHandler callback = OnExternalUi;
@@ -171,6 +172,7 @@ namespace Dalnovik.Setup.Msi
 						// all OnExternalUi records; a failure here is logged and removal goes on
 						// without captured messages.
 						orgHandler = NativeWindowsInstaller.MsiSetExternalUI(callback, MsiInstallLogMode.FatalExit | MsiInstallLogMode.Error, IntPtr.Zero);
+						handlerSet = true;
 						if (Tracer.Enabled)
 							Tracer.Log("Windows Installer messages will be intercepted");
 					}
@@ -200,10 +202,12 @@ namespace Dalnovik.Setup.Msi
 								Tracer.Log("Patch is applied to '{0}': '{1}', it will now be removed.", installerProduct.ProductName, applied);
 							if (applied)
 							{
-								result = NativeWindowsInstaller.MsiRemovePatches(this.patchGuid, product, InstallTypes.SingleInstance, windowsInstallerParameters);
+								int removeResult = NativeWindowsInstaller.MsiRemovePatches(this.patchGuid, product, InstallTypes.SingleInstance, windowsInstallerParameters);
+								if (removeResult != NativeWindowsInstaller.ERROR_SUCCESS)
+									result = removeResult;
 								// The first failing removal stops the loop and its code is
 								// reported; products after it are left untouched.
-								if (result != 0)
+								if (result != 0 && result != NativeWindowsInstaller.ERROR_SUCCESS_REBOOT_REQUIRED)
 									break;
 							}
 						}
@@ -223,9 +227,9 @@ namespace Dalnovik.Setup.Msi
 				}
 				finally
 				{
-					// The previous handler is put back only when the swap succeeded, so a failed
-					// MsiSetExternalUI call leaves nothing to restore.
-					if (orgHandler != null)
+					// The previous handler, even a null one, is put back only when the swap
+					// succeeded, so a failed MsiSetExternalUI call leaves nothing to restore.
+					if (handlerSet)
 						NativeWindowsInstaller.MsiSetExternalUI(orgHandler, MsiInstallLogMode.None, IntPtr.Zero);
 					GC.KeepAlive(callback);
 				}

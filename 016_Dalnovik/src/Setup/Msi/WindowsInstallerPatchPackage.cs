@@ -369,6 +369,7 @@ namespace Dalnovik.Setup.Msi
 
 				//Use a handle to prevent garbage collector to remove the callback.
 				NativeWindowsInstaller.MsiInstallUiHandler orgHandler = null;
+				bool handlerInstalled = false;
 				// The delegate is held in a local and kept alive below, so native code never calls
 				// a collected delegate.
 				NativeWindowsInstaller.MsiInstallUiHandler callback = OnExternalUi;
@@ -379,6 +380,7 @@ namespace Dalnovik.Setup.Msi
 					try
 					{
 						orgHandler = NativeWindowsInstaller.MsiSetExternalUI(callback, MsiInstallLogMode.FatalExit | MsiInstallLogMode.Error, IntPtr.Zero);
+						handlerInstalled = true;
 						if (Tracer.Enabled)
 							Tracer.Log("Windows Installer messages will be intercepted");
 					}
@@ -420,7 +422,7 @@ namespace Dalnovik.Setup.Msi
 				finally
 				{
 					// The old handler is restored only when installing the new one succeeded.
-					if (orgHandler != null)
+					if (handlerInstalled)
 						NativeWindowsInstaller.MsiSetExternalUI(orgHandler, MsiInstallLogMode.None, IntPtr.Zero);
 					GC.KeepAlive(callback);
 				}

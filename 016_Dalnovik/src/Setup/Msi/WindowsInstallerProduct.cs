@@ -987,11 +987,8 @@ namespace Dalnovik.Setup.Msi
                 switch (result)
                 {
                     case 0:
-                    // 1605 is also accepted for install, so configuring an unknown product returns
-                    // without an error.
-                    case 1605:
-                        // ERROR_UNKNOWN_PRODUCT - From observations we should except
-                        // this error code.
+                    // 1605 (unknown product) means nothing was installed, so for install it falls
+                    // to the default branch and throws.
                         if (Tracer.Enabled)
                             Tracer.Log("Uninstallation succeeded.");
                         break;

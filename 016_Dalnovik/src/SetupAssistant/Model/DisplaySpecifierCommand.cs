@@ -48,6 +48,7 @@ namespace Dalnovik.SetupAssistant.Model
             catch (Exception exception)
             {
                 Tracer.LogExit(exception);
+                throw;
             }
             Tracer.LogExit();
         }

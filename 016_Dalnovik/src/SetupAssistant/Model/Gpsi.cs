@@ -437,7 +437,7 @@ namespace Dalnovik.SetupAssistant.Model
         {
             Tracer.LogEntrance(new object[] { groupPolicyObject, installationOptions });
 
-            groupPolicyObject.Properties["lastUpdateSequence"].Value = DateTime.Now.ToString("yyyyMMddhhmmss", CultureInfo.InvariantCulture);
+            groupPolicyObject.Properties["lastUpdateSequence"].Value = DateTime.Now.ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture);
             groupPolicyObject.Properties["packageFlags"].Value = ConstructPackageFlagsValue(installationOptions);
             groupPolicyObject.Properties["msiScriptName"].Value = ConstructScriptNameValue(installationOptions);
             groupPolicyObject.CommitChanges();

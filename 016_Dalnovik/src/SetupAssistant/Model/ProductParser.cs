@@ -210,7 +210,11 @@ namespace Dalnovik.SetupAssistant.Model
                 return;
             }
 
-            navigator.MoveToFirstChild();
+            if (navigator.MoveToChild(XPathNodeType.Element) == false)
+            {
+                Tracer.LogExit();
+                return;
+            }
 
             do
             {

@@ -94,8 +94,8 @@ namespace Dalnovik.SetupAssistant.Model
 
 
 		/// <summary>
-		/// Any directory failure gives an empty array rather than an exception. Select runs lazily,
-		/// so the ComputerIdentity lookups happen when the caller enumerates.
+		/// Any directory failure gives an empty array rather than an exception. The sequence is
+		/// materialised here, so the ComputerIdentity lookups happen inside the try.
 		/// </summary>
 		private static IEnumerable<DomainControllerInfo> GetDomainControllers()
 		{
@@ -111,7 +111,7 @@ namespace Dalnovik.SetupAssistant.Model
 								Name = a.name,
 								SentinelState = VerifyingStateName,
 								NetBiosName = a.identity.FlatName.Value
-							});
+							}).ToList();
 			}
 			catch (ActiveDirectoryOperationException)
 			{

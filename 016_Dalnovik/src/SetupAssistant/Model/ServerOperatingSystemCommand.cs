@@ -75,12 +75,12 @@ namespace Dalnovik.SetupAssistant.Model
                     }
                 }
                
-                // When a domain controller is required, this result replaces the version check, so
-                // a version failure alone no longer fails the step.
+                // When a domain controller is required, this result is combined with the version
+                // check, so either failure fails the step.
                 if (requiresDomainController)
                 {
-                    // The domain controller requirement decides the result
-                    passedValidation = os.IsDomainController;
+                    // The domain controller requirement must also be met
+                    passedValidation = passedValidation && os.IsDomainController;
 
                 }
             }

@@ -97,11 +97,15 @@ namespace Dalnovik.SetupAssistant.Model.Steps
                         catch (Win32Exception ex)
                         {
                             // An existing reservation is replaced by removing it and adding it
-                            // again; other Win32 errors are swallowed.
+                            // again; other Win32 errors are rethrown.
                             if (ex.NativeErrorCode == (int)HttpApi.ERROR_ALREADY_EXISTS)
                             {
                                 httpServerApi.RemoveHttpNamespaceAcl(Url);
                                 httpServerApi.SetHttpNamespaceAcl(Url, securityDescriptor);
+                            }
+                            else
+                            {
+                                throw;
                             }
                         }
 

@@ -526,7 +526,7 @@ namespace DalnoVik.Net.ActiveDirectory
 			ds.PageSize = 2000;
 			ds.SearchScope = SearchScope.Subtree;
 			ds.PropertiesToLoad.Add("dNSHostName");
-			SearchResultCollection results = ds.FindAll();
+			using (SearchResultCollection results = ds.FindAll())
 			foreach (SearchResult sr in results)
 			{
 				if (ADUtils.ADPropertyExists(sr, "dNSHostName"))
@@ -584,7 +584,7 @@ namespace DalnoVik.Net.ActiveDirectory
 				compare2 = compare2 + "$";
 			}
 			ds.Filter = "(&(objectCategory=computer)(|(name=" + EscapeLdapFilterValue(compare) + "*)(sAMAccountName=" + EscapeLdapFilterValue(compare2) + "*)))";
-			SearchResultCollection results = ds.FindAll();
+			using (SearchResultCollection results = ds.FindAll())
 			if (results.Count > 0)
 			{
 				AdObjectName[] objectList = new AdObjectName[results.Count];
@@ -623,7 +623,7 @@ namespace DalnoVik.Net.ActiveDirectory
 			name = name.Replace("*", "").Trim();
 			string escapedName = EscapeLdapFilterValue(name);
 			ds.Filter = "(&(objectCategory=user)(userAccountControl:1.2.840.113556.1.4.803:=512)(|(name=" + escapedName + "*)(sAMAccountName=" + escapedName + "*)(displayName=" + escapedName + "*)))";
-			SearchResultCollection results = ds.FindAll();
+			using (SearchResultCollection results = ds.FindAll())
 			if (results.Count > 0)
 			{
 				AdObjectName[] objectList = new AdObjectName[results.Count];

@@ -101,11 +101,7 @@ namespace Dalnovik.Net.ActiveDirectory
         {
             get
             {
-                // Reads the default naming context from rootDSE, so the result follows the domain
-                // of the machine running the code, not this object's LdapPath.
-                DirectoryEntry rootDSE = new DirectoryEntry("LDAP://rootDSE");
-                DirectoryEntry entry = new DirectoryEntry(
-                    "LDAP://" + (String)rootDSE.Properties["defaultNamingContext"].Value);
+                DirectoryEntry entry = new DirectoryEntry(LdapPath);
                 // The domain head's fsmoRoleOwner names the NTDS Settings object of the PDC
                 // emulator; its parent is the server object holding dNSHostName.
                 entry = new DirectoryEntry("LDAP://" + (String)entry.Properties["fsmoRoleOwner"].Value);
@@ -123,9 +119,8 @@ namespace Dalnovik.Net.ActiveDirectory
         {
             get
             {
-                DirectoryEntry rootDSE = new DirectoryEntry("LDAP://rootDSE");
                 DirectoryEntry entry = new DirectoryEntry(
-                    "LDAP://CN=RID Manager$, CN=System," + (String)rootDSE.Properties["defaultNamingContext"].Value);
+                    "LDAP://CN=RID Manager$, CN=System," + LdapPath.Substring(7));
                 entry = new DirectoryEntry("LDAP://" + (String)entry.Properties["fsmoRoleOwner"].Value);
                 DirectoryEntry ntds = entry.Parent;
                 string fqdn = (string)ntds.Properties["dNSHostName"][0];
@@ -140,9 +135,8 @@ namespace Dalnovik.Net.ActiveDirectory
         {
             get
             {
-                DirectoryEntry rootDSE = new DirectoryEntry("LDAP://rootDSE");
                 DirectoryEntry entry = new DirectoryEntry(
-                    "LDAP://CN=Infrastructure, " + (String)rootDSE.Properties["defaultNamingContext"].Value);
+                    "LDAP://CN=Infrastructure, " + LdapPath.Substring(7));
                 entry = new DirectoryEntry("LDAP://" + (String)entry.Properties["fsmoRoleOwner"].Value);
                 DirectoryEntry ntds = entry.Parent;
                 string fqdn = (string)ntds.Properties["dNSHostName"][0];

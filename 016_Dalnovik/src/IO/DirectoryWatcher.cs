@@ -324,21 +324,31 @@ namespace Dalnovik.IO
                 while (found)
                 {
                     Tracer.Log("Processing file '{0}'.", _directory + findData.FileName);
-                    // Only the bare file name is compared, and the queue is static, so all watcher
-                    // instances share it.
-                    if (ProcessedFiles.Contains(findData.FileName))
+                    // The full path is compared, and the queue is static, so all watcher
+                    // instances share it under a lock.
+                    var fullName = _directory + findData.FileName;
+                    bool seen;
+                    lock (ProcessedFiles)
+                    {
+                        seen = ProcessedFiles.Contains(fullName);
+                        if (!seen)
+                        {
+                            ProcessedFiles.Enqueue(fullName);
+                            // Keeps only the nine most recently handed-out names. A file seen earlier
+                            // than that is passed to the callback again.
+                            while (ProcessedFiles.Count > 9)
+                            {
+                                ProcessedFiles.Dequeue();
+                            }
+                        }
+                    }
+
+                    if (seen)
                     {
                         Tracer.Log("Processing file twice.");
                     }
                     else
                     {
-                        ProcessedFiles.Enqueue(findData.FileName);
-                        // Keeps only the nine most recently handed-out names. A file seen earlier
-                        // than that is passed to the callback again.
-                        while (ProcessedFiles.Count > 9)
-                        {
-                            ProcessedFiles.Dequeue();
-                        }
                         // The callback runs synchronously on the worker thread. A slow callback
                         // delays the next file and the reaction to Stop.
                         _dirChangedCallbacks(_directory + findData.FileName);

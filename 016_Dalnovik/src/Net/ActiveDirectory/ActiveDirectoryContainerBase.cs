@@ -77,7 +77,7 @@ namespace Dalnovik.Net.ActiveDirectory
 					{
 
 						mySearcher.PageSize = 1000;
-						var results = mySearcher.FindAll();
+						using (var results = mySearcher.FindAll())
 						foreach (SearchResult result in results)
 						{
 							var name = "";
@@ -118,7 +118,7 @@ namespace Dalnovik.Net.ActiveDirectory
 					{
 						// No PageSize is set here, so results stop at the server's size limit,
 						// unlike the other searches.
-						var results = mySearcher.FindAll();
+						using (var results = mySearcher.FindAll())
 						foreach (SearchResult result in results)
 						{
 							try
@@ -202,7 +202,7 @@ namespace Dalnovik.Net.ActiveDirectory
 					using (var mySearcher = new DirectorySearcher(myDe, "(objectCategory=computer)", new[] { "dNSHostName", "Name", "Path" }, recursive ? SearchScope.Subtree : SearchScope.OneLevel))
 					{
 						mySearcher.PageSize = 1000;
-						var results = mySearcher.FindAll();
+						using (var results = mySearcher.FindAll())
 						foreach (SearchResult result in results)
 						{
 							string name;
@@ -257,6 +257,7 @@ namespace Dalnovik.Net.ActiveDirectory
 					}
 				}
 				// Users with no SAMAccountName value are dropped.
+				using (results)
 				users.AddRange(from SearchResult user in results where PropertyExists(user, "SAMAccountName") select new {user, samAccountName = user.Properties["SAMAccountName"][0].ToString()} into a select new ActiveDirectoryObjectName(a.samAccountName, a.user.Path, RootDomain));
 
 			}

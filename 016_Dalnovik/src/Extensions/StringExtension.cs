@@ -96,8 +96,11 @@ namespace Dalnovik.Extensions
             var result = path;
             var fileName = Path.GetFileName(path);
             var parentFolder = Path.GetDirectoryName(path);
-            // DirectoryInfo is created before the length check, so a path with no parent (a root,
-            // where GetDirectoryName returns null) throws even when it is short enough.
+            if (string.IsNullOrEmpty(parentFolder))
+            {
+                return result;
+            }
+
             var directory = new DirectoryInfo(parentFolder);
 
             if(path.Length > length)

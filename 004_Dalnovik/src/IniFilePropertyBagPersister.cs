@@ -38,7 +38,7 @@ namespace Dalnovik
         {
             Tracer.LogEntrance(properties);
             var directory = Path.GetDirectoryName(_filePath);
-            if (!Directory.Exists(directory))
+            if (!string.IsNullOrEmpty(directory) && !Directory.Exists(directory))
             {
                 Directory.CreateDirectory(directory);
             }

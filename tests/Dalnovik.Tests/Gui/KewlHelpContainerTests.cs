@@ -1,4 +1,7 @@
+using System;
+using System.Collections.Generic;
 using System.Drawing;
+using System.Threading;
 using System.Windows.Forms;
 using Dalnovik.Gui;
 using Xunit;
@@ -40,6 +43,34 @@ namespace Dalnovik.Tests.Gui
                 Assert.Equal("Cell 0,0", HelpUnderMouse(help, grid, new Point(20, grid.ColumnHeadersHeight + 5)));
                 Assert.Equal("The box around it.", HelpUnderMouse(help, label, new Point(2, 2)));
             }
+        }
+
+        [Fact]
+        public void ALeafWithNoHelpUnderAPanelTaggedWithAnObjectClearsTheHelp()
+        {
+            var button = new Button { Text = "Scan", Tag = "Scans the computers.", Location = new Point(0, 0) };
+            var label = new Label { Text = "untagged", Location = new Point(5, 5) };
+            var box = new Panel { Tag = new Point(1, 2), Location = new Point(0, 150), Size = new Size(100, 40) };
+            box.Controls.Add(label);
+            var help = new KewlHelpContainer { Name = "help", Size = new Size(400, 300) };
+            help.ClientPanel.Controls.AddRange(new Control[] { button, box });
+            var errors = new List<Exception>();
+            ThreadExceptionEventHandler record = (sender, e) => errors.Add(e.Exception);
+            Application.ThreadException += record;
+            try
+            {
+                using (new TestForm("KewlHelpContainerObjectTag", help) { ClientSize = new Size(400, 300) }.Showing())
+                {
+                    Assert.Equal("Scans the computers.", HelpUnderMouse(help, button, new Point(5, 5)));
+                    Assert.Equal("", HelpUnderMouse(help, label, new Point(2, 2)));
+                }
+            }
+            finally
+            {
+                Application.ThreadException -= record;
+            }
+
+            Assert.Empty(errors);
         }
 
         [Fact]

@@ -52,7 +52,7 @@ namespace Dalnovik.Tests.Core
             });
         }
 
-        private static string Send(string recipientReply)
+        private static string Send(string recipientReply, string body = "All computers are up to date.", bool isHtml = false, bool sendAs7Bit = false)
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -65,7 +65,7 @@ namespace Dalnovik.Tests.Core
                 var configuration = new SmtpConfigurationWithSender();
                 new RegistryDictionarySerializationLoader(RegistryHive.CurrentUser, root).Load(configuration);
 
-                new EmailSender().Send(configuration, new EmailMessage(configuration.SenderAddress, configuration.SenderDisplayName, "Weekly report", "All computers are up to date.", "to@test.local", "cc@test.local"));
+                new EmailSender().Send(configuration, new EmailMessage(configuration.SenderAddress, configuration.SenderDisplayName, "Weekly report", body, "to@test.local", "cc@test.local", isHtml), sendAs7Bit);
                 return session.Result;
             }
             finally
@@ -84,6 +84,15 @@ namespace Dalnovik.Tests.Core
             Assert.Contains("RCPT TO:<cc@test.local>", transcript);
             Assert.Contains("Subject: Weekly report", transcript);
             Assert.Contains("All computers are up to date.", transcript);
+        }
+
+        [Fact]
+        public void AnHtmlMessageSentAs7BitKeepsItsHtmlContentType()
+        {
+            var transcript = Send("250 OK", "<p>All computers are up to date.</p>", true, true);
+
+            Assert.Matches(@"(?i)content-type: text/html;[^\n]*\n\s*content-transfer-encoding: 7bit\s*<p>All computers are up to date.</p>", transcript);
+            Assert.DoesNotContain("text/plain", transcript.ToLowerInvariant());
         }
 
         [Fact]

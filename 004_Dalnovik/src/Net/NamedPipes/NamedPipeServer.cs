@@ -50,7 +50,7 @@ namespace Dalnovik.Net.NamedPipes
             /// </summary>
             PIPE_TYPE_READ_BYTE_WRITE_MESSAGE = 0x00000004,
             PIPE_TYPE_READ_MESSAGE_WRITE_BYTE = 0x00000002,
-            PIPE_TYPE_READ_MESSAGE_WRITE_MESSAGE = 0x00000004
+            PIPE_TYPE_READ_MESSAGE_WRITE_MESSAGE = 0x00000006
         }
 
         /// <summary>

@@ -96,16 +96,12 @@ namespace Elnodex.Net.NamedPipes
             PIPE_SERVER_END = 0x1
         }
 
-        /// <summary>
-        /// PIPE_TYPE_READ_BYTE_WRITE_MESSAGE and PIPE_TYPE_READ_MESSAGE_WRITE_MESSAGE share the
-        /// value 4, so code cannot tell these two members apart.
-        /// </summary>
         public enum PipeMode : uint
         {
             PIPE_TYPE_READ_BYTE_WRITE_BYTE = 0x0,
             PIPE_TYPE_READ_BYTE_WRITE_MESSAGE = 0x4,
             PIPE_TYPE_READ_MESSAGE_WRITE_BYTE = 0x2,
-            PIPE_TYPE_READ_MESSAGE_WRITE_MESSAGE = 0x4
+            PIPE_TYPE_READ_MESSAGE_WRITE_MESSAGE = 0x6
         }
 
         /// <summary>

@@ -98,7 +98,7 @@ namespace Elnodex.Net.NamedPipes
             PIPE_TYPE_READ_BYTE_WRITE_BYTE = 0x0,
             PIPE_TYPE_READ_BYTE_WRITE_MESSAGE = 0x4,
             PIPE_TYPE_READ_MESSAGE_WRITE_BYTE = 0x2,
-            PIPE_TYPE_READ_MESSAGE_WRITE_MESSAGE = 0x4
+            PIPE_TYPE_READ_MESSAGE_WRITE_MESSAGE = 0x6
         }
 
         [Flags]

@@ -289,6 +289,7 @@ namespace Dalnovik.ProcessExecution
             {
                 throw new Win32Exception(Marshal.GetLastWin32Error());
             }
+            NativeMethods.CloseHandle(pi.hThread);
             // Does not wait. The caller waits and reads the exit code through the returned handle.
             return new ProcessHandle(pi.hProcess);
         }

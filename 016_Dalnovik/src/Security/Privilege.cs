@@ -138,7 +138,7 @@ namespace Dalnovik.Security
         /// <summary>
         /// A nonzero return only means the call ran. If the token does not hold the privilege,
         /// AdjustTokenPrivileges still succeeds and sets the last error to ERROR_NOT_ALL_ASSIGNED,
-        /// which is not checked here.
+        /// which is raised as a Win32Exception.
         /// </summary>
         public static void EnablePrivilege(Luid luid, WindowsIdentity windowsIdentity)
         {
@@ -177,6 +177,11 @@ namespace Dalnovik.Security
                 }
 
                 throw new Win32Exception(lastWin32Error);
+            }
+            else if (Marshal.GetLastWin32Error() == 1300)
+            {
+                // ERROR_NOT_ALL_ASSIGNED: the token does not hold the privilege.
+                throw new Win32Exception(1300);
             }
         }
 

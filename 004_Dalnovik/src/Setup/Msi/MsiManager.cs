@@ -148,7 +148,7 @@ namespace Dalnovik.Setup.Msi
             }
             // ALLUSERS=1 requests a per-machine install. Empty properties or an empty log option
             // leave extra spaces between the switches.
-            startInfo.Arguments = string.Format(CultureInfo.InvariantCulture, @"/i ""{0}"" ALLUSERS=1 {1} {2} {3}", _packageFile, msiProperties, displayArgument, logOption);
+            startInfo.Arguments = string.Format(CultureInfo.InvariantCulture, @"/i ""{0}"" ALLUSERS=1 {1} {2} {3}", Path.GetFullPath(_packageFile), msiProperties, displayArgument, logOption);
 
             // Log the arguments string without the password, if we are told not to log parameters
             tempMsiProperties = MsiManager.HidePassword(startInfo.Arguments);

@@ -208,6 +208,8 @@ namespace Dalnovik.Setup.Msi
                 throw new Win32Exception(result);
             }
 
+            try
+            {
             // the data is retrieved in two phases -- first get the needed buffer length.
             int junk;
             FILETIME junkT;
@@ -272,6 +274,11 @@ namespace Dalnovik.Setup.Msi
 
             Tracer.LogExit();
             return platform;
+            }
+            finally
+            {
+                NativeWindowsInstaller.MsiCloseHandle(summaryInfoHandle);
+            }
         }
 
         /// <summary>

@@ -51,8 +51,7 @@ namespace Dalnovik.Setup
 
             // Create handle
             IntPtr handle = IntPtr.Zero;
-            // The summary information handle opened here is never closed in this method, on either
-            // the success path or the error path.
+            // The summary information handle opened here is closed in the finally block below.
             int result = NativeWindowsInstaller.MsiGetSummaryInformation(0, pathToPackage, 0, ref handle);
             if (0 != result)
             {
@@ -64,6 +63,8 @@ namespace Dalnovik.Setup
                 throw new Win32Exception(result);
             }
 
+            try
+            {
             // Get the length of the property
             int lengthBuffer = 0;
 
@@ -118,6 +119,11 @@ namespace Dalnovik.Setup
             Tracer.LogExit();
 
             return platformName;
+            }
+            finally
+            {
+                NativeWindowsInstaller.MsiCloseHandle(handle);
+            }
         }
 
         /// <summary>

@@ -159,10 +159,12 @@ namespace Dalnovik.Setup.Msi
 	
 			  if(patchIsApplied)
 			  {
-				// The loop stops at the first non-zero result, so later products keep the patch. A
-				// reboot code such as 3010 also stops the loop.
-				result = NativeWindowsInstaller.MsiRemovePatches(patchGuid, product, InstallTypes.SingleInstance, windowsInstallerParameters);
-				if(result != 0)
+				// The loop stops at the first failing result, so later products keep the patch. The
+				// reboot code 3010 is kept as the result but does not stop the loop.
+				int removeResult = NativeWindowsInstaller.MsiRemovePatches(patchGuid, product, InstallTypes.SingleInstance, windowsInstallerParameters);
+				if(removeResult != NativeWindowsInstaller.ERROR_SUCCESS)
+				  result = removeResult;
+				if(result != 0 && result != NativeWindowsInstaller.ERROR_SUCCESS_REBOOT_REQUIRED)
 				  break;
 			  }
 			}

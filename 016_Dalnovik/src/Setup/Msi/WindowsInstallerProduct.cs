@@ -631,6 +631,7 @@ namespace Dalnovik.Setup.Msi
                 while ((result = NativeWindowsInstaller.MsiEnumPatches(this.productGuid, enumIndex++, guid, sb, ref valueLength)) == ApiResultOk
                        || result == NativeWindowsInstaller.ERROR_MORE_DATA)
                 {
+                    valueLength = sb.Capacity;
                     patches.Add(guid.ToString());
                     if (Tracer.Enabled)
                         Tracer.Log("Found patch " + guid);

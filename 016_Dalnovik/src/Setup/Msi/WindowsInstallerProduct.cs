@@ -835,8 +835,7 @@ namespace Dalnovik.Setup.Msi
                 finally
                 {
                     // Recover the old UI handler
-                    if (oldHandler != null)
-                        NativeWindowsInstaller.MsiSetExternalUI(oldHandler, MsiInstallLogMode.None, IntPtr.Zero);
+                    NativeWindowsInstaller.MsiSetExternalUI(oldHandler, MsiInstallLogMode.None, IntPtr.Zero);
 
                     // Keeps the delegate reachable until the old handler is back in place. It must
                     // follow the restore, not precede it.
@@ -975,8 +974,7 @@ namespace Dalnovik.Setup.Msi
                 finally
                 {
                     // Recover the old UI handler
-                    if (oldHandler != null)
-                        NativeWindowsInstaller.MsiSetExternalUI(oldHandler, MsiInstallLogMode.None, IntPtr.Zero);
+                    NativeWindowsInstaller.MsiSetExternalUI(oldHandler, MsiInstallLogMode.None, IntPtr.Zero);
 
                     GC.KeepAlive(cbLifeSave);
                 }
@@ -1118,8 +1116,7 @@ namespace Dalnovik.Setup.Msi
                 finally
                 {
                     // Recover the old UI handler
-                    if (oldHandler != null)
-                        NativeWindowsInstaller.MsiSetExternalUI(oldHandler, MsiInstallLogMode.None, IntPtr.Zero);
+                    NativeWindowsInstaller.MsiSetExternalUI(oldHandler, MsiInstallLogMode.None, IntPtr.Zero);
 
                     GC.KeepAlive(cbLifeSave);
                 }
@@ -1437,8 +1434,7 @@ namespace Dalnovik.Setup.Msi
                 finally
                 {
                     // Recover the old UI handler
-                    if (oldHandler != null)
-                        NativeWindowsInstaller.MsiSetExternalUI(oldHandler, MsiInstallLogMode.None, IntPtr.Zero);
+                    NativeWindowsInstaller.MsiSetExternalUI(oldHandler, MsiInstallLogMode.None, IntPtr.Zero);
 
                     GC.KeepAlive(cbLifeSave);
                 }

@@ -890,12 +890,9 @@ namespace Dalnovik.Setup.Msi
                 finally
                 {
                     // Restore the old handler
-                    if (pHandler != null)
-                    {
-                        // The handler that was active before is put back even when the setup call
-                        // throws. Other code in the process then sees its own callback again.
-                        NativeWindowsInstaller.MsiSetExternalUI(pHandler, MsiInstallLogMode.None, IntPtr.Zero);
-                    }
+                    // The handler that was active before is put back even when the setup call
+                    // throws. Other code in the process then sees its own callback again.
+                    NativeWindowsInstaller.MsiSetExternalUI(pHandler, MsiInstallLogMode.None, IntPtr.Zero);
                     // The delegate is kept alive until the native side has been given the previous
                     // handler back. If it were collected earlier, the installer could call into a
                     // freed delegate during MsiConfigureProductEx.
@@ -1014,10 +1011,7 @@ namespace Dalnovik.Setup.Msi
                 finally
                 {
                     // Restore the old handler
-                    if (pHandler != null)
-                    {
-                        NativeWindowsInstaller.MsiSetExternalUI(pHandler, MsiInstallLogMode.None, IntPtr.Zero);
-                    }
+                    NativeWindowsInstaller.MsiSetExternalUI(pHandler, MsiInstallLogMode.None, IntPtr.Zero);
                     GC.KeepAlive(handler);
                 }
 
@@ -1166,10 +1160,7 @@ namespace Dalnovik.Setup.Msi
                 finally
                 {
                     // Restore the old handler
-                    if (pHandler != null)
-                    {
-                        NativeWindowsInstaller.MsiSetExternalUI(pHandler, MsiInstallLogMode.None, IntPtr.Zero);
-                    }
+                    NativeWindowsInstaller.MsiSetExternalUI(pHandler, MsiInstallLogMode.None, IntPtr.Zero);
                     GC.KeepAlive(handler);
                 }
 
@@ -1519,10 +1510,7 @@ namespace Dalnovik.Setup.Msi
                 finally
                 {
                     // Restore the old handler
-                    if (pHandler != null)
-                    {
-                        NativeWindowsInstaller.MsiSetExternalUI(pHandler, MsiInstallLogMode.None, IntPtr.Zero);
-                    }
+                    NativeWindowsInstaller.MsiSetExternalUI(pHandler, MsiInstallLogMode.None, IntPtr.Zero);
                     GC.KeepAlive(handler);
                 }
 

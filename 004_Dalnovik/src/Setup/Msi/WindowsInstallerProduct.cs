@@ -1020,7 +1020,8 @@ namespace Dalnovik.Setup.Msi
                 switch (res)
                 {
                     case NativeWindowsInstaller.ERROR_SUCCESS:
-                    case NativeWindowsInstaller.ERROR_UNKNOWN_PRODUCT:
+                    // An unknown product means nothing was installed, so it falls to the default
+                    // branch and throws.
                         if (Tracer.Enabled) Tracer.Log("Uninstallation succeeded.");
                         break;
 

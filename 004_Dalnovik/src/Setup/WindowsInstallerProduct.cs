@@ -891,6 +891,7 @@ namespace Dalnovik.Setup
             {
                 while ((errorCode = NativeWindowsInstaller.MsiEnumPatches(this.productGuid, patchEnumerator++, patchCode, patchGUIDbuffer, ref guidBufferLength)) == (int)SystemCodes.ERROR_SUCCESS || errorCode == (int)SystemCodes.ERROR_MORE_DATA)
                 {
+                    guidBufferLength = patchGUIDbuffer.Capacity;
                     patchesReturnValue.Add(patchCode.ToString());
                     if (Tracer.Enabled)
                     {

@@ -185,5 +185,21 @@ namespace Dalnovik.Tests.Snapins
                 Assert.Equal(Enumerable.Repeat((byte)0xFF, 6).Concat(Enumerable.Repeat(address, 16).SelectMany(b => b)), packet);
             }
         }
+
+        [Fact]
+        public void WakeOnLanSendsTheMagicPacketToTheDirectedBroadcastAddressOfALargerSubnet()
+        {
+            using (var listener = new UdpClient(new IPEndPoint(IPAddress.Any, 0)))
+            {
+                listener.Client.ReceiveTimeout = 5000;
+                int port = ((IPEndPoint)listener.Client.LocalEndPoint).Port;
+
+                // 127.0.0.1 with mask 255.0.0.0 gives the subnet broadcast address 127.255.255.255.
+                WakeOnLan.WakeUp("0011223344AB", IPAddress.Loopback, IPAddress.Parse("255.0.0.0"), port);
+                var sender = new IPEndPoint(IPAddress.Any, 0);
+
+                Assert.Equal(17 * 6, listener.Receive(ref sender).Length);
+            }
+        }
     }
 }

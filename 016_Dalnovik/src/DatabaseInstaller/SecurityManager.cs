@@ -237,7 +237,7 @@ namespace Dalnovik.DatabaseInstaller
                 }
                 SecurityManager.CreateDatabaseLogin(database.SqlServer, login, LoginType.WindowsGroup);
                 SecurityManager.CreateDatabaseUser(database.SqlDatabase, securityGroup.SqlUserName, login);
-                SecurityManager.CreateDatabaseRole(database.SqlDatabase, securityGroup.RoleName, securityGroup.SqlUserName);
+                SecurityManager.CreateDatabaseRole(database.SqlDatabase, securityGroup.RoleName, login);
             }
         }
 
@@ -375,7 +375,7 @@ namespace Dalnovik.DatabaseInstaller
         internal static void CreateDatabaseRole(Database database, string roleName, string member)
         {
             Tracer.LogEntrance(database, roleName, member);
-            DatabaseRole role = new DatabaseRole(database, roleName);
+            DatabaseRole role = database.Roles.Contains(roleName) ? database.Roles[roleName] : new DatabaseRole(database, roleName);
             if (!database.Roles.Contains(roleName))
             {
                 if (Tracer.Enabled) { Tracer.Log("Role '{0}' does not exist in database, Creating role.", roleName); }

@@ -37,13 +37,15 @@ namespace Dalnovik.Ifp
             string ext = xmlDoc.SelectSingleNode("//Extension").InnerText;
             string senderName = xmlDoc.SelectSingleNode("//Sender").InnerText;
 
+            if (fileName.IndexOfAny(new[] { '\\', '/' }) >= 0 || ext.IndexOfAny(new[] { '\\', '/' }) >= 0 || ext == ".." || ext == ".") throw new ArgumentException("Package id or extension is not a valid name");
+
             // The destination folder must already exist
 
             string baseFolder = String.Format(@"\\{0}\{1}\{2}", destination, IfpShare, ext);
 
             if (!Directory.Exists(baseFolder)) throw new DirectoryNotFoundException("Network path not found (" + baseFolder.ToUpper() + ")");
 
-            senderName = senderName.Replace(@"\", "@");
+            senderName = senderName.Replace(@"\", "@").Replace("/", "@");
             string tempFileName = String.Format(@"{0}\{1} {2}", baseFolder, senderName, fileName);
 
             xmlDoc.Save(tempFileName);

@@ -92,13 +92,15 @@ namespace Dalnovik.GPUpdate.Command
                 WriteUIProgress("Running...");
 
                 // UseShellExecute must be false for RedirectStandardError to work. Standard error
-                // is read only when the exit code is non-zero.
+                // is read before waiting, so a full pipe cannot block the program, and it is
+                // reported only when the exit code is non-zero.
                 using (Process proc = Process.Start(new ProcessStartInfo(_command, _fixedUpArguments)
                                                         {
                                                             RedirectStandardError = true, 
                                                             UseShellExecute = false
                                                         }))
                 {
+                    string error = proc.StandardError.ReadToEnd();
                     // Blocks this executor until the program ends, with no timeout.
                     proc.WaitForExit();
                     if (proc.ExitCode == 0)
@@ -108,7 +110,7 @@ namespace Dalnovik.GPUpdate.Command
                     else
                     {
                         // Get error message, if produced:
-                        string errorMessage = GetErrorMessage(_command, proc);
+                        string errorMessage = GetErrorMessage(_command, proc, error);
                         WriteComputerError(new ProcessExecutionException(errorMessage), "InvokeCommandErrorExitCode", ErrorCategory.FromStdErr);
                     }
                 }
@@ -120,9 +122,8 @@ namespace Dalnovik.GPUpdate.Command
             /// Any standard error text is appended, for example "tool.exe failed with exit code 1:
             /// access denied".
             /// </summary>
-            private static string GetErrorMessage(string commandLine, Process proc)
+            private static string GetErrorMessage(string commandLine, Process proc, string error)
             {
-                string error = proc.StandardError.ReadToEnd();
                 if (!string.IsNullOrEmpty(error))
                 {
                     return string.Format(CultureInfo.InvariantCulture, "{0} failed with exit code {1}: {2}",

@@ -192,6 +192,18 @@ namespace Dalnovik.Tests.AducExtension
         }
 
         /// <summary>
+        /// The 32-bit console is restarted as the 64-bit one with this process's arguments; the
+        /// program path (the first element of GetCommandLineArgs) is no argument of it.
+        /// </summary>
+        [Fact]
+        public void TheRestartIn64BitModePassesOnTheArgumentsWithoutTheProgramPath()
+        {
+            var buildArguments = typeof(CaltafenAducMenuExtensionBase).GetMethod("BuildArgumentsToMmcExe", Private);
+
+            Assert.Equal(string.Join(" ", Environment.GetCommandLineArgs().Skip(1).Concat(new[] { "-64" })), buildArguments.Invoke(null, null));
+        }
+
+        /// <summary>
         /// InstallUtil runs in this process: Mono's registry caches keys per process, so a second
         /// process's writes would not be seen here.
         /// </summary>

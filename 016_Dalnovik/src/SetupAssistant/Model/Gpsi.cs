@@ -72,9 +72,7 @@ namespace Dalnovik.SetupAssistant.Model
                     classStore.Properties["appSchemaVersion"].Value = (object)"1740";
                     classStore.Properties["description"].Value = (object)"Application Store";
                     classStore.Properties["displayName"].Value = (object)gpoPath;
-                    // The format uses a 12-hour hour field, so the stamp alone does not
-                    // distinguish morning from afternoon.
-                    classStore.Properties["lastUpdateSequence"].Value = (object)DateTime.Now.ToString("yyyyMMddhhmmss", CultureInfo.InvariantCulture);
+                    classStore.Properties["lastUpdateSequence"].Value = (object)DateTime.Now.ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture);
                     classStore.CommitChanges();
                 }
                 return Tracer.LogExit(classStore.Path);
@@ -416,7 +414,7 @@ namespace Dalnovik.SetupAssistant.Model
                     // Stored in the same byte layout that GetFilter searches on.
                     packageRegistration.Properties["productCode"].Value = new Guid(package.ProductCode).ToByteArray();
                     packageRegistration.Properties["upgradeProductCode"].Value = new Guid(package.UpgradeCode).ToByteArray();
-                    packageRegistration.Properties["lastUpdateSequence"].Value = DateTime.Now.ToString("yyyyMMddhhmmss", CultureInfo.InvariantCulture);
+                    packageRegistration.Properties["lastUpdateSequence"].Value = DateTime.Now.ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture);
                     packageRegistration.Properties["machineArchitecture"].Value = ConstructPlatformName(package);
                     packageRegistration.Properties["msiScriptName"].Value = ConstructScriptNameValue(installationOptions);
                     packageRegistration.Properties["packageFlags"].Value = ConstructPackageFlagsValue(installationOptions);

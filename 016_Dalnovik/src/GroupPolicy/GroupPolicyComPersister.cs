@@ -50,10 +50,11 @@ namespace Dalnovik.GroupPolicy
             using (var linkRoot = DirectoryServicesFactory.CreateDirectoryEntry(ldapPath))
             {
                 var objectCategory = linkRoot.Properties["objectCategory"].ToString();
-                // Any category other than domain or organizationalUnit is treated as a site link.
-                var linkType = objectCategory == "domain"
+                // objectCategory holds the schema distinguished name; any category other than
+                // Domain-DNS or Organizational-Unit is treated as a site link.
+                var linkType = objectCategory.StartsWith("CN=Domain-DNS,", StringComparison.OrdinalIgnoreCase)
                                    ? LinkType.Domain
-                                   : objectCategory == "organizationalUnit" ? LinkType.Ou : LinkType.Site;
+                                   : objectCategory.StartsWith("CN=Organizational-Unit,", StringComparison.OrdinalIgnoreCase) ? LinkType.Ou : LinkType.Site;
                 GroupPolicyLinkCreator.GreateGPOLink(gpo.LdapPath, ldapPath, true);
                 return new GroupPolicyLink(ldapPath, gpo.Id, linkType);
             }

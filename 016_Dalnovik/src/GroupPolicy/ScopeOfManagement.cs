@@ -119,6 +119,10 @@ namespace Dalnovik.GroupPolicy
             // With notypes 0 each part keeps its "CN=" or "DC=" type, which the DC= check in
             // GetDisinguishedNameParts relies on; the array ends with a null pointer.
             IntPtr buffer = NativeMethods.LdapExplodeDn(value, 0);
+            if (buffer == IntPtr.Zero)
+            {
+                return result;
+            }
             try
             {
                 int i = 0;

@@ -173,7 +173,10 @@ namespace Dalnovik.SetupAssistant.Model
                 return;
             }
 
-            navigator.MoveToFirstChild();
+            if (navigator.MoveToChild(XPathNodeType.Element) == false)
+            {
+                return;
+            }
 
             do
             {

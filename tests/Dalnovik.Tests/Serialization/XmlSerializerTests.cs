@@ -80,6 +80,17 @@ namespace Dalnovik.Tests.Serialization
         }
 
         [Fact]
+        public void NullValuesComeBackNullAndAnEmptyStringStaysEmpty()
+        {
+            var text = XmlSerializer.Serialize(new Settings { Part = new Part { Label = "" } }).ToString();
+            var copy = XmlSerializer.Deserialize<Settings>(XDocument.Parse(text));
+
+            Assert.Equal(new object[] { null, null, null, "" }, new object[] { copy.Name, copy.Expires, copy.Limit, copy.Part.Label });
+            copy = XmlSerializer.Deserialize<Settings>(XDocument.Parse(XmlSerializer.Serialize(new Settings()).ToString()));
+            Assert.Null(copy.Part);
+        }
+
+        [Fact]
         public void OnlyMarkedTypesAreSerializedAndAValueThatDoesNotParseIsRefused()
         {
             Assert.Throws<ArgumentException>(() => XmlSerializer.Serialize(new Uri("http://test.local")));

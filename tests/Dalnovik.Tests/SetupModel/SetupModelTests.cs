@@ -118,6 +118,22 @@ namespace Dalnovik.Tests.SetupModel
         }
 
         [Fact]
+        public void CommentsBeforeTheFirstSectionAndStepAreSkipped()
+        {
+            using (var folder = new TestFolder())
+            {
+                var file = folder.File("Commented.xml");
+                File.WriteAllText(file, "<Product Id='Test' LicenseRequired='false'><Component Id='Main' LicenseRequired='false'><!-- sections -->" +
+                    "<Section Id='Steps'><!-- steps --><Step Type='DotNetFrameworkInstalled' Id='Framework' /></Section></Component></Product>");
+
+                var group = Assert.Single(ProductParser.Parse(file).Components[0].Groups);
+
+                Assert.Equal("Steps", group.Id);
+                Assert.IsType<DotNetFrameworkInstalledCommand>(Assert.Single(group.Steps));
+            }
+        }
+
+        [Fact]
         public void AStepUnlocksWhenTheStepItDependsOnSucceedsAndTakesItsOutput()
         {
             var client = ParseShippedProduct().Components[1];

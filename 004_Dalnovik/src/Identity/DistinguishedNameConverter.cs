@@ -119,6 +119,8 @@ namespace Dalnovik.Identity
             // The result is a null-terminated array of string pointers owned by wldap32 and
             // released only through ldap_value_free.
             var explodePtr = NativeMethods.LdapExplodeDn(value, 0);
+            if (explodePtr == IntPtr.Zero)
+                return result;
             try
             {
                 var index = 0;

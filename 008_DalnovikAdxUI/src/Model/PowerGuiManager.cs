@@ -315,7 +315,9 @@ namespace Dalnovik.Adx.UI.Model
         {
             var installPath = GetProductInstallPath(PowerGuiProductCode);
             var path = Path.Combine(installPath, @"Quest.PowerGUI.ScriptEditor.exe");
-            var tempFilename = Path.GetTempFileName() + ".ps1";
+            var tempName = Path.GetTempFileName();
+            var tempFilename = tempName + ".ps1";
+            File.Delete(tempName);
             File.WriteAllText(tempFilename, script);
 
             // The path is quoted so a temp path containing spaces stays a single argument.

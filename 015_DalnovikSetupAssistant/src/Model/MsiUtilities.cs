@@ -126,7 +126,7 @@ namespace Dalnovik.SetupAssistant.Model
          psi.Arguments = string.Format(
             CultureInfo.InvariantCulture,
             @"/i ""{0}"" ALLUSERS=1 {1} {2}",
-            packageFile,
+            Path.GetFullPath(packageFile),
             msiProperties,
             displayParameter);
 

@@ -79,9 +79,8 @@ namespace Dalnovik.Setup
             // A size of 0 makes the first call report the needed length instead of copying data.
             int bufferSize = 0;
             uint ec = NativeWindowsInstaller.MsiRecordGetString(Record, column, result, ref bufferSize);
-            // 234 is the Win32 "more data" code, meaning the buffer was too small and bufferSize
-            // now holds the needed length.
-            if (ec == 234)
+            // More data means the buffer was too small and bufferSize now holds the needed length.
+            if (ec == NativeWindowsInstaller.ERROR_MORE_DATA)
             {
                 result.Capacity = bufferSize++;
                 ec = NativeWindowsInstaller.MsiRecordGetString(Record, column, result, ref bufferSize);

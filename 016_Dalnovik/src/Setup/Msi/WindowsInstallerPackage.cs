@@ -950,8 +950,8 @@ namespace Dalnovik.Setup.Msi
                         break;                        
 
                     // Installation is done, but a reboot is required
-                    case 1641:
-                    case 3010:
+                    case NativeWindowsInstaller.ERROR_SUCCESS_REBOOT_INITIATED:
+                    case NativeWindowsInstaller.ERROR_SUCCESS_REBOOT_REQUIRED:
                         if (Tracer.Enabled)
                         {
                             Tracer.Log("The setup requested a reboot to complete");

@@ -851,7 +851,7 @@ namespace Dalnovik.Setup.Msi
                     case 0:
                     // 1605 (unknown product) counts as success here, so uninstalling a product
                     // that is already gone does not fail.
-                    case 1605:
+                    case NativeWindowsInstaller.ERROR_UNKNOWN_PRODUCT:
                         // ERROR_UNKNOWN_PRODUCT - From observations we should except
                         // this error code.
                         // This occurs quite a lot when a installation is made in 
@@ -860,12 +860,12 @@ namespace Dalnovik.Setup.Msi
                             Tracer.Log("Uninstallation succeeded.");
                         break;
 
-                    case 1641:
+                    case NativeWindowsInstaller.ERROR_SUCCESS_REBOOT_INITIATED:
                     // 1641 means a reboot was started and 3010 means one is needed. Both are
                     // successful outcomes, but they are reported by throwing
                     // RebootRequiredException, so callers must catch it rather than treat it as
                     // failure.
-                    case 3010:
+                    case NativeWindowsInstaller.ERROR_SUCCESS_REBOOT_REQUIRED:
                         // Success but reboot is required
                         if (Tracer.Enabled)
                             Tracer.Log("The uninstallation requested a reboot");
@@ -992,8 +992,8 @@ namespace Dalnovik.Setup.Msi
                             Tracer.Log("Uninstallation succeeded.");
                         break;
 
-                    case 1641:
-                    case 3010:
+                    case NativeWindowsInstaller.ERROR_SUCCESS_REBOOT_INITIATED:
+                    case NativeWindowsInstaller.ERROR_SUCCESS_REBOOT_REQUIRED:
                         // Success but reboot is required
                         if (Tracer.Enabled)
                             Tracer.Log("The uninstallation requested a reboot");
@@ -1129,8 +1129,8 @@ namespace Dalnovik.Setup.Msi
                 // Win32Exception.
                 switch (result)
                 {
-                    case 1641:
-                    case 3010:
+                    case NativeWindowsInstaller.ERROR_SUCCESS_REBOOT_INITIATED:
+                    case NativeWindowsInstaller.ERROR_SUCCESS_REBOOT_REQUIRED:
                         // Success but reboot is required
                         if (Tracer.Enabled)
                             Tracer.Log("The setup requested a reboot to complete");
@@ -1311,7 +1311,7 @@ namespace Dalnovik.Setup.Msi
             {
                 case ApiResultOk: exists = true;
                     break;
-                case 1605:
+                case NativeWindowsInstaller.ERROR_UNKNOWN_PRODUCT:
                 // Any other error, including ERROR_MORE_DATA for a name of 255 characters or more,
                 // throws instead of returning a result.
                 case 1608: exists = false;

@@ -38,9 +38,9 @@ namespace Dalnovik.Reflection
     {
       List<Attribute> list = new List<Attribute>();
       // Inherited attributes are included because the inherit flag is true.
-      foreach (object obj2 in type.GetCustomAttributes(attribute, true))
+      foreach (Attribute customAttribute in type.GetCustomAttributes(attribute, true))
       {
-        list.Add((Attribute) obj2);
+        list.Add(customAttribute);
       }
       return list.AsReadOnly();
     }

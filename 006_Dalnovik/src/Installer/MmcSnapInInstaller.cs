@@ -76,7 +76,7 @@ namespace Dalnovik.Installer
             // aborts the whole install step.
             foreach (Type type in assembly.GetTypes())
             {
-                MmcSnapInAttribute attribute = (MmcSnapInAttribute)(object)ReflectionHelper.GetAttribute(type, typeof(MmcSnapInAttribute));
+                MmcSnapInAttribute attribute = (MmcSnapInAttribute)ReflectionHelper.GetAttribute(type, typeof(MmcSnapInAttribute));
                 if (attribute != null)
                 {
                     string id = attribute.Id;

@@ -20,7 +20,7 @@ namespace Dalnovik.Installer
             PowerShellSnapIn snapIn = null;
             // At most one snap-in per assembly, because the attribute is assembly-level with
             // AllowMultiple false.
-            PowerShellSnapInAttribute attribute = (PowerShellSnapInAttribute)(object)ReflectionHelper.GetAttribute(assembly, typeof(PowerShellSnapInAttribute));
+            PowerShellSnapInAttribute attribute = (PowerShellSnapInAttribute)ReflectionHelper.GetAttribute(assembly, typeof(PowerShellSnapInAttribute));
             if (attribute != null)
             {
                 string version = assembly.GetName().Version.ToString();

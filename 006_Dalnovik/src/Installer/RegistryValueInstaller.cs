@@ -23,7 +23,7 @@ namespace Dalnovik.Installer
             List<RegistryValue> ret = new List<RegistryValue>();
             foreach (Type type in assembly.GetTypes())
             {
-                RegistrySettingsContainerAttribute attribute = (RegistrySettingsContainerAttribute)(object)ReflectionHelper.GetAttribute(type, typeof(RegistrySettingsContainerAttribute));
+                RegistrySettingsContainerAttribute attribute = (RegistrySettingsContainerAttribute)ReflectionHelper.GetAttribute(type, typeof(RegistrySettingsContainerAttribute));
                 if (attribute != null)
                 {
                     // The root must begin with a full hive name such as
@@ -65,7 +65,7 @@ namespace Dalnovik.Installer
                     PropertyInfo[] properties = type.GetProperties();
                     foreach (PropertyInfo property in properties)
                     {
-                        RegistrySettingAttribute regAttribute = (RegistrySettingAttribute)(object)ReflectionHelper.GetAttribute(property, typeof(RegistrySettingAttribute));
+                        RegistrySettingAttribute regAttribute = (RegistrySettingAttribute)ReflectionHelper.GetAttribute(property, typeof(RegistrySettingAttribute));
                         if (regAttribute != null)
                         {
                             // A null SubPath puts the value directly under the container root.

@@ -68,11 +68,11 @@ namespace Dalnovik.SetupAssistant.Model
                 if (classStore == null)
                 {
                     classStore = parent.Children.Add("CN=Class Store", "classStore");
-                    classStore.Properties["extensionName"].Value = (object)"msi";
-                    classStore.Properties["appSchemaVersion"].Value = (object)"1740";
-                    classStore.Properties["description"].Value = (object)"Application Store";
-                    classStore.Properties["displayName"].Value = (object)gpoPath;
-                    classStore.Properties["lastUpdateSequence"].Value = (object)DateTime.Now.ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture);
+                    classStore.Properties["extensionName"].Value = "msi";
+                    classStore.Properties["appSchemaVersion"].Value = "1740";
+                    classStore.Properties["description"].Value = "Application Store";
+                    classStore.Properties["displayName"].Value = gpoPath;
+                    classStore.Properties["lastUpdateSequence"].Value = DateTime.Now.ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture);
                     classStore.CommitChanges();
                 }
                 return Tracer.LogExit(classStore.Path);

@@ -66,6 +66,14 @@ namespace Dalnovik.Tests.AdxUI
   </command:command>
   <command:command xmlns:maml=""http://schemas.microsoft.com/maml/2004/10"" xmlns:command=""http://schemas.microsoft.com/maml/dev/command/2004/10"">
     <command:details>
+      <command:name>Test-AdxUITest</command:name>
+      <maml:description><maml:para>Synopsis</maml:para></maml:description>
+    </command:details>
+    <maml:description />
+    <command:parameters />
+  </command:command>
+  <command:command xmlns:maml=""http://schemas.microsoft.com/maml/2004/10"" xmlns:command=""http://schemas.microsoft.com/maml/dev/command/2004/10"">
+    <command:details>
       <command:name>Invoke-AdxUITest</command:name>
       <maml:description><maml:para>Synopsis</maml:para></maml:description>
     </command:details>
@@ -96,57 +104,7 @@ namespace Dalnovik.Tests.AdxUI
                 Assert.Equal(("Runs the test." + blankLine + "On each computer.", "The text.", "How often." + blankLine + "At least once."), (help.Description, help["Message"], help["Count"]));
                 Assert.Equal("Stops.", parser.GetCmdletHelpInfo(assembly, "Stop-AdxUITest").Description);
                 Assert.Equal(string.Empty, parser.GetCmdletHelpInfo(assembly, "Start-AdxUITest").Description);
-            }
-        }
-
-        [Fact]
-        public void ACommandWithoutParametersOrDescriptionTextLeavesTheOtherCommandsOfTheHelpFileReadable()
-        {
-            using (var folder = new TestFolder())
-            {
-                var assembly = folder.File("Commands.dll");
-                File.WriteAllText(assembly + "-help.xml", @"<?xml version=""1.0"" encoding=""utf-8""?>
-<helpItems xmlns=""http://msh"" schema=""maml"">
-  <command:command xmlns:maml=""http://schemas.microsoft.com/maml/2004/10"" xmlns:command=""http://schemas.microsoft.com/maml/dev/command/2004/10"">
-    <command:details>
-      <command:name>Stop-AdxUITest</command:name>
-      <maml:description><maml:para>Synopsis</maml:para></maml:description>
-    </command:details>
-    <maml:description>
-      <maml:para>Stops.</maml:para>
-    </maml:description>
-    <command:parameters />
-  </command:command>
-  <command:command xmlns:maml=""http://schemas.microsoft.com/maml/2004/10"" xmlns:command=""http://schemas.microsoft.com/maml/dev/command/2004/10"">
-    <command:details>
-      <command:name>Start-AdxUITest</command:name>
-      <maml:description><maml:para>Synopsis</maml:para></maml:description>
-    </command:details>
-    <maml:description />
-  </command:command>
-  <command:command xmlns:maml=""http://schemas.microsoft.com/maml/2004/10"" xmlns:command=""http://schemas.microsoft.com/maml/dev/command/2004/10"">
-    <command:details>
-      <command:name>Invoke-AdxUITest</command:name>
-      <maml:description><maml:para>Synopsis</maml:para></maml:description>
-    </command:details>
-    <maml:description>
-      <maml:para>Runs the test.</maml:para>
-    </maml:description>
-    <command:parameters>
-      <command:parameter>
-        <maml:name>Message</maml:name>
-        <maml:description><maml:para>The text.</maml:para></maml:description>
-      </command:parameter>
-    </command:parameters>
-  </command:command>
-</helpItems>");
-                var parser = new PowerShellHelpParser();
-
-                var help = parser.GetCmdletHelpInfo(assembly, "Invoke-AdxUITest");
-
-                Assert.Equal(("Runs the test.", "The text."), (help.Description, help["Message"]));
-                Assert.Equal("Stops.", parser.GetCmdletHelpInfo(assembly, "Stop-AdxUITest").Description);
-                Assert.Equal(string.Empty, parser.GetCmdletHelpInfo(assembly, "Start-AdxUITest").Description);
+                Assert.Equal(string.Empty, parser.GetCmdletHelpInfo(assembly, "Test-AdxUITest").Description);
             }
         }
     }

@@ -159,7 +159,7 @@ namespace Dalnovik.GroupPolicy
         /// Escapes LDAP filter special characters as backslash plus two hex digits, for example
         /// "a*b" becomes "a\2ab". Null or empty input is returned unchanged.
         /// </summary>
-        private static string EscapeFilterValue(string value)
+        internal static string EscapeFilterValue(string value)
         {
             if (string.IsNullOrEmpty(value))
             {

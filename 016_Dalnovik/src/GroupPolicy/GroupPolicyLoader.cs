@@ -47,7 +47,7 @@ namespace Dalnovik.GroupPolicy
 
             // The name is escaped before it goes into the filter, so LDAP filter characters such
             // as '*', '(' or ')' in a display name are matched literally.
-            string filter = string.Format("(&{0}(displayName={1}))", GPOTypeFilter, EscapeLdapFilterValue(name));
+            string filter = string.Format("(&{0}(displayName={1}))", GPOTypeFilter, GpoSearchHelper.EscapeFilterValue(name));
             var searcher = CreateGroupPolicySearcher(domain, filter, dcName);
 
             // Every returned entry is disposed after use, whether or not it is a valid policy, so
@@ -275,30 +275,6 @@ namespace Dalnovik.GroupPolicy
         #endregion
 
         #region Methods
-
-        private static string EscapeLdapFilterValue(string value)
-        {
-            if (value == null)
-            {
-                return value;
-            }
-
-            var builder = new System.Text.StringBuilder();
-            foreach (var c in value)
-            {
-                switch (c)
-                {
-                    case '\\': builder.Append("\\5c"); break;
-                    case '*': builder.Append("\\2a"); break;
-                    case '(': builder.Append("\\28"); break;
-                    case ')': builder.Append("\\29"); break;
-                    case '\0': builder.Append("\\00"); break;
-                    default: builder.Append(c); break;
-                }
-            }
-
-            return builder.ToString();
-        }
 
         private static string GetLdapPath(string dcName, string distinguishedName)
         {

@@ -193,13 +193,14 @@ namespace Dalnovik.Adx
 
         /// <summary>
         /// Walks the group's "member" values. Computers are added when they match the name filter,
-        /// and member groups are entered only when recurse is set. Members that no longer exist are
-        /// logged and skipped.
+        /// and member groups are entered only when recurse is set, each once, so groups that hold each
+        /// other end the walk. Members that no longer exist are logged and skipped.
         /// </summary>
         [DirectoryServicesPermission(SecurityAction.Demand, Unrestricted = true, PermissionAccess = DirectoryServicesPermissionAccess.Browse)]
-        private static void GetADComputersFromGroupDirectoryEntry(DirectoryEntry directoryEntry, bool recurse, ref HashSet<ADComputer> computersFound, IEnumerable<string> nameFilter, string[] extraProperties, CustomComputerProperties customProperties)
+        private static void GetADComputersFromGroupDirectoryEntry(DirectoryEntry directoryEntry, bool recurse, ref HashSet<ADComputer> computersFound, IEnumerable<string> nameFilter, string[] extraProperties, CustomComputerProperties customProperties, HashSet<string> groupsVisited = null)
         {
             Tracer.LogEntrance(directoryEntry != null ? directoryEntry.Path : "[NULL]", recurse, computersFound, nameFilter, extraProperties, customProperties);
+            groupsVisited = groupsVisited ?? new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             if (directoryEntry.Properties["member"] != null)
             {
                 foreach (String member in directoryEntry.Properties["member"])
@@ -221,9 +222,9 @@ namespace Dalnovik.Adx
                                 AddCustomProperties(pcMember, customProperties);
                                 computersFound.Add(pcMember);
                             }
-                            else if (recurse && entry.IsGroup())
+                            else if (recurse && entry.IsGroup() && groupsVisited.Add(member))
                             {
-                                GetADComputersFromGroupDirectoryEntry(entry, true, ref computersFound, nameFilter, extraProperties, customProperties);
+                                GetADComputersFromGroupDirectoryEntry(entry, true, ref computersFound, nameFilter, extraProperties, customProperties, groupsVisited);
                             }
                             // Skips the "does not exist" log below for members that were found.
                             continue;
@@ -346,8 +347,8 @@ namespace Dalnovik.Adx
                 Domain = new[] { Environment.GetEnvironmentVariable("USERDNSDOMAIN") };
             }
             
-            // Excludes are resolved once, up front, into a set that WriteComputers subtracts from
-            // each batch.
+            // Excludes given as arguments are resolved once, up front, into a set that WriteComputers
+            // subtracts from each batch.
             if (Exclude != null)
             {
                 _excludeComputers = new HashSet<ADComputer>();
@@ -497,6 +498,13 @@ namespace Dalnovik.Adx
             Tracer.LogEntrance(computers);
             if (Exclude != null)
             {
+                // Exclude bound from pipeline input is still unset in BeginProcessing, so it is
+                // resolved here at the first batch.
+                if (_excludeComputers == null)
+                {
+                    _excludeComputers = new HashSet<ADComputer>();
+                    ResolveExcludes();
+                }
                 // Set difference relies on ADComputer equality, and duplicates within a batch
                 // collapse in the process.
                 var activeComputers = new HashSet<ADComputer>(computers);

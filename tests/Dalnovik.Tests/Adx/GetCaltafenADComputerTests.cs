@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Dalnovik.Tests.Adx
 {
-    /// <summary>A small domain on slapd: PC1 in ou=Sales, PC2 in ou=Lab below it; group Admins holds PC1 and group Nested, which holds PC2.</summary>
+    /// <summary>A small domain on slapd: PC1 in ou=Sales, PC2 in ou=Lab below it; group Admins holds PC1 and group Nested, which holds PC2 and Admins again.</summary>
     public sealed class AdxDirectory : IDisposable
     {
         public const string Suffix = "dc=test,dc=local";
@@ -36,6 +36,7 @@ objectClass: computer
 dn: cn=Nested,ou=Sales,dc=test,dc=local
 objectClass: group
 member: cn=PC2,ou=Lab,ou=Sales,dc=test,dc=local
+member: cn=Admins,ou=Sales,dc=test,dc=local
 
 dn: cn=Admins,ou=Sales,dc=test,dc=local
 objectClass: group

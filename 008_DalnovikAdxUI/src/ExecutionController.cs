@@ -83,13 +83,12 @@ namespace Dalnovik.Adx.UI
 					try
 					{
 						CurrentCommand = GetCommandInstanceFromPipeline(_pipeline[1]);
+						UpdatePowerShellCommandLine();
 					}
 					catch (Exception exception)
 					{
 						WpfErrorDialog.DisplayError(exception);
 					}
-
-					UpdatePowerShellCommandLine();
 				}
 
 				return _currentCommand;

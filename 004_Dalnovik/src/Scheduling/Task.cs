@@ -81,6 +81,7 @@ namespace Dalnovik.Scheduling
                 Marshal.Copy(pData, buffer, 0, dataLength);
                 System.IO.MemoryStream dataStream = new System.IO.MemoryStream(buffer, false);
                 System.Runtime.Serialization.Formatters.Binary.BinaryFormatter dataFormatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+                dataFormatter.Binder = new PrivateDataBinder();
                 return dataFormatter.Deserialize(dataStream);
             }
             set
@@ -103,5 +104,22 @@ namespace Dalnovik.Scheduling
         }
 
         private readonly ITask iTask;
+
+        /// <summary>
+        /// The stored data is read back only as a string or a primitive value, the kinds that
+        /// PrivateData is set to; any other type it names is refused.
+        /// </summary>
+        private sealed class PrivateDataBinder : System.Runtime.Serialization.SerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                Type type = Type.GetType(typeName);
+                if (type == null || !(type.IsPrimitive || type == typeof(string)))
+                {
+                    throw new System.Runtime.Serialization.SerializationException("The task's private data names a type that is not allowed: " + typeName);
+                }
+                return type;
+            }
+        }
     }
 }

@@ -48,6 +48,7 @@ namespace Dalnovik.Scheduling
 
                 var ms = new System.IO.MemoryStream(objData, false);
                 var bf = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+                bf.Binder = new PrivateDataBinder();
 
                 return bf.Deserialize(ms);
             }
@@ -70,6 +71,23 @@ namespace Dalnovik.Scheduling
             // Zero parent window and reserved argument; opens the scheduler's own property sheet
             // for this work item.
             _iTask.EditWorkItem(0, 0);
+        }
+
+        /// <summary>
+        /// The stored data is read back only as a string or a primitive value, the kinds that
+        /// PrivateData is set to; any other type it names is refused.
+        /// </summary>
+        private sealed class PrivateDataBinder : System.Runtime.Serialization.SerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                var type = Type.GetType(typeName);
+                if (type == null || !(type.IsPrimitive || type == typeof(string)))
+                {
+                    throw new System.Runtime.Serialization.SerializationException("The task's private data names a type that is not allowed: " + typeName);
+                }
+                return type;
+            }
         }
     }
 

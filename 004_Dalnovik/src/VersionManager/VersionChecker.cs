@@ -70,7 +70,7 @@ namespace Dalnovik.VersionManager
 	public class VersionChecker
 	{
 		private const string registrySubKey = "SkippedVersionNotifications";
-		private const string VersionInfoUrl = "http://www.vendor-updates.example/products/VersionInfo.xml";
+		private const string VersionInfoUrl = "https://www.vendor-updates.example/products/VersionInfo.xml";
 
 		private readonly Version localVersion;
 

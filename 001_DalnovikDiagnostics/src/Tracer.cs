@@ -870,29 +870,35 @@ namespace Dalnovik.Diagnostics
         {
             get
             {
-                // The dictionary is created lazily and is not locked, so concurrent first use from
-                // several threads is not guarded.
-                if (indentationLevels == null)
+                // The dictionary is created lazily; it is shared by all threads, so it is used
+                // under the same lock as the writes.
+                lock (typeof(Tracer))
                 {
-                    indentationLevels = new Dictionary<string, int>();
-                }
+                    if (indentationLevels == null)
+                    {
+                        indentationLevels = new Dictionary<string, int>();
+                    }
 
-                if (indentationLevels.ContainsKey(CurrentThreadName))
-                {
-                    return indentationLevels[CurrentThreadName];
-                }
+                    if (indentationLevels.ContainsKey(CurrentThreadName))
+                    {
+                        return indentationLevels[CurrentThreadName];
+                    }
 
-                // A thread that has no entry yet counts as level 0.
-                return 0;
+                    // A thread that has no entry yet counts as level 0.
+                    return 0;
+                }
             }
             set
             {
-                if (indentationLevels == null)
+                lock (typeof(Tracer))
                 {
-                    indentationLevels = new Dictionary<string, int>();
-                }
+                    if (indentationLevels == null)
+                    {
+                        indentationLevels = new Dictionary<string, int>();
+                    }
 
-                indentationLevels[CurrentThreadName] = value;
+                    indentationLevels[CurrentThreadName] = value;
+                }
             }
         }
 

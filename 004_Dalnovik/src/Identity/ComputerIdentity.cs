@@ -279,8 +279,7 @@ namespace Dalnovik.Identity
             try
             {
                 // Only InvalidNameFormatException maps to false. Other failures propagate, among
-                // them ArgumentNullException for a null or empty name and anything thrown while
-                // translating a distinguished name, which is not wrapped.
+                // them ArgumentNullException for a null or empty name.
                 var unused = new ComputerIdentity(name);
                 return true;
             }
@@ -338,8 +337,9 @@ namespace Dalnovik.Identity
                         _attributeCache.Add(attributeName, directoryEntry.Properties.Contains(attributeName) ? directoryEntry.Properties[attributeName].Value : null);
                     }
                 }
+
+                return _attributeCache[attributeName];
             }
-            return _attributeCache[attributeName];
         }
 
         private void InitializeFromGuid(string name)
@@ -402,9 +402,15 @@ namespace Dalnovik.Identity
         
         private void InitializeFromDistinguishedName(string name)
         {
-            // Not wrapped: a failing translation reaches the caller with its own exception type.
-            _nameSamCompatible = new NameSamCompatible(NameTranslater.Translate(name, ExtendedNameFormat.FullyQualifiedDistinguishedName, ExtendedNameFormat.SamCompatible));
-            _nameDistinguished = new NameDistinguished(name);
+            try
+            {
+                _nameSamCompatible = new NameSamCompatible(NameTranslater.Translate(name, ExtendedNameFormat.FullyQualifiedDistinguishedName, ExtendedNameFormat.SamCompatible));
+                _nameDistinguished = new NameDistinguished(name);
+            }
+            catch (Exception ex)
+            {
+                throw new InvalidNameFormatException(String.Format(CultureInfo.InvariantCulture, "The name {0} could not be interpreted as a known computer.", name), ex);
+            }
         }
 
         private void InitializeFromDnsName(string name)

@@ -236,10 +236,8 @@ namespace Dalnovik.Identity
                     }
                 }
 
+                return _attributeCache[attributeName];
             }
-            // Read outside the lock. This is only reliable because entries are added and never
-            // removed.
-            return _attributeCache[attributeName];
         }
 
         private void InitializeFromFlatName(string name)
@@ -290,10 +288,15 @@ namespace Dalnovik.Identity
 
         private void InitializeFromDistinguishedName(string name)
         {
-            // Not wrapped, so translation failures escape as their original exception type. Exists
-            // then does not treat them as a missing computer.
-            _nameSamCompatible = new NameSamCompatible(NameTranslater.Translate(name, ExtendedNameFormat.FullyQualifiedDistinguishedName, ExtendedNameFormat.SamCompatible));
-            _nameDistinguished = new NameDistinguished(name);
+            try
+            {
+                _nameSamCompatible = new NameSamCompatible(NameTranslater.Translate(name, ExtendedNameFormat.FullyQualifiedDistinguishedName, ExtendedNameFormat.SamCompatible));
+                _nameDistinguished = new NameDistinguished(name);
+            }
+            catch (Exception ex)
+            {
+                throw new InvalidNameFormatException(string.Format(CultureInfo.InvariantCulture, "The name {0} could not be interpreted as a known computer.", name), ex);
+            }
         }
 
         private void InitializeFromDnsName(string name)

@@ -210,9 +210,9 @@ namespace Dalnovik.Identity
                         }
                     }
                 }
+
+                return _attributeCache[attributeName];
             }
-            // Reads the dictionary after the lock has been released.
-            return _attributeCache[attributeName];
         }
 
         private static bool IsLocalAccount(string samName)

@@ -30,6 +30,7 @@ namespace Dalnovik.Tests.Identity
         public void NamesThatCannotBeTranslatedAreReportedAsInvalid()
         {
             Assert.False(ComputerIdentity.Exists("LDAP://CN=PC1,DC=example,DC=local"));
+            Assert.False(ComputerIdentity.Exists("CN=PC1,DC=example,DC=local"));
             Assert.Throws<InvalidNameFormatException>(() => new DomainIdentity("example.local"));
             Assert.Throws<ArgumentException>(() => new DomainIdentity(null));
         }

@@ -50,18 +50,24 @@ namespace Dalnovik.Gui
 			set
 			{
 				changingStateInternally = true;
-				if (value == null)
+				try
 				{
-					chkNull.Checked = false;
+					if (value == null)
+					{
+						chkNull.Checked = false;
+					}
+					else
+					{
+						chkNull.Checked = true;
+						// NumericUpDown throws when the value is outside Minimum..Maximum, which is 1
+						// to 100 unless changed.
+						numValue.Value = (int)value;
+					}
 				}
-				else
+				finally
 				{
-					chkNull.Checked = true;
-					// NumericUpDown throws when the value is outside Minimum..Maximum, which is 1
-					// to 100 unless changed.
-					numValue.Value = (int)value;
+					changingStateInternally = false;
 				}
-				changingStateInternally = false;
 				// Raised on every set, even when nothing changed. Setting null leaves the old
 				// number in numValue.
 				valueChanged(this, new EventArgs());

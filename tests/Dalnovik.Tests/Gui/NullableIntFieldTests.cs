@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using System.Windows.Forms;
 using Dalnovik.Gui;
@@ -29,6 +30,12 @@ namespace Dalnovik.Tests.Gui
                 form.ClickOn(field.Controls.OfType<CheckBox>().Single());
                 Assert.Equal(5, field.Value);
                 Assert.Equal(3, changes);
+
+                // A number below Minimum is refused, and the user's next change is still reported.
+                Assert.ThrowsAny<ArgumentException>(() => field.Value = 0);
+                form.ClickOn(field.Controls.OfType<CheckBox>().Single());
+                Assert.Null(field.Value);
+                Assert.Equal(4, changes);
             }
         }
     }

@@ -599,11 +599,11 @@ namespace Dalnovik.Net.NamedPipes
         public void ClosePipe()
         {
             // Reader and writer wrap the same pipeFileStream, so closing either one closes that
-            // stream too.
-            if (pipeReader != null)
-                pipeReader.Close();
+            // stream too; the writer goes first, as it flushes into the stream while closing.
             if (pipeBinaryWriter != null)
                 pipeBinaryWriter.Close();
+            if (pipeReader != null)
+                pipeReader.Close();
             // Closing the stream also closes the pipe handle and ends the connection. Once the
             // server has read the remaining lines, its next ReadLine returns null.
             pipeFileStream.Close();

@@ -314,13 +314,14 @@ namespace Elnodex.Net.NamedPipes
         }
 
         /// <summary>
-        /// Closes the stream wrappers before the FileStream and the handle; calling it twice also
-        /// closes the stream and handle again.
+        /// Closes the stream wrappers before the FileStream and the handle, the writer first, as it
+        /// flushes into the stream while closing; calling it twice also closes the stream and
+        /// handle again.
         /// </summary>
         public void ClosePipe()
         {
-            if (pipeReader != null) pipeReader.Close();
             if (pipeBinaryWriter != null) pipeBinaryWriter.Close();
+            if (pipeReader != null) pipeReader.Close();
             pipeFileStream.Close();
             handlePipe.Close();
         }

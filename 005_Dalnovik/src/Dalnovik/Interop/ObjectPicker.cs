@@ -88,31 +88,32 @@ namespace Dalnovik.Interop
                 *(int*)(pScope + 4) = 1;
 
             // Each filter bit adds to three separate fields in the same entry; using += instead of
-            // |= relies on the entry starting at zero and on each bit being added once.
+            // |= relies on the entry starting at zero and on each bit being added once. The
+            // downlevel values at offset 24 all carry the same high bit, so they are ORed.
             if ((filter & ObjectFilter.Users) == ObjectFilter.Users)
             {
                 *(int*)(pScope + 12) += 2;
-                *(int*)(pScope + 24) += -2147483647;
+                *(int*)(pScope + 24) |= -2147483647;
                 *(int*)(pScope + 8) += 64;
             }
 
             if ((filter & ObjectFilter.Computers) == ObjectFilter.Computers)
             {
                 *(int*)(pScope + 12) += 2048;
-                *(int*)(pScope + 24) += -2147483640;
+                *(int*)(pScope + 24) |= -2147483640;
                 *(int*)(pScope + 8) += 256;
             }
 
             if ((filter & ObjectFilter.LocalGroups) == ObjectFilter.LocalGroups)
             {
                 *(int*)(pScope + 12) += 512;
-                *(int*)(pScope + 24) += -2147483646;
+                *(int*)(pScope + 24) |= -2147483646;
             }
 
             if ((filter & ObjectFilter.GlobalGroups) == ObjectFilter.GlobalGroups)
             {
                 *(int*)(pScope + 12) += 128;
-                *(int*)(pScope + 24) += -2147483644;
+                *(int*)(pScope + 24) |= -2147483644;
             }
 
             if ((filter & ObjectFilter.UniversalGroups) == ObjectFilter.UniversalGroups)

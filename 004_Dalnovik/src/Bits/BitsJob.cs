@@ -670,8 +670,8 @@ namespace Dalnovik.Bits
 		protected virtual void Dispose(bool disposing)
 		{
 			// Releases the COM reference at most once, whether called from Dispose or from the
-			// finalizer.
-			if (!_disposed)
+			// finalizer; a wrapper that got no job from the manager has none to release.
+			if (!_disposed && _backgroundCopyJob != null)
 			{
 				Marshal.ReleaseComObject(_backgroundCopyJob);
 				_backgroundCopyJob = null;

@@ -2007,10 +2007,18 @@ namespace Dalnovik.Setup
                 {
                     Tracer.Log("Result from MsiReinstallProduct is {0}", result);
                 }
-                // Only ERROR_SUCCESS passes. Patching has no reboot branch, so a reboot-required
-                // result is thrown as a Win32Exception.
+                // Only ERROR_SUCCESS passes. A reboot-required result is thrown as
+                // RebootRequiredException, as in the other operations.
                 if (result != (int)SystemCodes.ERROR_SUCCESS)
                 {
+                    if (result == (int)SystemCodes.ERROR_SUCCESS_REBOOT_REQUIRED || result == (int)SystemCodes.ERROR_SUCCESS_REBOOT_INITIATED)
+                    {
+                        if (Tracer.Enabled)
+                        {
+                            Tracer.Log("The setup requested a reboot to complete");
+                        }
+                        throw new RebootRequiredException("The patch requested a reboot");
+                    }
                     if (Tracer.Enabled)
                     {
                         Tracer.Log("An error occured with the following error code " + result);

@@ -1517,10 +1517,15 @@ namespace Dalnovik.Setup.Msi
 
                 if (Tracer.Enabled) Tracer.Log("Result from MsiReinstallProduct is {0}", res);
 
-                // Unlike install, uninstall and repair, any nonzero result here is thrown as a
-                // Win32Exception, including the reboot codes.
+                // As in install, uninstall and repair, the reboot codes are thrown as
+                // RebootRequiredException and any other nonzero result as a Win32Exception.
                 if (res != NativeWindowsInstaller.ERROR_SUCCESS)
                 {
+                    if (res == 1641 || res == NativeWindowsInstaller.ERROR_SUCCESS_REBOOT_REQUIRED)
+                    {
+                        if (Tracer.Enabled) Tracer.Log("The setup requested a reboot to complete");
+                        throw new RebootRequiredException("The patch requested a reboot");
+                    }
                     if (Tracer.Enabled) Tracer.Log("An error occured with the following error code " + res);
                     if (lastErrorMessage == null)
                     {

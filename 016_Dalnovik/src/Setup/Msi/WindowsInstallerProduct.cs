@@ -1443,10 +1443,17 @@ namespace Dalnovik.Setup.Msi
                 if (Tracer.Enabled)
                     Tracer.Log("Result from MsiReinstallProduct is {0}", result);
 
-                // Any non-zero result throws, including the reboot codes 1641 and 3010 that the
-                // other operations turn into RebootRequiredException.
+                // Any non-zero result throws; the reboot codes 1641 and 3010 as
+                // RebootRequiredException, as in the other operations.
                 if (result != ApiResultOk)
                 {
+                    if (result == NativeWindowsInstaller.ERROR_SUCCESS_REBOOT_INITIATED || result == NativeWindowsInstaller.ERROR_SUCCESS_REBOOT_REQUIRED)
+                    {
+                        if (Tracer.Enabled)
+                            Tracer.Log("The setup requested a reboot to complete");
+                        throw new RebootRequiredException("The patch requested a reboot");
+                    }
+
                     if (Tracer.Enabled)
                         Tracer.Log("An error occured with the following error code " + result);
 

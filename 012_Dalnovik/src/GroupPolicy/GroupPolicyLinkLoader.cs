@@ -26,7 +26,17 @@ namespace Dalnovik.GroupPolicy
             // should see a value.
             const string searchFilter = "(&(|(objectCategory=domain)(objectCategory=organizationalUnit)(objectCategory=site))(gPLink=*))";
 
-            foreach (var searchResult in DirectorySearcher.FindDirectoryObjects(domainPath, properties, searchFilter, true, dcName))
+            // Site objects live in the configuration partition, which the search of the domain does
+            // not reach, so CN=Sites below it is searched too.
+            string sitesPath;
+            using (var connection = LdapConnectionHelper.NewConnection(domain.DistinguishedName, dcName))
+            {
+                var response = (SearchResponse)connection.SendRequest(new SearchRequest("", (string)null, SearchScope.Base, "configurationNamingContext"));
+                sitesPath = "CN=Sites," + (string)response.Entries[0].Attributes["configurationNamingContext"][0];
+            }
+
+            foreach (var searchResult in DirectorySearcher.FindDirectoryObjects(domainPath, properties, searchFilter, true, dcName)
+                         .Concat(DirectorySearcher.FindDirectoryObjects(sitesPath, properties, searchFilter, true, dcName)))
             {
                 var dn = new NameDistinguished(searchResult.DistinguishedName);
                 var gpLinks = searchResult.ReadString("gPLink");

@@ -2,6 +2,7 @@ namespace Dalnovik.GroupPolicy
 {
     using System;
     using System.Collections.Generic;
+    using System.Linq;
 
     using DirectoryServices;
 
@@ -236,8 +237,14 @@ namespace Dalnovik.GroupPolicy
         public IEnumerable<IGroupPolicyLink> GetGroupPolicyLinks(DomainIdentity domain, string dcName)
         {
             // Links are searched from the domain root with subtree scope, so domain and OU objects
-            // that carry a gPLink are all found beneath it.
+            // that carry a gPLink are all found beneath it. Site objects live in the configuration
+            // partition, which that search does not reach, so CN=Sites below it is searched too.
             string ldapPath = GetLdapPath(dcName, domain.DistinguishedName.Value);
+            string sitesPath;
+            using (var rootDse = DirectoryServicesFactory.CreateDirectoryEntry(GetLdapPath(dcName, "RootDSE")))
+            {
+                sitesPath = GetLdapPath(dcName, "CN=Sites," + rootDse.Properties["configurationNamingContext"].ToString());
+            }
 
             // Only objects with a non-empty gPLink match, and only gPLink and objectCategory are
             // loaded for each result.
@@ -247,8 +254,14 @@ namespace Dalnovik.GroupPolicy
                 new[] { "gPLink", "objectCategory" },
                 System.DirectoryServices.SearchScope.Subtree);
 
+            var sitesSearcher = DirectoryServicesFactory.CreateSearcher(
+                sitesPath,
+                "(&(objectCategory=site)(gPLink=*))",
+                new[] { "gPLink", "objectCategory" },
+                System.DirectoryServices.SearchScope.Subtree);
+
             var result = new List<IGroupPolicyLink>();
-            foreach (var directoryObject in searcher.FindAll())
+            foreach (var directoryObject in searcher.FindAll().Concat(sitesSearcher.FindAll()))
             {
                 var path = directoryObject.Path;
                 var gpLinks = directoryObject.Properties["gPLink"].ToString();

@@ -1521,7 +1521,7 @@ namespace Dalnovik.Setup.Msi
                 // RebootRequiredException and any other nonzero result as a Win32Exception.
                 if (res != NativeWindowsInstaller.ERROR_SUCCESS)
                 {
-                    if (res == 1641 || res == NativeWindowsInstaller.ERROR_SUCCESS_REBOOT_REQUIRED)
+                    if (res == NativeWindowsInstaller.ERROR_SUCCESS_REBOOT_INITIATED || res == NativeWindowsInstaller.ERROR_SUCCESS_REBOOT_REQUIRED)
                     {
                         if (Tracer.Enabled) Tracer.Log("The setup requested a reboot to complete");
                         throw new RebootRequiredException("The patch requested a reboot");
